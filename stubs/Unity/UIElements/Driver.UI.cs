@@ -1,0 +1,96 @@
+// Stand-in driver part for UI Toolkit (UnityEngine.Driver is not a Unity API): loads UXML views, clicks and sets
+// elements by name, sends navigation events to the focused element and reads the visible UI text.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using UnityEngine.UIElements;
+
+namespace UnityEngine
+{
+    public static partial class Driver
+    {
+        /// <summary>Parses UI/Views/&lt;viewName&gt;.uxml (next to the program) into an asset for UIDocument.visualTreeAsset.</summary>
+        public static VisualTreeAsset LoadView(string viewName) => VisualTreeAsset.Load(viewName);
+
+        /// <summary>First element with this name in the live documents, topmost document first; null if none.</summary>
+        public static VisualElement Find(string name) => Named(name).FirstOrDefault();
+
+        /// <summary>
+        /// Clicks the first shown, enabled element with this name: PointerDownEvent, focus, Button.clicked or Toggle
+        /// flip, then ClickEvent. False when there is no such element.
+        /// </summary>
+        public static bool Click(string name)
+        {
+            var e = Named(name).FirstOrDefault(x => x.IsShown(true) && x.enabledInHierarchy);
+            if (e == null) return false;
+            var down = new PointerDownEvent();
+            EventDispatcher.Send(e, down);
+            if (down.isPropagationStopped) return true;
+            e.Focus();
+            if (e is Button b) b.RaiseClicked();
+            else if (e is Toggle t) t.value = !t.value;
+            EventDispatcher.Send(e, new ClickEvent());
+            return true;
+        }
+
+        /// <summary>Sets the value of the first shown, enabled Toggle ("true"/"false") or Slider (number) with this name, raising ChangeEvent.</summary>
+        public static bool Set(string name, string value)
+        {
+            var e = Named(name).FirstOrDefault(x => x.IsShown(true) && x.enabledInHierarchy && (x is Toggle || x is Slider));
+            if (e is Toggle t) t.SetFromText(value, true);
+            else if (e is Slider s) s.SetFromText(value, true);
+            else return false;
+            return true;
+        }
+
+        /// <summary>Texts of every shown element of the live documents (back to front, tree order), one per line.</summary>
+        public static string VisibleText()
+        {
+            var sb = new StringBuilder();
+            foreach (var doc in UIDocument._live)
+                foreach (var e in UQueryExtensions.Walk(doc.rootVisualElement))
+                    if (!string.IsNullOrEmpty(e.ShownText) && e.IsShown(true))
+                        sb.AppendLine(e.ShownText);
+            return sb.ToString();
+        }
+
+        /// <summary>Sends NavigationMoveEvent ("up", "down", "left", "right", "next", "previous") to the focused element;
+        /// unless a handler stopped it, focus moves to the next/previous focusable element in tree order.</summary>
+        public static void Navigate(string direction)
+        {
+            var dir = Enum.Parse<NavigationMoveEvent.Direction>(direction, true);
+            var evt = new NavigationMoveEvent { direction = dir };
+            var current = Focused;
+            EventDispatcher.Send(current ?? RuntimePanel.Instance.visualTree, evt);
+            if (evt.isPropagationStopped || evt._ignoredByFocus) return;
+            var all = UQueryExtensions.Walk(RuntimePanel.Instance.visualTree).Where(x => x.canGrabFocus).ToList();
+            int step = dir == NavigationMoveEvent.Direction.Up || dir == NavigationMoveEvent.Direction.Left || dir == NavigationMoveEvent.Direction.Previous ? -1 : 1;
+            int index = current == null ? (step > 0 ? 0 : all.Count - 1) : all.IndexOf(current) + step;
+            if (index >= 0 && index < all.Count) all[index].Focus();
+        }
+
+        /// <summary>Sends NavigationSubmitEvent to the focused element; unless stopped, a Button clicks and a Toggle flips.</summary>
+        public static void Submit()
+        {
+            var current = Focused;
+            var evt = new NavigationSubmitEvent();
+            EventDispatcher.Send(current ?? RuntimePanel.Instance.visualTree, evt);
+            if (evt.isPropagationStopped || current == null || !current.enabledInHierarchy) return;
+            if (current is Button b) { b.RaiseClicked(); EventDispatcher.Send(b, new ClickEvent()); }
+            else if (current is Toggle t) t.value = !t.value;
+        }
+
+        /// <summary>Sends NavigationCancelEvent (Escape / B) to the focused element, or the panel root without focus.</summary>
+        public static void Cancel() => EventDispatcher.Send(Focused ?? RuntimePanel.Instance.visualTree, new NavigationCancelEvent());
+
+        private static VisualElement Focused => RuntimePanel.Instance.focusController.focusedElement as VisualElement;
+
+        private static IEnumerable<VisualElement> Named(string name)
+        {
+            for (int i = UIDocument._live.Count - 1; i >= 0; i--)
+                foreach (var e in UQueryExtensions.Walk(UIDocument._live[i].rootVisualElement))
+                    if (e.name == name) yield return e;
+        }
+    }
+}
