@@ -1,0 +1,43 @@
+// Stand-in for the Discord Social SDK (Discord.Sdk): the client and the rich-presence calls DiscordService
+// makes. The presence is kept in memory on the client; every update succeeds at once.
+using System;
+
+namespace Discord.Sdk
+{
+    public enum ActivityTypes
+    {
+        Playing
+    }
+
+    public class Activity
+    {
+        public ActivityTypes Type { get; private set; }
+        public string Details { get; private set; }
+        public string State { get; private set; }
+
+        public void SetType(ActivityTypes type) => Type = type;
+        public void SetDetails(string details) => Details = details;
+        public void SetState(string state) => State = state;
+    }
+
+    public class ClientResult
+    {
+        public bool Successful() => true;
+    }
+
+    public class Client
+    {
+        public delegate void UpdateRichPresenceCallback(ClientResult result);
+
+        public ulong ApplicationId { get; private set; }
+        public Activity RichPresence { get; private set; }
+
+        public void SetApplicationId(ulong applicationId) => ApplicationId = applicationId;
+
+        public void UpdateRichPresence(Activity activity, UpdateRichPresenceCallback callback)
+        {
+            RichPresence = activity;
+            callback(new ClientResult());
+        }
+    }
+}
