@@ -22,7 +22,9 @@ namespace Elbevo.Services.Installers
         /// </summary>
         private static string GetIp()
         {
-            return "https://api.gameservice.example/";
+            string[] args = System.Environment.GetCommandLineArgs();
+            int i = System.Array.IndexOf(args, "--api-url");
+            return i >= 0 && i + 1 < args.Length ? args[i + 1] : "https://api.gameservice.example/";
         }
 
         /// <summary>
@@ -30,7 +32,7 @@ namespace Elbevo.Services.Installers
         /// </summary>
         private static bool IsOfflineMode()
         {
-            return false;
+            return System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "--offline") >= 0;
         }
 
         public void InstallBindings(ContainerBuilder builder)

@@ -1,8 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using Elbevo.Services.Implementations.MenuServices;
 using Elbevo.Services.Interfaces;
-using Elbevo.Services.Models.Account;
 using Elbevo.Services.Models.Platform;
 using Newtonsoft.Json;
 using Steamworks;

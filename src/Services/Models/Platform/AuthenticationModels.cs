@@ -18,6 +18,7 @@ namespace Elbevo.Services.Models.Platform
     public class PlayerDto
     {
         public string Subject { get; set; }
+        public string Name { get; set; }
         public string EmailAddress { get; set; }
         public bool EmailVerified { get; set; }
         public System.Collections.Generic.List<string> Roles { get; set; }

@@ -1,0 +1,9 @@
+namespace Elbevo.Services.Models.Lobby
+{
+    public enum LobbyVisibility
+    {
+        Public,
+        FriendsOnly,
+        Private
+    }
+}
