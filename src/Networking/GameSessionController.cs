@@ -21,6 +21,7 @@ using Reflex.Attributes;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
+using InitPlayerData = Elbevo.Core.Networking.Types.Lobby.InitPlayerData;
 
 namespace Elbevo.Networking
 {
@@ -406,7 +407,7 @@ namespace Elbevo.Networking
 
         private void HideAim()
         {
-            ingameHud.SetCrosshair(null, null, false);
+            ingameHud.SetCrosshair(null, null, false, false);
 
             if (_throwPreview)
             {

@@ -11,7 +11,6 @@ using Elbevo.Core.Simulation;
 using Elbevo.Services.Interfaces;
 using Elbevo.Services.Models.GameApi;
 using Elbevo.Game;
-using Elbevo.Game.ECS;
 using UnityEngine;
 
 namespace Elbevo.Networking.Sessions

@@ -8,7 +8,6 @@ using Elbevo.Core.Networking.Types.Game;
 using Elbevo.Core.Networking.Types.Lobby;
 using Elbevo.Core.Networking.Types.Types;
 using Elbevo.Game;
-using Elbevo.Game.ECS;
 using Elbevo.Replays;
 
 namespace Elbevo.Networking.Sessions
