@@ -18,6 +18,7 @@ namespace Elbevo.Boot
             _hidden = hidden;
         }
 
+        [System.Runtime.CompilerServices.ModuleInitializer] internal static void Join() => MapCatalog.Source = new HiddenMapSource(EmbeddedMapSource.Listed, EmbeddedMapSource.Hidden);
         public IEnumerable<string> Names => _listed.Names;
 
         public bool TryReadJson(string mapName, out string json)

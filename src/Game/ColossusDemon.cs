@@ -431,6 +431,27 @@ namespace Elbevo.Game
 
         // MARK: Blick
 
+        /// <summary>Kopf-Aim im Rig: der Kopf folgt _lookSource, hoechstens headLimit Grad.</summary>
+        private void BuildAim(Transform rig)
+        {
+            _lookSource = new GameObject("LookSource").transform;
+            _lookSource.SetParent(transform, false);
+            _lookPoint = _head.position + model.forward * 10f;
+            _lookSource.position = _lookPoint;
+
+            var aimObject = new GameObject("HeadAim");
+            aimObject.transform.SetParent(rig, false);
+            _aim = aimObject.AddComponent<MultiAimConstraint>();
+            _aim.data.constrainedObject = _head;
+            _aim.data.aimAxis = BestAxis(_head, model.forward, out int aimIndex);
+            _aim.data.upAxis = BestAxis(_head, model.up, out _, aimIndex);
+            var sources = new WeightedTransformArray();
+            sources.Add(new WeightedTransform(_lookSource, 1f));
+            _aim.data.sourceObjects = sources;
+            _aim.data.limits = new Vector2(-headLimit, headLimit);
+            _aim.weight = 0f;
+        }
+
         /// <summary>Neues Blickziel (null = frei umsehen).</summary>
         public void LookAt(Transform target)
         {

@@ -1,7 +1,5 @@
 using Elbevo.Core.ECS.Entities;
-using Elbevo.Core.Networking.Client;
 using Elbevo.Core.Networking.Types.Types.SnapshotTemplates;
-using Elbevo.Core.Party;
 using Elbevo.Game.Gameplay.Hellmet;
 using Reflex.Attributes;
 using Reflex.Core;

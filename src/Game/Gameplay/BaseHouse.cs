@@ -3,7 +3,6 @@ using Reflex.Core;
 using Elbevo.Services;
 using Elbevo.Services.Interfaces;
 using Elbevo.Core.ECS.Entities;
-using Elbevo.Game.Components;
 using Elbevo.Game.Utils;
 using System.Collections.Generic;
 using UnityEngine;

@@ -3,24 +3,15 @@ using System.Linq;
 using Elbevo.Game;
 using Elbevo.UI;
 using Elbevo.UI.Screens;
-using Elbevo.UI.Tabs;
-using Elbevo.UI.Tabs.MatchmakingPanel;
 using Elbevo.Services;
 using Elbevo.Game.Gameplay.Hellmet;
-using Elbevo.Services.Auth;
-using Elbevo.Services.Bootstrap;
-using Elbevo.Services.Cosmetics;
 using Elbevo.Services.Interfaces;
-using Elbevo.Services.Match;
 using Elbevo.UI.Preview;
 using Elbevo.Services.Models;
 using Elbevo.Services.Models.GameApi;
-using Elbevo.Logging;
 using Reflex.Core;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Elbevo.Services.Chat;
-using ChatMessage = Elbevo.Services.Chat.ChatMessage;
 
 namespace Elbevo.UI.Screens
 {

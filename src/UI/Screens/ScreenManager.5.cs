@@ -1,12 +1,7 @@
 using Discord.Sdk;
-using Elbevo.Core.Audio;
 using Elbevo.Core.ECS.Types;
-using Elbevo.Core.Models;
-using Elbevo.Core.Services;
 using Elbevo.Services;
-using Elbevo.Services.Discord;
 using Elbevo.Services.Models.GameApi;
-using Elbevo.Services.Steam;
 using Elbevo.UI.MenuCamera;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -42,7 +37,7 @@ namespace Elbevo.UI.Screens
                     // _isHost is set before ShowLobbyView and RefreshLobbySettingsView, because
                     // the settings view reads it to choose between editable and read-only.
                     _isHost = true;
-                    ShowLobbyView(LobbyView.Players, resetScroll: false);
+                    ShowLobbyView(LobbyView.Players, focus: false);
                     _currentLobby.style.display = DisplayStyle.Flex;
                     _startGameButton.style.display = StyleKeyword.Initial;
                     _leaveCurrentLobbyButton.style.display = StyleKeyword.Initial;
@@ -55,7 +50,7 @@ namespace Elbevo.UI.Screens
                     break;
                 case CurrentLobbyConfig.Join:
                     _isHost = false;
-                    ShowLobbyView(LobbyView.Players, resetScroll: false);
+                    ShowLobbyView(LobbyView.Players, focus: false);
                     RefreshLobbySettingsView();
                     RebuildCurrentLobbyRows();
                     _currentLobby.style.display = DisplayStyle.Flex;
@@ -93,7 +88,7 @@ namespace Elbevo.UI.Screens
         public void ShowSettingsPanel(bool value)
         {
             // The camera turns to the settings station while the panel is open.
-            RequestStation(value ? MenuStation.Settings : MenuStation.Play);
+            RequestStation(value ? MenuStation.Options : MenuStation.Play);
             _settingsPanel.style.display = value ? DisplayStyle.Flex : DisplayStyle.None;
             UpdateMainMenuInteractivity();
 
@@ -485,7 +480,7 @@ namespace Elbevo.UI.Screens
             _settings.TabChanged += tab => RequestStation(
                                        tab == SettingsTab.Credits
                                            ? MenuStation.Credits
-                                           : MenuStation.Settings);
+                                           : MenuStation.Options);
 
             // Navigation moves are handled by the menu, caught on the way down.
             _root.RegisterCallback<NavigationMoveEvent>(OnNavigationMove, TrickleDown.TrickleDown);

@@ -651,11 +651,12 @@ namespace Elbevo.UI.Screens
                 return;
             }
 
-            if (string.IsNullOrWhiteSpace(name))
+            if (string.IsNullOrWhiteSpace(profile?.Name))
             {
                 _menuProfile.style.display = DisplayStyle.None;
                 return;
             }
+            _profileNameLabel.text = profile.Name;
             _menuProfile.style.display = DisplayStyle.Flex;
         }
 

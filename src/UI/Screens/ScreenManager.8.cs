@@ -30,7 +30,7 @@ namespace Elbevo.UI.Screens
         /// _lastCategory must name a slot whose row carries that group: Helmet is Character and
         /// Platform is Base.
         /// </summary>
-        private static readonly (LoadoutSlot slot, LoadoutGroup group, string labelKey)[] LoadoutCategories =
+        private static readonly (LoadoutSlot Slot, LoadoutGroup Group, string Key)[] LoadoutCategories =
         {
             (LoadoutSlot.Helmet,   LoadoutGroup.Character, "loadout.category.helmet"),
             (LoadoutSlot.Face,     LoadoutGroup.Character, "loadout.category.face"),
@@ -64,7 +64,7 @@ namespace Elbevo.UI.Screens
             { LoadoutGroup.Character, LoadoutSlot.Helmet },
             { LoadoutGroup.Base, LoadoutSlot.Platform },
         };
-        private readonly List<(LoadoutSlot slot, Button button)> _loadoutChips = new();
+        private readonly List<(LoadoutSlot Slot, Button Chip)> _loadoutChips = new();
         private readonly List<Button> _loadoutCards = new();
         /// <summary>
         /// A RenderTexture keeps its GPU memory until it is released or destroyed. Removing it from
@@ -87,7 +87,7 @@ namespace Elbevo.UI.Screens
         public UnityEvent<CreateLobbyDataDto> onLocalHostClicked = new();
         public UnityEvent<string> onReplayWatchRequested = new();
         public UnityEvent onStatsRequested = new();
-        private (string key, string displayKey)[] _maps = FallbackMaps;
+        private (string mapName, string displayName)[] _maps = FallbackMaps;
         private readonly List<SkinPreviewRig> _lobbyPreviews = new();
         private readonly List<LobbySlotDto> _lobbySlots = new();
         private LobbySettingsDto _lobbySettings = new();

@@ -306,7 +306,7 @@ namespace Elbevo.UI.Screens
             row.AddToClassList("help-hint");
             _helpContent.Add(row);
             var hints = new InputHintRow(row);
-            hints.Set(new InputHintRow.Hint(action, text));
+            hints.Set(new[] { new InputHintRow.Hint(action, text) });
             _helpHintRows.Add(hints);
         }
 

@@ -78,7 +78,7 @@ namespace Elbevo.UI.Screens
             // This keeps two offline flows from existing, and the local-play button is then
             // disabled.
             _localFlow = _onlineFlow is OfflineMatchFlow ? null : 
-                new OfflineMatchFlow(_localMatchSetup, () => _onlineFlow.LocalDisplayName, withBots: true);
+                new OfflineMatchFlow(_localMatchSetup, () => _onlineFlow.LocalDisplayName, allowStartElbevo: true);
             // Activating the online flow here means _matchFlow is never null for handlers that use
             // it before any host or join, such as OnInviteAccepted or OnTeamChanged.
             ActivateFlow(_onlineFlow);
@@ -162,7 +162,7 @@ namespace Elbevo.UI.Screens
         {
             try
             {
-                PlayerDto profile = await _platformApiClient.GetProfile();
+                var profile = await _platformApiClient.GetProfile();
                 screenManager.SetProfile(profile);
             }
             catch (Exception ex)

@@ -1,0 +1,9 @@
+namespace Elbevo.UI.Screens
+{
+    public enum SettingsTab
+    {
+        Graphics,
+        Audio,
+        Credits,
+    }
+}

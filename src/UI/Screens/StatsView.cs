@@ -1,0 +1,8 @@
+namespace Elbevo.UI.Screens
+{
+    public enum StatsView
+    {
+        Overview,
+        Matches,
+    }
+}
