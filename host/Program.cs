@@ -1,0 +1,81 @@
+// Entry point: starts the stand-in engine, loads Boot, runs a frame per 1/60 s and reads player commands from stdin.
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Globalization;
+using System.Threading;
+using UnityEngine;
+
+namespace Elbevo.Host
+{
+    public static class Program
+    {
+        const float FrameTime = 1f / 60f;
+
+        public static int Main(string[] args)
+        {
+            // --api-url URL and --offline are read by the game code itself (Environment.GetCommandLineArgs).
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--api-url" && i + 1 < args.Length) i++;
+                else if (args[i] != "--offline")
+                {
+                    Console.Error.WriteLine($"Unknown argument '{args[i]}'. Usage: [--api-url URL] [--offline]");
+                    return 2;
+                }
+            }
+
+            Driver.Start(typeof(Elbevo.Boot.EnsureBootLoaded).Assembly, typeof(Driver).Assembly);
+            Scenes.Register();
+            Driver.LoadFirstScene(Scenes.Boot);
+
+            var commands = new BlockingCollection<string>();
+            new Thread(() =>
+            {
+                string line;
+                while ((line = Console.In.ReadLine()) != null) commands.Add(line);
+                commands.CompleteAdding();
+            }) { IsBackground = true }.Start();
+
+            var clock = Stopwatch.StartNew();
+            long frames = 0, waitUntilFrame = 0;
+            while (!Driver.QuitRequested)
+            {
+                while (frames >= waitUntilFrame && !Driver.QuitRequested && commands.TryTake(out var line))
+                    waitUntilFrame = frames + Run(line);
+                if (frames >= waitUntilFrame && commands.IsCompleted) break;   // stdin ended: no quit can come any more
+
+                Driver.Step(FrameTime);
+                frames++;
+                var ahead = frames * FrameTime - clock.Elapsed.TotalSeconds;
+                if (ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
+            }
+            PlayerPrefs.Save();
+            return 0;
+        }
+
+        /// <summary>Runs one command; returns the number of frames to run before the next one.</summary>
+        static long Run(string line)
+        {
+            var parts = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0) return 0;
+            try
+            {
+                switch (parts[0])
+                {
+                    case "click" when parts.Length >= 2: Driver.Click(parts[1]); break;
+                    case "set" when parts.Length >= 3: Driver.Set(parts[1], parts[2]); break;
+                    case "press" when parts.Length >= 2: Driver.Press(parts[1]); break;
+                    case "release" when parts.Length >= 2: Driver.Release(parts[1]); break;
+                    case "wait" when parts.Length >= 2:
+                        return (long)Math.Round(double.Parse(parts[1], CultureInfo.InvariantCulture) / FrameTime);
+                    case "show": Console.WriteLine(Driver.VisibleText()); break;
+                    case "quit": Application.Quit(); break;
+                    default: Console.Error.WriteLine($"Unknown command '{line}'. Commands: click NAME, set NAME VALUE, press KEY, release KEY, wait SECONDS, show, quit"); break;
+                }
+            }
+            catch (Exception e) { Console.Error.WriteLine($"{parts[0]}: {e.Message}"); }
+            return 0;
+        }
+    }
+}
