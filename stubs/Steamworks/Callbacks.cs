@@ -23,6 +23,7 @@ namespace Steamworks
         public static void RunCallbacks()
         {
             SteamStandIn.PollLobbies();
+            SteamStandIn.PollMicroTxns();
             List<Action> due;
             lock (s_lock)
             {

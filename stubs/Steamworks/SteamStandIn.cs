@@ -1,5 +1,5 @@
 // Stand-in for the Steam client behind Steamworks.NET (no Steam counterpart): the signed-in user, rich
-// presence, recorded overlay calls, the micro-transaction test hook, and the lobbies that all game processes
+// presence, recorded overlay calls, the micro-transaction overlay (orders from the backend stand-in) and its test hook, and the lobbies that all game processes
 // on this machine share through one JSON file ($ELBEVO_STEAM_DIR or <temp>/elbevo-steam, lobbies.json).
 // Each process is one user: name from ELBEVO_STEAM_USER (default "Player"), SteamID derived from the name.
 using System;
@@ -26,9 +26,28 @@ namespace Steamworks
         public static IReadOnlyDictionary<string, string> RichPresence => s_richPresence;
         public static IReadOnlyList<string> Overlays => s_overlays;
 
-        /// <summary>Test hook: Steam reports the order as paid or refused. Without this call no answer comes.</summary>
-        public static void AuthorizeMicroTxn(ulong orderId, bool authorized) =>
-            SteamAPI.Post(new MicroTxnAuthorizationResponse_t { m_ulOrderID = orderId, m_bAuthorized = (byte)(authorized ? 1 : 0) });
+        /// <summary>Test hook: whether the overlay approves the orders it is shown. Unpaid (false) unless a test sets it.</summary>
+        public static bool AuthorizeMicroTxns;
+
+        /// <summary>The backend stand-in opens an order for a user by adding its id as a line to
+        /// microtxn-&lt;steamId&gt;.txt beside lobbies.json; the overlay answers each such order once.</summary>
+        internal static void PollMicroTxns()
+        {
+            var path = Path.Combine(Path.GetDirectoryName(FilePath), $"microtxn-{User.m_SteamID}.txt");
+            if (!File.Exists(path)) return;
+            string[] orders;
+            try
+            {
+                orders = File.ReadAllLines(path);
+                File.Delete(path);
+            }
+            catch (IOException)
+            {
+                return;
+            }
+            foreach (var order in orders.Where(o => ulong.TryParse(o, out _)))
+                SteamAPI.Post(new MicroTxnAuthorizationResponse_t { m_ulOrderID = ulong.Parse(order), m_bAuthorized = (byte)(AuthorizeMicroTxns ? 1 : 0) });
+        }
 
         internal static void SignIn()
         {

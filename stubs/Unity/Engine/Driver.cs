@@ -38,6 +38,7 @@ namespace UnityEngine
             SceneManager.Reset();
             Time.Reset();
             Resources.ClearCache();
+            UnityEngine.InputSystem.InputRuntime.Reset();
             QuitRequested = false;
             _context = new MainThreadContext();
             SynchronizationContext.SetSynchronizationContext(_context);
