@@ -25,8 +25,7 @@ namespace Elbevo.Host
                 }
             }
 
-            Driver.Start(typeof(Elbevo.Boot.EnsureBootLoaded).Assembly, typeof(Driver).Assembly);
-            Scenes.Register();
+            Scenes.Start();
             Driver.LoadFirstScene(Scenes.Boot);
 
             var commands = new BlockingCollection<string>();

@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.IO;
 using System.Linq;
 using System.Text;
 using Elbevo.Core.ECS.Types;
@@ -247,6 +248,12 @@ namespace Elbevo.Server
         {
             var id = _nextOrder++;
             _orders[id] = (me, false);
+            // As the real backend asks Steam to show the order, the order goes to the Steam stand-in's overlay of
+            // that user (microtxn-<steamId>.txt beside its lobbies.json).
+            var dir = Environment.GetEnvironmentVariable("ELBEVO_STEAM_DIR");
+            if (string.IsNullOrWhiteSpace(dir)) dir = Path.Combine(Path.GetTempPath(), "elbevo-steam");
+            Directory.CreateDirectory(dir);
+            File.AppendAllText(Path.Combine(dir, $"microtxn-{me.SteamId}.txt"), id + Environment.NewLine);
             return new InitPurchaseResultDto { OrderId = id };
         }
 

@@ -276,14 +276,15 @@ namespace Elbevo.Server
 
         private void End(byte winner, EndGameReason reason)
         {
+            // Recorded before the players hear of it, so the stats are there when they ask.
             var end = new EndGameMessage { WinnerId = winner, Reason = reason, Scores = _world.BuildScores() };
-            foreach (var human in _humans.Where(h => h.Connection >= 0)) _net.Send(human.Connection, end);
-            Log($"EndGame winner {winner} ({reason}) after {_tick} ticks");
             Over(new Result
             {
                 WinnerId = winner, Reason = reason, Scores = end.Scores, Ticks = _tick,
                 LeftTickets = new HashSet<string>(_humans.Where(h => h.Connection < 0).Select(h => h.Ticket)),
             });
+            foreach (var human in _humans.Where(h => h.Connection >= 0)) _net.Send(human.Connection, end);
+            Log($"EndGame winner {winner} ({reason}) after {_tick} ticks");
         }
 
         private void Over(Result result)

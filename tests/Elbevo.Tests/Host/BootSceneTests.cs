@@ -13,8 +13,7 @@ namespace Elbevo.Tests.Host
         static void StartEngine()
         {
             Driver.DataPath = Path.Combine(Path.GetTempPath(), "elbevo-tests-" + Path.GetRandomFileName());
-            Driver.Start(typeof(EnsureBootLoaded).Assembly, typeof(Driver).Assembly);
-            Scenes.Register();
+            Scenes.Start();
         }
 
         [Fact]
