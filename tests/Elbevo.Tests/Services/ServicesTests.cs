@@ -30,6 +30,7 @@ namespace Elbevo.Tests.Services
 
         private static Container Root(params string[] args)
         {
+            Driver.Start(typeof(RootInstaller).Assembly, typeof(Driver).Assembly);
             var saved = s_commandLine.GetValue(null);
             s_commandLine.SetValue(null, new[] { "Elbevo" }.Concat(args).ToArray());
             try
