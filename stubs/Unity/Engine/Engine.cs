@@ -340,6 +340,8 @@ namespace UnityEngine
         /// <summary>Forgets every object, scene, coroutine and timer (tests start from a clean engine).</summary>
         internal static void Reset()
         {
+            // Objects of the old engine compare equal to null from now on, as after a scene unload.
+            foreach (var behaviour in _behaviours) behaviour._destroyed = behaviour._gameObject._destroyed = true;
             _behaviours.Clear();
             _coroutines.Clear();
             _invokes.Clear();
