@@ -29,24 +29,32 @@ namespace Steamworks
         /// <summary>Test hook: whether the overlay approves the orders it is shown. Unpaid (false) unless a test sets it.</summary>
         public static bool AuthorizeMicroTxns;
 
+        private static readonly List<(ulong order, DateTime shown)> s_shownOrders = new List<(ulong, DateTime)>();
+
         /// <summary>The backend stand-in opens an order for a user by adding its id as a line to
-        /// microtxn-&lt;steamId&gt;.txt beside lobbies.json; the overlay answers each such order once.</summary>
+        /// microtxn-&lt;steamId&gt;.txt beside lobbies.json. The overlay shows each order and answers it half a second
+        /// later, as a player would, so the game has taken the backend's reply by then.</summary>
         internal static void PollMicroTxns()
         {
             var path = Path.Combine(Path.GetDirectoryName(FilePath), $"microtxn-{User.m_SteamID}.txt");
-            if (!File.Exists(path)) return;
-            string[] orders;
-            try
+            if (File.Exists(path))
             {
-                orders = File.ReadAllLines(path);
-                File.Delete(path);
+                try
+                {
+                    var orders = File.ReadAllLines(path);
+                    File.Delete(path);
+                    foreach (var order in orders)
+                        if (ulong.TryParse(order, out var id)) s_shownOrders.Add((id, DateTime.UtcNow));
+                }
+                catch (IOException)
+                {
+                }
             }
-            catch (IOException)
+            foreach (var answered in s_shownOrders.Where(o => DateTime.UtcNow - o.shown > TimeSpan.FromSeconds(0.5)).ToList())
             {
-                return;
+                s_shownOrders.Remove(answered);
+                SteamAPI.Post(new MicroTxnAuthorizationResponse_t { m_ulOrderID = answered.order, m_bAuthorized = (byte)(AuthorizeMicroTxns ? 1 : 0) });
             }
-            foreach (var order in orders.Where(o => ulong.TryParse(o, out _)))
-                SteamAPI.Post(new MicroTxnAuthorizationResponse_t { m_ulOrderID = ulong.Parse(order), m_bAuthorized = (byte)(AuthorizeMicroTxns ? 1 : 0) });
         }
 
         internal static void SignIn()
