@@ -447,7 +447,7 @@ namespace Elbevo.Networking
             // The loading screen is hidden first so it does not remain over the main menu.
             EndLoading(false);
             worldRenderer.UnloadMapVisuals();
-            UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu", UnityEngine.SceneManagement.LoadSceneMode.Single);
+            UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu", UnityEngine.SceneManagement.LoadSceneMode.Additive);
             UnityEngine.SceneManagement.SceneManager.UnloadSceneAsync("GameScene");
         }
 

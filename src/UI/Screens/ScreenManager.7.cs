@@ -56,10 +56,10 @@ namespace Elbevo.UI.Screens
             // A null state or null player list leaves the list empty.
             _currentLobbyPlayers.AddRange(lobbyState?.Players ?? new List<PlayerDto>());
 
-            // Die Figurenreihe der Lobby-Buehne zuruecksetzen.
+            // Die Figurenreihe der Lobby-Buehne zeigt die besetzten Plaetze.
             if (lobbyLineup)
             {
-                lobbyLineup.Clear();
+                lobbyLineup.SetOccupied(lobbyState?.Slots == null ? 0 : LobbySlots.OccupiedCount(lobbyState.Slots));
             }
 
             RebuildLobbyCharacters(lobbyState);

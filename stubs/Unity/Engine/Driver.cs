@@ -16,7 +16,7 @@ namespace UnityEngine
         /// <summary>Folder of persistentDataPath and the PlayerPrefs file; settable (tests use temp dirs).</summary>
         public static string DataPath
         {
-            get => _dataPath ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Elbevo");
+            get => _dataPath ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Elbevo");
             set => _dataPath = value;
         }
 
@@ -39,6 +39,7 @@ namespace UnityEngine
             Time.Reset();
             Resources.ClearCache();
             UnityEngine.InputSystem.InputRuntime.Reset();
+            UnityEngine.UIElements.UIDocument.DetachAll();
             QuitRequested = false;
             _context = new MainThreadContext();
             SynchronizationContext.SetSynchronizationContext(_context);

@@ -68,11 +68,30 @@ namespace UnityEngine
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (var rt in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
                     if (rt != null && GetComponent(rt) == null) AddComponent(rt);
+            if (typeof(Transform).IsAssignableFrom(type)) return ReplaceTransform(type);
             var c = (Component)Activator.CreateInstance(type, true);
             c._gameObject = this;
             _components.Add(c);
             Engine.OnComponentAdded(c);
             return c;
+        }
+
+        // Like Unity, a RectTransform takes the place of the plain Transform (same parent, children and pose).
+        Transform ReplaceTransform(Type type)
+        {
+            var old = transform;
+            if (type.IsInstanceOfType(old)) return old;
+            var t = (Transform)Activator.CreateInstance(type, true);
+            t._gameObject = this;
+            t._parent = old._parent;
+            if (old._parent != null) old._parent._children[old._parent._children.IndexOf(old)] = t;
+            t._children.AddRange(old._children);
+            foreach (var child in t._children) child._parent = t;
+            t.localPosition = old.localPosition;
+            t.localRotation = old.localRotation;
+            t.localScale = old.localScale;
+            _components[0] = t;
+            return t;
         }
 
         internal Component GetComponent(Type type)

@@ -62,12 +62,31 @@ namespace UnityEngine
                 asset = Create(type, Path.GetFileName(path));
                 if (asset == null) return null;
                 _cache[path] = asset;    // before filling, so references back to it resolve
-                Fill(asset, JObject.Parse(File.ReadAllText(file + ".json")), 0);
+                var json = JObject.Parse(File.ReadAllText(file + ".json"));
+                if (asset is GameObject prefab) AddChildren(prefab, json);
+                else Fill(asset, json, 0);
             }
             else if (File.Exists(file + ".txt") && type.IsAssignableFrom(typeof(TextAsset)))
                 asset = new TextAsset(File.ReadAllText(file + ".txt")) { name = Path.GetFileName(path) };
             if (asset != null) _cache[path] = asset;
             return asset;
+        }
+
+        // A prefab file names its children and their components: {"children": [{"name": "Helmet",
+        // "components": ["SkinnedMeshRenderer"]}]}. Meshes are blank placeholders for the missing art.
+        static void AddChildren(GameObject prefab, JObject json)
+        {
+            foreach (var child in json["children"] ?? new JArray())
+            {
+                var go = new GameObject((string)child["name"]);
+                go.transform.SetParent(prefab.transform, false);
+                foreach (var typeName in child["components"] ?? new JArray())
+                {
+                    var c = go.AddComponent(typeof(Object).Assembly.GetTypes().First(t => t.Name == (string)typeName && typeof(Component).IsAssignableFrom(t)));
+                    if (c is SkinnedMeshRenderer skinned) skinned.sharedMesh = new Mesh { name = go.name };
+                    if (c is MeshFilter filter) filter.sharedMesh = new Mesh { name = go.name };
+                }
+            }
         }
 
         static Object Create(Type type, string name)

@@ -1,5 +1,5 @@
 // Stand-in driver part for UI Toolkit (UnityEngine.Driver is not a Unity API): loads UXML views, clicks and sets
-// elements by name, sends navigation events to the focused element and reads the visible UI text.
+// elements by name (clicks also reach uGUI buttons by object name), sends navigation events to the focused element and reads the visible UI text.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,13 +17,13 @@ namespace UnityEngine
         public static VisualElement Find(string name) => Named(name).FirstOrDefault();
 
         /// <summary>
-        /// Clicks the first shown, enabled element with this name: PointerDownEvent, focus, Button.clicked or Toggle
-        /// flip, then ClickEvent. False when there is no such element.
+        /// Clicks the first shown, enabled element with this name (or, for a button built without a name, this text or
+        /// a child's): PointerDownEvent, focus, Button.clicked or Toggle flip, then ClickEvent. False when there is none.
         /// </summary>
         public static bool Click(string name)
         {
-            var e = Named(name).FirstOrDefault(x => x.IsShown(true) && x.enabledInHierarchy);
-            if (e == null) return false;
+            var e = Named(name).Concat(Texted(name)).FirstOrDefault(x => x.IsShown(true) && x.enabledInHierarchy);
+            if (e == null) return ClickUguiButton(name);
             var down = new PointerDownEvent();
             EventDispatcher.Send(e, down);
             if (down.isPropagationStopped) return true;
@@ -85,6 +85,22 @@ namespace UnityEngine
         public static void Cancel() => EventDispatcher.Send(Focused ?? RuntimePanel.Instance.visualTree, new NavigationCancelEvent());
 
         private static VisualElement Focused => RuntimePanel.Instance.focusController.focusedElement as VisualElement;
+
+        // A uGUI button (UnityEngine.UI.Button) on an active object of this name: its onClick fires.
+        private static bool ClickUguiButton(string name)
+        {
+            var button = Object.FindObjectsByType<UI.Button>(FindObjectsSortMode.None).FirstOrDefault(b => b.name == name && b.isActiveAndEnabled);
+            button?.onClick.Invoke();
+            return button != null;
+        }
+
+        private static IEnumerable<VisualElement> Texted(string text)
+        {
+            for (int i = UIDocument._live.Count - 1; i >= 0; i--)
+                foreach (var e in UQueryExtensions.Walk(UIDocument._live[i].rootVisualElement))
+                    if (e is Button && string.IsNullOrEmpty(e.name) && (e.ShownText == text || e.Children().Any(c => c.ShownText == text)))
+                        yield return e;
+        }
 
         private static IEnumerable<VisualElement> Named(string name)
         {

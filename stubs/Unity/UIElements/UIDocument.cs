@@ -64,6 +64,12 @@ namespace UnityEngine.UIElements
             RuntimePanel.Instance.visualTree.Insert(index, root);
         }
 
+        // A new engine starts with an empty panel.
+        internal static void DetachAll()
+        {
+            foreach (var document in _live.ToArray()) document.Detach();
+        }
+
         private void Detach()
         {
             _live.Remove(this);
