@@ -66,11 +66,15 @@ namespace Elbevo.Host
                     case "set" when parts.Length >= 3: Driver.Set(parts[1], parts[2]); break;
                     case "press" when parts.Length >= 2: Driver.Press(parts[1]); break;
                     case "release" when parts.Length >= 2: Driver.Release(parts[1]); break;
+                    case "move" when parts.Length >= 3:   // move <Mouse>/position 960 300
+                        var xy = parts[2].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                        Driver.SetValue(parts[1], float.Parse(xy[0], CultureInfo.InvariantCulture), xy.Length > 1 ? float.Parse(xy[1], CultureInfo.InvariantCulture) : 0f);
+                        break;
                     case "wait" when parts.Length >= 2:
                         return (long)Math.Round(double.Parse(parts[1], CultureInfo.InvariantCulture) / FrameTime);
                     case "show": Console.WriteLine(Driver.VisibleText()); break;
                     case "quit": Application.Quit(); break;
-                    default: Console.Error.WriteLine($"Unknown command '{line}'. Commands: click NAME, set NAME VALUE, press KEY, release KEY, wait SECONDS, show, quit"); break;
+                    default: Console.Error.WriteLine($"Unknown command '{line}'. Commands: click NAME, set NAME VALUE, press KEY, release KEY, move CONTROL X [Y], wait SECONDS, show, quit"); break;
                 }
             }
             catch (Exception e) { Console.Error.WriteLine($"{parts[0]}: {e.Message}"); }

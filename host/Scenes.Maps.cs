@@ -48,7 +48,7 @@ namespace Elbevo.Host
             Set(pulse, "glowRenderer", speaker.GetComponent<MeshRenderer>());
             Set(pulse, "pulseLight", Child(speaker, "PulseLight").AddComponent<Light>());
             var sign = Cube(props, "NeonSign", "Neon");
-            Set(sign.AddComponent<MusicGlowColor>(), "targets", new Renderer[] { sign.GetComponent<MeshRenderer>() });
+            Set(Set(sign.AddComponent<MusicGlowColor>(), "targets", new Renderer[] { sign.GetComponent<MeshRenderer>() }), "baseColor", Color.cyan);
 
             var fog = Child(props, "GroundFog");
             fog.AddComponent<MeshFilter>();
@@ -101,6 +101,7 @@ namespace Elbevo.Host
             var lift = Child(props, "ArenaLift").AddComponent<ArenaLift>();
             Set(lift, "chains", new[] { Cube(lift.gameObject, "Chain", "Chain").transform });
             Set(lift, "impactSound", Clip("LiftImpact"));
+            Set(lift, "fallbackBars", 4);   // the track has no "drop" cue: a drop every 4 bars
             var liftFx = Child(props, "ArenaLiftFx").AddComponent<ArenaLiftFx>();
             Set(liftFx, "lift", lift);
             foreach (var material in new[] { "streak", "ash", "dust" })

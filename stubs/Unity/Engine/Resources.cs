@@ -132,6 +132,7 @@ namespace UnityEngine
                 if (asset == null && !typeof(ScriptableObject).IsAssignableFrom(type) && type != typeof(TextAsset))
                 {
                     asset = Create(type, Path.GetFileName(path));   // blank placeholder for missing art
+                    if (asset is AudioClip clip) clip.samples = clip.frequency * 180;   // three minutes of silence
                     if (asset != null) _cache[path] = asset;
                 }
                 return asset;

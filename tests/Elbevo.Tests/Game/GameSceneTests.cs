@@ -1,26 +1,25 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Text;
 using Elbevo.Game;
 using Elbevo.Game.Utils;
 using Elbevo.Host;
 using Elbevo.Replays;
-using Elbevo.Services.Implementations.Offline;
 using Elbevo.Services.Interfaces;
 using Elbevo.Services.Models.GameApi;
-using Elbevo.Tutorial;
-using Reflex.Extensions;
+using Elbevo.UI.Screens;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
+using static Elbevo.Tests.HostRun;
 
 namespace Elbevo.Tests.Game
 {
     /// <summary>
-    /// The game scene through the host's scenes: Boot first, the player joins with a key, then the match is entered
-    /// the way the menu enters it (the local lobby's OfflineMatchFlow writes the ILocalMatchSetup, TutorialLaunch or
-    /// ReplayLaunch are requested, GameScene is added and MainMenu removed). Matches last one minute and run at
-    /// ten ticks a frame. Logs are captured; no exception may be logged.
+    /// The game scene through the host's scenes, entered as the player enters it: the lobby panel, the Help tab's
+    /// tutorial, the Replays tab. Matches last the lobby's shortest duration and run at ten ticks a frame (Fast).
+    /// Logs are captured; no exception may be logged.
     /// </summary>
     [Collection("Engine")]
     public class GameSceneTests : IDisposable
@@ -28,14 +27,7 @@ namespace Elbevo.Tests.Game
         private readonly StringWriter _log = new StringWriter();
         private readonly TextWriter _console = Console.Out;
 
-        public GameSceneTests()
-        {
-            Console.SetOut(_log);
-            Driver.DataPath = Directory.CreateTempSubdirectory("elbevo-game").FullName;
-            Scenes.Start();
-            Driver.LoadFirstScene(Scenes.Boot);
-            Frames(2);
-        }
+        public GameSceneTests() => Console.SetOut(_log);
 
         public void Dispose()
         {
@@ -43,24 +35,7 @@ namespace Elbevo.Tests.Game
             Time.timeScale = 1f;
         }
 
-        private static void Frames(int n, float dt = 1f / 60f)
-        {
-            for (int i = 0; i < n; i++) Driver.Step(dt);
-        }
-
-        private static void FastTicks(int frames) => Frames(frames, 10f / 64f);
-
-        private static void Tap(string key, int hold = 2)
-        {
-            Driver.Press(key);
-            Frames(hold);
-            Driver.Release(key);
-            Frames(2);
-        }
-
-        private static T Service<T>() => SceneManager.GetSceneByName(Scenes.Boot).GetSceneContainer().Resolve<T>();
-
-        private static string Text => Driver.VisibleText();
+        private static void Fast(float gameSeconds) => Run(gameSeconds, 10f / 64f);
 
         private void AssertNoException()
         {
@@ -69,27 +44,14 @@ namespace Elbevo.Tests.Game
             Assert.True(at < 0, at < 0 ? null : log.Substring(at, Math.Min(1500, log.Length - at)));
         }
 
-        /// <summary>The player joins on the menu's splash; the menu is then left as UIManager.EnterGame leaves it.</summary>
-        private static void Join()
+        /// <summary>Menu, lobby panel (Limbo, or the next map), three bots, start.</summary>
+        private static void StartLocalMatch(bool nextMap = false)
         {
-            SceneManager.UnloadSceneAsync(Scenes.MainMenu);
-            Tap("<Keyboard>/space");
-        }
-
-        private static void EnterGame()
-        {
-            Service<ILoadingScreen>().Show();
-            SceneManager.LoadSceneAsync(Scenes.Game, LoadSceneMode.Additive);
-        }
-
-        private static void EnterLocalMatch(string map, int bases = 2)
-        {
-            Join();
-            var flow = new OfflineMatchFlow(Service<ILocalMatchSetup>());
-            flow.HostAsync(map, bases).Wait();
-            flow.SetLobbySettingsAsync(new LobbySettingsDto { MatchDurationMinutes = 1 }).Wait();
-            flow.StartAsync().Wait();
-            EnterGame();
+            StartToMenu();
+            Click("hostButton", 3f);
+            if (nextMap) Click("mapNextButton");
+            Click("confirmCreateLobbyButton", 3f);
+            Click("startGameButton", 0.05f);
         }
 
         private static Vector3 Observed()
@@ -98,112 +60,104 @@ namespace Elbevo.Tests.Game
             return position;
         }
 
-        [Fact]
-        public void LocalMatchVsBots_PlayerActs_EndsWithScores_QuitReturnsToMenu()
+        private static void InMenu()
         {
-            EnterLocalMatch("Limbo");
-            Frames(1);
-            Assert.True(Service<ILoadingScreen>().IsVisible);
-            Frames(60);
-            Assert.False(Service<ILoadingScreen>().IsVisible);
-            Assert.Contains("Respawns", Text);
-            Assert.True(SceneManager.GetSceneByPath("Assets/Scenes/Maps/Limbo.unity").isLoaded);
+            Assert.True(Loaded(Scenes.MainMenu));
+            Assert.False(Loaded(Scenes.Game));
+            Run(3f);
+            Shows("PLAY");
+        }
+
+        [Fact]
+        public void LocalMatchVsBots_PlayerActs_EndScreen_ThenTheReplayIsWatchedFromTheReplaysTab()
+        {
+            StartLocalMatch();
+            Shows("Preparing match");   // the loading screen: map, players, progress
+            Shows("LIMBO");
+            Run(1f);
+            Assert.DoesNotContain("Preparing match", Text);
+            Shows("Respawns");
+            Assert.True(Loaded("Assets/Scenes/Maps/Limbo.unity"));
+            var music = UnityEngine.Object.FindFirstObjectByType<AudioPlayer>();
+            Assert.True(music.MusicIsPlaying);
 
             // Moves: the camera follows the observed hellmet forward.
             var start = Observed();
             Driver.Press("<Keyboard>/w");
-            Frames(60);
+            Run(1f);
             Driver.Release("<Keyboard>/w");
             Assert.True(Observed().z > start.z + 1f);
-            var rig = CameraManager.Instance.GameCamera;
-            Assert.NotNull(rig);
 
             // Build wheel: held Shift opens it at the mouse, aiming up and releasing picks an order.
             Driver.SetValue("<Mouse>/position", 960, 540);
             Driver.Press("<Keyboard>/leftShift");
-            Frames(10);
+            Run(0.2f);
             Driver.SetValue("<Mouse>/position", 960, 300);
-            Frames(10);
+            Run(0.2f);
             Driver.Release("<Keyboard>/leftShift");
-            Frames(10);
+            Run(0.2f);
             Assert.DoesNotContain("No build order", Text);
+            Key("<Mouse>/leftButton");
 
-            // Bots play, the clock runs out: the end screen with both players' scores, quit goes back to the menu.
-            FastTicks(400);
-            Assert.Contains("Spieler 2", Text);
+            // Bots play until one team is left or the clock runs out: the end screen with every player's score.
+            Fast(300f);
+            Shows("Spieler 2");
+            Shows("Spieler 4");
             AssertNoException();
-            Assert.True(Driver.Click("quitButton"));
-            Frames(10);
-            Assert.True(SceneManager.GetSceneByName(Scenes.MainMenu).isLoaded);
-            Assert.False(SceneManager.GetSceneByName(Scenes.Game).isLoaded);
-            Assert.False(SceneManager.GetSceneByPath("Assets/Scenes/Maps/Limbo.unity").isLoaded);
-            Assert.Single(ReplayLibrary.List());
-        }
+            Click("quitButton", 0.5f);
+            InMenu();
+            Assert.False(Loaded("Assets/Scenes/Maps/Limbo.unity"));
 
-        [Fact]
-        public void PauseMenu_ContinueSettingsAndLeaveWithConfirmation()
-        {
-            EnterLocalMatch("Limbo");
-            Frames(60);
-            Tap("<Keyboard>/escape");
-            Assert.Contains("Leave game", Text);
-            Assert.True(Driver.Click("continueButton"));
-            Frames(2);
-            Assert.DoesNotContain("Leave game", Text);
-
-            Tap("<Keyboard>/escape");
-            Assert.True(Driver.Click("pauseSettingsButton"));
-            Assert.True(Driver.Click("closePauseSettingsButton"));
-            AssertNoException();
-            Assert.True(Driver.Click("leaveGameButton"));
-            Frames(2);
-            Driver.Submit();
-            Frames(10);
-            Assert.True(SceneManager.GetSceneByName(Scenes.MainMenu).isLoaded);
-            Assert.False(SceneManager.GetSceneByName(Scenes.Game).isLoaded);
-        }
-
-        [Fact]
-        public void RecordedMatch_WatchedWithPauseSeekSpeedAndFrameStep()
-        {
-            EnterLocalMatch("Dunes");
-            FastTicks(450);
-            Assert.True(Driver.Click("quitButton"));
-            Frames(10);
-            var replay = ReplayLibrary.List().Single();
-            Assert.Equal("Dunes", replay.mapName);
-
-            Join();
-            _log.GetStringBuilder().Clear();   // the online menu's failed sign-in in between is not the game's
-            ReplayLaunch.Request(new ReplayReader(replay.replayPath));
-            EnterGame();
-            Frames(60);
+            // The Replays tab lists the match; Watch plays it with pause, frame step, seek and speed.
+            Click("navReplaysButton", 3f);
+            Shows("Limbo");
+            Click("Watch", 1f);
+            Assert.True(Loaded("Assets/Scenes/Maps/Limbo.unity"));
             Assert.Equal(1f, Time.timeScale);
-            Tap("<Keyboard>/space");
+            Key();
             Assert.Equal(0f, Time.timeScale);
             var paused = Text;
-            Tap("<Keyboard>/period");
-            Tap("<Keyboard>/rightArrow");
+            Key("<Keyboard>/period");
+            Key("<Keyboard>/rightArrow");
             Assert.NotEqual(paused, Text);
-            Tap("<Keyboard>/space");
-            Tap("<Keyboard>/upArrow");
+            Key();
+            Key("<Keyboard>/upArrow");
             Assert.Equal(2f, Time.timeScale);
             AssertNoException();
         }
 
         [Fact]
-        public void Tutorial_StepsFollowThePlayer()
+        public void PauseMenu_ContinueSettingsAndLeaveWithConfirmation()
         {
-            Join();
-            TutorialLaunch.Request();
-            EnterGame();
-            Frames(60);
-            Assert.True(SceneManager.GetSceneByPath("Assets/Scenes/Maps/Tutorial.unity").isLoaded);
+            StartLocalMatch(nextMap: true);
+            Run(1f);
+            Key("<Keyboard>/escape");
+            Shows("Leave game");
+            Click("continueButton");
+            Assert.DoesNotContain("Leave game", Text);
+
+            Key("<Keyboard>/escape");
+            Click("pauseSettingsButton");
+            Click("closePauseSettingsButton");
+            Click("leaveGameButton");
+            Driver.Submit();
+            Run(0.5f);
+            InMenu();
+            AssertNoException();
+        }
+
+        [Fact]
+        public void Tutorial_FromTheHelpTab_StepsFollowThePlayer()
+        {
+            StartToMenu();
+            Click("navHelpButton", 3f);
+            Click("Start tutorial", 1f);
+            Assert.True(Loaded("Assets/Scenes/Maps/Tutorial.unity"));
             var first = ((UnityEngine.UIElements.Label)Driver.Find("tutorialStepLabel")).text;
             Driver.Press("<Keyboard>/w");
-            Frames(120);
+            Run(2f);
             Driver.Release("<Keyboard>/w");
-            Frames(30);
+            Run(0.5f);
             Assert.NotEqual(first, ((UnityEngine.UIElements.Label)Driver.Find("tutorialStepLabel")).text);
             AssertNoException();
         }
@@ -211,56 +165,99 @@ namespace Elbevo.Tests.Game
         [Fact]
         public void DebugHud_StartsLocalDevMatch()
         {
-            Scenes.Start();
+            Start();
             Driver.LoadFirstScene(Scenes.Game);
-            Frames(2);
-            Tap("<Keyboard>/space");
-            Assert.True(Driver.Click("startButton"));
-            Frames(60);
-            Assert.Contains("Respawns", Text);
-            Assert.True(SceneManager.GetSceneByPath("Assets/Scenes/Maps/Limbo.unity").isLoaded);
+            Run(0.05f);
+            Key();
+            Click("startButton", 1f);
+            Shows("Respawns");
+            Assert.True(Loaded("Assets/Scenes/Maps/Limbo.unity"));
             AssertNoException();
         }
 
-        [Theory(Skip = "open: Limbo's MusicPulse and Dunes' ArenaLift show no change within 40 s (beat/drop cue not reached in the stand-in)")]
-        [InlineData("Limbo")]
-        [InlineData("Dunes")]
-        public void Scenery_AnimatesItsObjects(string map)
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Scenery_AnimatesItsObjects(bool dunes)
         {
-            EnterLocalMatch(map);
-            Frames(30);
-            var scene = SceneManager.GetSceneByPath($"Assets/Scenes/Maps/{map}.unity");
-            var behaviours = scene.GetRootGameObjects().SelectMany(r => r.GetComponentsInChildren<MonoBehaviour>(true))
-                .Where(b => b is not MapThemeProvider && b is not TerrainCutoutArea && b is not TerrainCutoutCells).ToList();
+            StartLocalMatch(dunes);
+            var path = $"Assets/Scenes/Maps/{(dunes ? "Dunes" : "Limbo")}.unity";
+            for (int i = 0; i < 60 && !Loaded(path); i++) Driver.Step();
+            var behaviours = UnityEngine.SceneManagement.SceneManager.GetSceneByPath(path).GetRootGameObjects()
+                .SelectMany(r => r.GetComponentsInChildren<MonoBehaviour>(true))
+                .Where(b => b.GetType().Namespace == "Elbevo.Game" && b is not ColossusFootfall && b is not MapThemeProvider && b is not TerrainCutoutArea && b is not TerrainCutoutCells).ToList();
+            // ColossusFootfall is left out: its dust goes through ParticleSystem.Emit, which the stand-in does not draw.
             var before = behaviours.Select(Look).ToList();
-            Frames(2400);
-            for (int i = 0; i < behaviours.Count; i++)
-                Assert.True(before[i] != Look(behaviours[i]), behaviours[i].GetType().Name + " showed no change");
+            var still = behaviours.ToList();
+            for (int i = 0; i < 160 && still.Count > 0; i++)   // 40 s, looked at four times a second
+            {
+                Run(0.25f);
+                still.RemoveAll(b => Look(b) != before[behaviours.IndexOf(b)]);
+            }
+            Assert.True(still.Count == 0, string.Join(", ", still.Select(b => b.GetType().Name)) + " showed no change");
             AssertNoException();
         }
 
-        /// <summary>What a scenery script changes below it: poses, activity, lights, renderer switches and colours.</summary>
+        /// <summary>What a scenery script changes below it: poses, activity, meshes, lights, renderer switches and colours.</summary>
         private static string Look(MonoBehaviour behaviour)
         {
             var parts = behaviour.GetComponentsInChildren<Transform>(true)
                 .Select(t => $"{t.localPosition}{t.localRotation}{t.localScale}{t.gameObject.activeSelf}")
+                .Concat(behaviour.GetComponentsInChildren<MeshFilter>(true).Select(f => $"{(f.sharedMesh ? f.sharedMesh.vertices.Length : -1)}"))
                 .Concat(behaviour.GetComponentsInChildren<Light>(true).Select(l => $"{l.intensity}{l.color}{l.enabled}"))
-                .Concat(behaviour.GetComponentsInChildren<Renderer>(true).Select(r => $"{r.enabled}"));
+                .Concat(behaviour.GetComponentsInChildren<Renderer>(true).Select(r => $"{r.enabled}{Block(r)}"));
+            // Scripts whose work lies outside their own objects: shader globals, the demon they direct.
+            if (behaviour is RiftEvent) parts = parts.Append($"{Shader.GetGlobalFloat(Shader.PropertyToID("_RiftIntensity"))}");
+            if (behaviour is GroundFog) parts = parts.Append($"{Shader.GetGlobalFloat(Shader.PropertyToID("_FogHoleCount"))}");
+            if (behaviour is ColossusDrummer) parts = parts.Append(Look(UnityEngine.Object.FindFirstObjectByType<ColossusDemon>()));
             return string.Join("|", parts);
         }
 
-        [Fact(Skip = "open: the loading screen stays up after connecting to a closed port (no disconnect seen yet)")]
+        private static string Block(Renderer renderer)
+        {
+            var block = new MaterialPropertyBlock();
+            renderer.GetPropertyBlock(block);
+            var values = (System.Collections.IDictionary)typeof(MaterialPropertyBlock).GetField("_values", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(block);
+            return string.Join(",", values.Values.Cast<object>());
+        }
+
+        /// <summary>A match allocated on a server that never answers: the connect timeout ends the loading with an
+        /// error box whose OK returns to the menu.</summary>
+        [Fact]
         public void DisconnectWhileLoading_ShowsErrorWhoseConfirmReturnsToTheMenu()
         {
-            Join();
+            StartToMenu();
             Service<IConnectionInfoProvider>().SetGameServerInfo(new GameServerInfo { Ip = "127.0.0.1", Port = 1 });
-            EnterGame();
-            Frames(600);
+            Service<ILoadingScreen>().Show();   // as UIManager.EnterGame does for an allocated game
+            UnityEngine.SceneManagement.SceneManager.LoadSceneAsync(Scenes.Game, UnityEngine.SceneManagement.LoadSceneMode.Additive);
+            Run(46f, 0.5f);
             Assert.False(Service<ILoadingScreen>().IsVisible);
-            Driver.Submit();
-            Frames(10);
-            Assert.True(SceneManager.GetSceneByName(Scenes.MainMenu).isLoaded);
-            Assert.False(SceneManager.GetSceneByName(Scenes.Game).isLoaded);
+            Shows("Connection lost");
+            Click("OK", 0.5f);
+            InMenu();
+        }
+
+        /// <summary>A replay of a map this build does not know: the loading ends with an error box, OK returns.</summary>
+        [Fact]
+        public void UnknownMap_IsRefusedBeforeAnyMatchRuns()
+        {
+            StartLocalMatch();
+            Fast(300f);
+            Click("quitButton", 3f);
+            var replay = ReplayLibrary.List().Single().replayPath;
+            var bytes = File.ReadAllBytes(replay);
+            var map = Encoding.UTF8.GetBytes("Limbo");
+            var at = bytes.AsSpan().IndexOf(map);
+            Encoding.UTF8.GetBytes("Limbx").CopyTo(bytes, at);
+            File.WriteAllBytes(replay, bytes);
+
+            Click("navReplaysButton", 3f);
+            Click("Watch", 1f);
+
+            // WorldFactory refuses the name before any world is built: no scenery, no match.
+            Assert.Contains("Unbekannte Karte 'Limbx'", _log.ToString());
+            Assert.False(Loaded("Assets/Scenes/Maps/Limbo.unity"));
+            Assert.DoesNotContain("Respawns", Text);
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Elbevo.Game;
 using Elbevo.Game.Gameplay;
 using Elbevo.Host;
@@ -13,6 +12,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
 using Xunit;
+using static Elbevo.Tests.HostRun;
 
 namespace Elbevo.Tests.Host
 {
@@ -23,28 +23,9 @@ namespace Elbevo.Tests.Host
     [Collection("Engine")]
     public class MenuTests
     {
-        private static readonly FieldInfo s_commandLine =
-            typeof(Environment).GetField("s_commandLineArgs", BindingFlags.Static | BindingFlags.NonPublic);
-
         private readonly string _dataPath = Path.Combine(Path.GetTempPath(), "elbevo-menu-" + Path.GetRandomFileName());
 
-        /// <summary>Starts the program as `--offline` (or with the given arguments) on this test's data folder.</summary>
-        private void Start(params string[] args)
-        {
-            Driver.DataPath = _dataPath;
-            Localization.Reload();   // a new process reads the language from its own PlayerPrefs
-            var saved = s_commandLine.GetValue(null);
-            s_commandLine.SetValue(null, new[] { "Elbevo" }.Concat(args.Length == 0 ? new[] { "--offline" } : args).ToArray());
-            try { Scenes.Start(); }
-            finally { s_commandLine.SetValue(null, saved); }
-            Driver.LoadFirstScene(Scenes.Boot);
-            Run(0.5f);
-        }
-
-        private static void Run(float seconds)
-        {
-            for (var i = 0; i < seconds * 60; i++) Driver.Step();
-        }
+        private void Start(params string[] args) => HostRun.Start(_dataPath, args);
 
         /// <summary>Steps frames in real time until the text shows (HTTP replies take real time), at most 10 s.</summary>
         private static void RunUntil(string text)
@@ -56,33 +37,6 @@ namespace Elbevo.Tests.Host
                 System.Threading.Thread.Sleep(5);
             }
             Shows(text);
-        }
-
-        private static void Key()
-        {
-            Driver.Press("<Keyboard>/space");
-            Run(0.1f);
-            Driver.Release("<Keyboard>/space");
-            Run(0.1f);
-        }
-
-        private static void Click(string name, float seconds = 0.2f)
-        {
-            Assert.True(Driver.Click(name), "no shown, enabled " + name);
-            Run(seconds);
-        }
-
-        private static string Text => Driver.VisibleText();
-
-        private static void Shows(string text) => Assert.True(Text.Contains(text), $"'{text}' not in:\n{Text}");
-
-        /// <summary>First start: splash, key, EULA accepted, tutorial offer declined, camera at the Play station.</summary>
-        private void StartToMenu()
-        {
-            Start();
-            Key();
-            Click("ACCEPT", 0.5f);
-            Click("NO", 3f);
         }
 
         private static Transform StageChild(string name) => Find<MenuElbeVotand>().transform.Cast<Transform>().First(t => t.name == name);
@@ -185,10 +139,7 @@ namespace Elbevo.Tests.Host
             Assert.Equal("Prototype", PlayerPrefs.GetString("loadout.Helmet"));
 
             // Colour preview and the base group with its diorama.
-            Driver.Press("<Keyboard>/c");
-            Run(0.1f);
-            Driver.Release("<Keyboard>/c");
-            Run(0.1f);
+            Key("<Keyboard>/c");
             Assert.Equal(1, PlayerPrefs.GetInt("loadout.previewColor"));
             Click("loadoutGroupBase", 3f);
             Assert.Equal(MenuStation.LoadoutBase, Find<MenuCameraDirector>().CurrentStation);
@@ -292,12 +243,13 @@ namespace Elbevo.Tests.Host
             Start("--api-url", server.Url);
             Key();
             Click("ACCEPT");
-            // The progress indicator shows while the services answer.
-            Shows("Connecting to server...");
+            // The progress indicator shows while the services answer (sign-in, then the player data).
+            Assert.Matches("Connecting to server...|Loading initial data...", Text);
             RunUntil("tutorial first");
             Click("NO", 3f);
 
             Click("navShopButton", 3f);
+            RunUntil("Prototype");   // the offer comes from the server in real time
             Click("Prototype");
             Shows("Buy Prototype for 500 coins?");
             Click("Buy");

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using Elbevo.Core.Maps;
 using Elbevo.Services.Exceptions;
@@ -25,22 +24,10 @@ namespace Elbevo.Tests.Services
     [Collection("Services")]
     public class ServicesTests
     {
-        private static readonly FieldInfo s_commandLine =
-            typeof(Environment).GetField("s_commandLineArgs", BindingFlags.Static | BindingFlags.NonPublic);
-
         private static Container Root(params string[] args)
         {
             Driver.Start(typeof(RootInstaller).Assembly, typeof(Driver).Assembly);
-            var saved = s_commandLine.GetValue(null);
-            s_commandLine.SetValue(null, new[] { "Elbevo" }.Concat(args).ToArray());
-            try
-            {
-                return ProjectScope.Init(new GameObject("Root").AddComponent<RootInstaller>());
-            }
-            finally
-            {
-                s_commandLine.SetValue(null, saved);
-            }
+            return HostRun.WithCommandLine(args, () => ProjectScope.Init(new GameObject("Root").AddComponent<RootInstaller>()));
         }
 
         [Fact]
