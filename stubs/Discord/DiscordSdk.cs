@@ -1,5 +1,5 @@
 // Stand-in for the Discord Social SDK (Discord.Sdk): the client and the rich-presence calls DiscordService
-// makes. The presence is kept in memory on the client; every update succeeds at once.
+// makes. The presence is kept in memory on the client and logged; every update succeeds at once.
 using System;
 
 namespace Discord.Sdk
@@ -32,11 +32,15 @@ namespace Discord.Sdk
         public ulong ApplicationId { get; private set; }
         public Activity RichPresence { get; private set; }
 
+        /// <summary>Test hook: the presence last published by any client.</summary>
+        public static Activity LastPresence { get; private set; }
+
         public void SetApplicationId(ulong applicationId) => ApplicationId = applicationId;
 
         public void UpdateRichPresence(Activity activity, UpdateRichPresenceCallback callback)
         {
-            RichPresence = activity;
+            RichPresence = LastPresence = activity;
+            UnityEngine.Debug.Log($"[Discord stand-in] {activity.Details}{(activity.State == null ? "" : " | " + activity.State)}");
             callback(new ClientResult());
         }
     }

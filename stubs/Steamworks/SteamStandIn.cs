@@ -53,6 +53,7 @@ namespace Steamworks
             foreach (var answered in s_shownOrders.Where(o => DateTime.UtcNow - o.shown > TimeSpan.FromSeconds(0.5)).ToList())
             {
                 s_shownOrders.Remove(answered);
+                UnityEngine.Debug.Log($"[Steam stand-in] order {answered.order}: {(AuthorizeMicroTxns ? "authorized" : "not authorized")}");
                 SteamAPI.Post(new MicroTxnAuthorizationResponse_t { m_ulOrderID = answered.order, m_bAuthorized = (byte)(AuthorizeMicroTxns ? 1 : 0) });
             }
         }
@@ -68,8 +69,10 @@ namespace Steamworks
 
         internal static void SetRichPresence(string key, string value)
         {
+            s_richPresence.TryGetValue(key, out var before);
             if (string.IsNullOrEmpty(value)) s_richPresence.Remove(key);
             else s_richPresence[key] = value;
+            if (before != value) UnityEngine.Debug.Log($"[Steam stand-in] rich presence {key}={value}");
         }
 
         internal static void ClearRichPresence() => s_richPresence.Clear();

@@ -382,4 +382,71 @@ namespace Elbevo.Tests.Online
             public void Dispose() => Net.Disconnect();
         }
     }
+
+    /// <summary>The lobby match job through the program itself (host's scenes, GameScene with NetworkedGameSession)
+    /// against the server stand-in in this process, matches of two seconds.</summary>
+    [Collection("Engine")]
+    public class OnlineProgramTests : IDisposable
+    {
+        private readonly string _steamDir = Directory.CreateTempSubdirectory("elbevo-online").FullName;
+        private readonly ServerHost _server = ServerHost.Start(0, 0, "127.0.0.1", matchSeconds: 2);
+
+        public void Dispose()
+        {
+            _server.Dispose();
+            Environment.SetEnvironmentVariable("ELBEVO_STEAM_DIR", null);
+            Environment.SetEnvironmentVariable("ELBEVO_STEAM_USER", null);
+            Directory.Delete(_steamDir, true);
+        }
+
+        [Fact]
+        public void LobbyMatchThroughTheProgram_PublishesPresence_PlaysToTheEndScreen_AndReachesTheStats()
+        {
+            Environment.SetEnvironmentVariable("ELBEVO_STEAM_DIR", _steamDir);
+            Environment.SetEnvironmentVariable("ELBEVO_STEAM_USER", "Alice");
+            HostRun.Start(Path.Combine(_steamDir, "data"), "--api-url", _server.Url);
+            HostRun.Key();
+            HostRun.Click("ACCEPT");
+            RunUntil("tutorial first");
+            HostRun.Click("NO", 3f);
+            HostRun.Click("hostButton", 1f);
+            HostRun.Click("confirmCreateLobbyButton");
+            RunUntil("START");
+            var lobbyPresence = (SteamStandIn.RichPresence["gamestatus"], Discord.Sdk.Client.LastPresence.Details);
+            HostRun.Click("slotTypeNext_1");   // a bot in the second slot
+
+            HostRun.Click("startGameButton");
+            RunUntil("Respawns", () => SteamStandIn.RichPresence["gamestatus"] == "InGame");
+            var gamePresence = Discord.Sdk.Client.LastPresence.State;
+            RunUntil("Zeit abgelaufen");
+            HostRun.Shows("Spieler 1 (du)");
+            HostRun.Click("quitButton");
+            RunUntil("PLAY");
+            HostRun.Click("navStatsButton", 3f);
+            RunUntil("Games");
+
+            Assert.Equal(("InLobby", "In Lobby"), lobbyPresence);
+            Assert.Equal("Limbo • 1 Players", gamePresence);
+            Assert.Equal("AtMainMenu", SteamStandIn.RichPresence["gamestatus"]);
+            Assert.Equal("In Menu", Discord.Sdk.Client.LastPresence.Details);
+            Assert.Contains("1\nGames", HostRun.Text);
+        }
+
+        /// <summary>Runs the program's frames in real time (the game server runs in real time) until the text
+        /// shows and done holds, at most 30 s.</summary>
+        private static void RunUntil(string text, Func<bool> done = null)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            var last = 0.0;
+            while (!(HostRun.Text.Contains(text) && (done == null || done())) && clock.Elapsed.TotalSeconds < 30)
+            {
+                Thread.Sleep(10);
+                var now = clock.Elapsed.TotalSeconds;
+                Driver.Step((float)Math.Min(now - last, 0.05));
+                SteamAPI.RunCallbacks();   // as in PumpUntil
+                last = now;
+            }
+            HostRun.Shows(text);
+        }
+    }
 }
