@@ -62,8 +62,8 @@ namespace Elbevo.Host
             {
                 switch (parts[0])
                 {
-                    case "click" when parts.Length >= 2: Driver.Click(parts[1]); break;
-                    case "set" when parts.Length >= 3: Driver.Set(parts[1], parts[2]); break;
+                    case "click" when parts.Length >= 2: if (!Driver.Click(parts[1])) Console.Error.WriteLine($"click: no shown, enabled '{parts[1]}'"); break;
+                    case "set" when parts.Length >= 3: if (!Driver.Set(parts[1], parts[2])) Console.Error.WriteLine($"set: no shown field, slider or toggle '{parts[1]}'"); break;
                     case "press" when parts.Length >= 2: Driver.Press(parts[1]); break;
                     case "release" when parts.Length >= 2: Driver.Release(parts[1]); break;
                     case "move" when parts.Length >= 3:   // move <Mouse>/position 960 300
