@@ -147,6 +147,8 @@ namespace UnityEngine.UIElements
                 if (prop == "display") e.style.display = value == "none" ? DisplayStyle.None : DisplayStyle.Flex;
                 else if (prop == "visibility") e.style.visibility = value == "hidden" ? Visibility.Hidden : Visibility.Visible;
                 else if (prop == "opacity") e.style.opacity = float.Parse(value, CultureInfo.InvariantCulture);
+                else if (prop == "width") e.style.width = float.Parse(value.Replace("px", ""), CultureInfo.InvariantCulture);
+                else if (prop == "height") e.style.height = float.Parse(value.Replace("px", ""), CultureInfo.InvariantCulture);
             }
         }
 

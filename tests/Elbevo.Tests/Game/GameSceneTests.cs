@@ -3,14 +3,22 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using Elbevo.Core.ECS.Entities;
+using Elbevo.Core.ECS.Types;
+using Elbevo.Core.Simulation;
 using Elbevo.Game;
+using Elbevo.Game.Gameplay;
 using Elbevo.Game.Utils;
 using Elbevo.Host;
+using Elbevo.Networking;
 using Elbevo.Replays;
 using Elbevo.Services.Interfaces;
 using Elbevo.Services.Models.GameApi;
 using Elbevo.UI.Screens;
 using UnityEngine;
+using Vector2 = UnityEngine.Vector2;
+using Vector3 = UnityEngine.Vector3;
+using World = Elbevo.Core.ECS.Entities.World;
 using Xunit;
 using static Elbevo.Tests.HostRun;
 
@@ -126,6 +134,62 @@ namespace Elbevo.Tests.Game
             AssertNoException();
         }
 
+        /// <summary>
+        /// The player's actions in a local match and what the HUD shows of them: the music volume from the settings
+        /// slider on the mixer, crosshair, squad of two and hellmet switch, carry with the throw preview, the
+        /// vehicle order on the build wheel with its ghost, the boxes thrown onto the platform and cashed in for a
+        /// tank, entered, fired from; the minimap baked from the map, with its markers.
+        /// </summary>
+        [Fact]
+        public void LocalMatch_PlayerCarriesThrowsOrdersBuildsATankEntersAndFires_HudShowsIt()
+        {
+            StartToMenu();
+            Click("settingsButton", 3f);
+            Click("navAudioButton");
+            Assert.True(Driver.Set("musicVolumeSlider", "0.3"));
+            Click("closeSettingsButton", 3f);
+            Click("hostButton", 3f);
+            Click("confirmCreateLobbyButton", 3f);
+            Click("startGameButton", 1f);
+            var mixer = typeof(AudioPlayer).GetField("mixer", BindingFlags.Instance | BindingFlags.NonPublic)
+                .GetValue(UnityEngine.Object.FindFirstObjectByType<AudioPlayer>());
+            var volumes = (System.Collections.Generic.Dictionary<string, float>)mixer.GetType()
+                .GetField("_values", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(mixer);
+            Assert.Equal(20f * Mathf.Log10(0.3f), volumes["music"], 3);
+
+            Assert.False(Driver.Find("crosshair").ClassListContains("crosshair--hidden"));
+            Assert.Equal(2, Driver.Find("state").Children().Count(c => c.resolvedStyle.display != UnityEngine.UIElements.DisplayStyle.None));
+            Assert.NotNull(((UnityEngine.UIElements.Image)Driver.Find("minimapTerrain")).image);   // the map baked
+            Assert.Contains(Driver.Find("minimapContent").Children(), m => m.ClassListContains("minimap-marker"));   // bases, boxes, players
+            var first = Pilot.Me()._id;
+            Key("<Keyboard>/tab");
+            Assert.NotEqual(first, Pilot.Me()._id);
+
+            Pilot.PickUpBox();
+            Assert.True(ThrowPreviewShown, "no throw preview while carrying");
+            Pilot.Order(BoxBuildType.Multishot);
+            Assert.True(BuildGhostShown, "no build ghost for the open order");
+            for (int i = 0; i < 8 && Pilot.Tank() == null; i++)
+            {
+                if (Pilot.Base(1).OrderComplete()) Pilot.CashIn();
+                else
+                {
+                    if (Pilot.Me()._carryingBoxId == 0) Pilot.PickUpBox();
+                    Pilot.ThrowOntoPlatform();
+                }
+            }
+            Assert.NotNull(Pilot.Tank());
+
+            Pilot.Walk(Pilot.Tank().Value, 1.5f);
+            Key("<Keyboard>/r");
+            var tank = Pilot.Me()._vehicleId;
+            Assert.NotEqual(0, tank);
+            Driver.Press("<Mouse>/leftButton");
+            Pilot.Until(() => Pilot.World()._hitScanEvents.Any(e => e._sourceVehicleId == tank), 3f, 1f / 64f);   // every tick
+            Driver.Release("<Mouse>/leftButton");
+            AssertNoException();
+        }
+
         [Fact]
         public void PauseMenu_ContinueSettingsAndLeaveWithConfirmation()
         {
@@ -147,20 +211,63 @@ namespace Elbevo.Tests.Game
         }
 
         [Fact]
-        public void Tutorial_FromTheHelpTab_StepsFollowThePlayer()
+        public void Tutorial_FromTheHelpTab_PlayedThroughAllSteps_IsKeptAsCompleted()
         {
-            StartToMenu();
+            var dataPath = StartToMenu();
             Click("navHelpButton", 3f);
             Click("Start tutorial", 1f);
             Assert.True(Loaded("Assets/Scenes/Maps/Tutorial.unity"));
-            var first = ((UnityEngine.UIElements.Label)Driver.Find("tutorialStepLabel")).text;
-            Driver.Press("<Keyboard>/w");
-            Run(2f);
-            Driver.Release("<Keyboard>/w");
-            Run(0.5f);
-            Assert.NotEqual(first, ((UnityEngine.UIElements.Label)Driver.Find("tutorialStepLabel")).text);
+            Assert.Equal("Step 1 of 14", StepLabel);
+            Pilot.Walk(new Vector2(16f, 16f), 0.5f);                       // Move
+            Key("<Keyboard>/q");                                            // Camera
+            Pilot.PickUpBox();                                              // Pickup: the throw preview shows the arc
+            Assert.True(ThrowPreviewShown, "no throw preview while carrying");
+            Pilot.Order(BoxBuildType.Box);                                  // Order: the ghost shows the open slot
+            Assert.True(BuildGhostShown, "no build ghost for the open order");
+            Pilot.ThrowOntoPlatform();                                      // Place
+            Pilot.CashIn();                                                 // Smash
+            Pilot.Walk(Pilot.Item(), 0.3f);                                 // Weapon
+            Shows("40");                                                    // the rifle's ammo in the HUD
+            Pilot.Order(BoxBuildType.Shield);                               // SquadOrder
+            Pilot.PickUpBox();                                              // SquadBuild: two boxes and the cash-in
+            Pilot.ThrowOntoPlatform();
+            Pilot.PickUpBox();
+            Pilot.ThrowOntoPlatform();
+            Pilot.CashIn();
+            Assert.Equal(2, Pilot.Base(1)._hellmetCount);
+            Pilot.Order(BoxBuildType.Box);                                  // Arm: the squad member builds and arms itself
+            Pilot.Walk(new Vector2(20f, 24f), 0.5f);
+            Pilot.Until(() => Pilot.AllArmed(), 40f);
+            var first = Pilot.Me()._id;
+            Key("<Keyboard>/tab");                                          // Switch
+            Assert.NotEqual(first, Pilot.Me()._id);
+            Pilot.Shoot(() => Pilot.Enemy(), () => Pilot.Base(1)._kills >= 1); // Target
+            Assert.True(UnityEngine.Object.FindFirstObjectByType<AudioPlayer>().MusicIntensity > 0f, "the music took no heat from the fight");
+            Pilot.Walk(new Vector2(30f, 13f), 0.5f);                        // House
+            Pilot.Shoot(() => new Vector2(43f, 16f), () => !Pilot.Base(2).HasStandingHouse);
+            Pilot.Shoot(() => Pilot.Enemy(), () => Loaded(Scenes.Game) && Text.Contains("SIEG!")); // Finish
+            Assert.Equal(1, PlayerPrefs.GetInt("tutorial.completed"));
+            Shows("Tutorial complete");
             AssertNoException();
+
+            // Kept: a new start on the same data no longer offers the tutorial.
+            Click("quitButton", 0.5f);
+            InMenu();
+            Start(dataPath);
+            Key();
+            Run(3f);
+            Assert.Equal(1, PlayerPrefs.GetInt("tutorial.completed"));
+            Assert.DoesNotContain("NO", Text.Split('\n'));
+            Shows("PLAY");
         }
+
+        private static string StepLabel => ((UnityEngine.UIElements.Label)Driver.Find("tutorialStepLabel")).text;
+
+        private static bool ThrowPreviewShown => UnityEngine.Object.FindObjectsByType<BoxThrowPreview>(FindObjectsSortMode.None)
+            .Any(p => p.GetComponentsInChildren<Transform>().Length > 1);
+
+        private static bool BuildGhostShown => UnityEngine.Object.FindObjectsByType<BuildOrderGhost>(FindObjectsSortMode.None)
+            .Any(g => g.GetComponentsInChildren<Transform>().Length > 1);
 
         [Fact]
         public void DebugHud_StartsLocalDevMatch()
@@ -258,6 +365,176 @@ namespace Elbevo.Tests.Game
             Assert.Contains("Unbekannte Karte 'Limbx'", _log.ToString());
             Assert.False(Loaded("Assets/Scenes/Maps/Limbo.unity"));
             Assert.DoesNotContain("Respawns", Text);
+        }
+    }
+
+    /// <summary>
+    /// Plays the local base with the keyboard and mouse as a player does: reads the world the match loop holds
+    /// (its newest tick), steers with W/A/S/D against the camera's yaw and aims the mouse at screen points of the
+    /// game camera. Two ticks a frame.
+    /// </summary>
+    internal static class Pilot
+    {
+        private const float Dt = 2f / 64f;
+        private static readonly string[] s_moveKeys = { "<Keyboard>/w", "<Keyboard>/a", "<Keyboard>/s", "<Keyboard>/d" };
+
+        public static World World()
+        {
+            var session = UnityEngine.Object.FindFirstObjectByType<GameSessionController>();
+            var driver = (TickDriver)Field(session, "_tickDriver");
+            return ((World[])Field(session, "_stateData"))[(driver.CurrentTick + 1023) % 1024];
+        }
+
+        private static object Field(object o, string name) =>
+            o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+
+        public static BaseState Base(byte id)
+        {
+            BaseState b = default;
+            World().GetBaseById(id, ref b);
+            return b;
+        }
+
+        public static ElbeVotate Me() => Active(1);
+
+        private static ElbeVotate Active(byte baseId)
+        {
+            var b = Base(baseId);
+            ElbeVotate h = default;
+            if (b._activeHellmetIndex >= 0) World().GetHellmetById(b._hellmetIds[b._activeHellmetIndex], ref h);
+            return h;
+        }
+
+        private static Vector2 Flat(System.Numerics.Vector3 v) => new Vector2(v.X, v.Z);
+
+        private static Vector2 Surface => new Vector2(Base(1)._constructionSurface._x, Base(1)._constructionSurface._y);
+
+        public static Vector2 Enemy() => Flat(Active(2)._position);
+
+        /// <summary>The tank beside the own platform, if one stands there.</summary>
+        public static Vector2? Tank()
+        {
+            var w = World();
+            return Enumerable.Range(0, w._vehicleCount).Select(i => Flat(w._vehicles[i]._position))
+                .Where(v => (v - Surface).magnitude < 10f).Select(v => (Vector2?)v).FirstOrDefault();
+        }
+
+        public static Vector2 Item() => Flat(World()._items[0]._position);
+
+        public static bool AllArmed()
+        {
+            var w = World();
+            var b = Base(1);
+            for (int i = 0; i < b._hellmetCount; i++)
+            {
+                ElbeVotate h = default;
+                if (w.GetHellmetById(b._hellmetIds[i], ref h) >= 0 && h._weaponType == WeaponType.None) return false;
+            }
+            return true;
+        }
+
+        public static void Until(Func<bool> done, float seconds, float dt = Dt)
+        {
+            for (float t = 0; !done(); t += dt)
+            {
+                Assert.True(t < seconds, $"not reached in {seconds} s; step: {((UnityEngine.UIElements.Label)Driver.Find("tutorialStepLabel")).text}");
+                Driver.Step(dt);
+            }
+        }
+
+        /// <summary>Holds the W/A/S/D keys nearest to the world direction (none for zero).</summary>
+        private static void Steer(Vector2 direction)
+        {
+            float yaw = CameraManager.Instance.GameCamera.transform.eulerAngles.y * Mathf.Deg2Rad;
+            var d = direction.normalized;
+            var stick = new Vector2(d.x * Mathf.Cos(yaw) - d.y * Mathf.Sin(yaw), d.x * Mathf.Sin(yaw) + d.y * Mathf.Cos(yaw));
+            bool[] held = { stick.y > 0.38f, stick.x < -0.38f, stick.y < -0.38f, stick.x > 0.38f };
+            for (int i = 0; i < 4; i++) Driver.SetValue(s_moveKeys[i], held[i] ? 1f : 0f);
+        }
+
+        public static void Walk(Vector2 goal, float within)
+        {
+            Until(() =>
+            {
+                var way = goal - Flat(Me()._position);
+                Steer(way.magnitude <= within ? Vector2.zero : way);
+                return way.magnitude <= within;
+            }, 20f);
+            Driver.Step(Dt);
+        }
+
+        /// <summary>Points the mouse at a ground point (on the aim plane one unit above the feet).</summary>
+        private static void Aim(Vector2 at)
+        {
+            var screen = CameraManager.Instance.GameCamera.WorldToScreenPoint(new Vector3(at.x, Me()._position.Y + 1f, at.y));
+            Driver.SetValue("<Mouse>/position", screen.x, screen.y);
+        }
+
+        public static void PickUpBox()
+        {
+            Until(() =>
+            {
+                var w = World();
+                var me = Flat(Me()._position);
+                var box = Enumerable.Range(0, w._boxCount).Select(i => w._boxes[i])
+                    .Where(b => b._isGrounded && b._hellmetId == 0 && b._baseId == 0)
+                    .OrderBy(b => (Flat(b._position) - me).sqrMagnitude).Select(b => (Vector2?)Flat(b._position)).FirstOrDefault();
+                if (box == null) { Steer(Vector2.zero); return false; }
+                var way = box.Value - me;
+                Steer(way.magnitude < 0.8f ? Vector2.zero : way);
+                return way.magnitude < 0.8f;
+            }, 20f);
+            Driver.Step(Dt);
+            Key("<Keyboard>/f");
+            Assert.NotEqual(0, Me()._carryingBoxId);
+        }
+
+        /// <summary>From the throwing distance (5.6) east of the platform, aimed at its centre.</summary>
+        public static void ThrowOntoPlatform()
+        {
+            Walk(Surface + new Vector2(5.6f, 0f), 0.25f);
+            Aim(Surface);
+            Run(0.1f);
+            Key("<Keyboard>/f");
+            Run(0.8f);
+        }
+
+        public static void CashIn()
+        {
+            Walk(Surface + new Vector2(2.5f, 0f), 0.5f);
+            Key("<Mouse>/rightButton");
+            Run(0.5f);
+        }
+
+        /// <summary>The build wheel: held Shift, the mouse moved from the anchor towards the order's segment, released.</summary>
+        public static void Order(BoxBuildType order)
+        {
+            var segments = new[] { BoxBuildType.High_Damage, BoxBuildType.BouncyShot, BoxBuildType.Fast_KD, BoxBuildType.High_KD, BoxBuildType.Multishot, BoxBuildType.Defensive };
+            float angle = (90f - Array.IndexOf(segments, order) * 60f) * Mathf.Deg2Rad;
+            Driver.SetValue("<Mouse>/position", 960, 540);
+            Driver.Press("<Keyboard>/leftShift");
+            Run(0.1f);
+            Driver.SetValue("<Mouse>/position", 960 + Mathf.Cos(angle) * 200f, 540 + Mathf.Sin(angle) * 200f);
+            Run(0.1f);
+            Driver.Release("<Keyboard>/leftShift");
+            Run(0.1f);
+            Assert.Equal(order, Base(1)._boxOrderType);
+        }
+
+        /// <summary>Aims at the target and holds the fire button until done.</summary>
+        public static void Shoot(Func<Vector2> target, Func<bool> done)
+        {
+            Until(() =>
+            {
+                if (done()) return true;
+                var way = target() - Flat(Me()._position);
+                Steer(way.magnitude > 16f ? way : Vector2.zero);
+                Aim(target());
+                Driver.SetValue("<Mouse>/leftButton", way.magnitude <= 18f ? 1f : 0f);
+                return false;
+            }, 40f);
+            Driver.Release("<Mouse>/leftButton");
+            Steer(Vector2.zero);
         }
     }
 }
