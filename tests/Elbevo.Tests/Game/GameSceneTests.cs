@@ -346,22 +346,27 @@ namespace Elbevo.Tests.Game
 
         /// <summary>A replay of a map this build does not know: the loading ends with an error box, OK returns.</summary>
         [Fact]
-        public void UnknownMap_IsRefusedBeforeAnyMatchRuns()
+        public void UnreadableReplayAndUnknownMap_AreRefusedBeforeAnyMatchRuns()
         {
             StartLocalMatch();
             Fast(300f);
             Click("quitButton", 3f);
             var replay = ReplayLibrary.List().Single().replayPath;
             var bytes = File.ReadAllBytes(replay);
-            var map = Encoding.UTF8.GetBytes("Limbo");
-            var at = bytes.AsSpan().IndexOf(map);
+
+            // Unreadable after it was listed: the Replays tab refuses it with an error box.
+            Click("navReplaysButton", 3f);
+            File.WriteAllBytes(replay, new byte[0]);
+            Click("Watch", 1f);
+            Shows("This replay cannot be played.");
+            Click("OK", 0.5f);
+            Assert.False(Loaded(Scenes.Game));
+
+            // A map this build does not ship: WorldFactory refuses the name before any world is built.
+            var at = bytes.AsSpan().IndexOf(Encoding.UTF8.GetBytes("Limbo"));
             Encoding.UTF8.GetBytes("Limbx").CopyTo(bytes, at);
             File.WriteAllBytes(replay, bytes);
-
-            Click("navReplaysButton", 3f);
             Click("Watch", 1f);
-
-            // WorldFactory refuses the name before any world is built: no scenery, no match.
             Assert.Contains("Unbekannte Karte 'Limbx'", _log.ToString());
             Assert.False(Loaded("Assets/Scenes/Maps/Limbo.unity"));
             Assert.DoesNotContain("Respawns", Text);
