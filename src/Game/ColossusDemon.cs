@@ -436,7 +436,7 @@ namespace Elbevo.Game
         {
             _lookSource = new GameObject("LookSource").transform;
             _lookSource.SetParent(transform, false);
-            _lookPoint = _head.position + model.forward * 10f;
+            _lookPoint = _head.position + model.forward * 20f;
             _lookSource.position = _lookPoint;
 
             var aimObject = new GameObject("HeadAim");

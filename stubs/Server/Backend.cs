@@ -1,7 +1,8 @@
 // Stand-in for the game's HTTP backend (no source counterpart; contract in the API clients under
 // src/Services/Implementations/Local and Steam/PlatformAuthClient): Steam-ticket sign-in, player data and skins,
 // shop and coin purchases, stats, lobby matches and matchmaking. Memory only; every reply is computed from the
-// requests. A started match gets a GameServer in this process; its result goes into the stats.
+// requests. A started match gets a GameServer in this process; its result goes into the stats. The one file it
+// writes is how a coin order reaches the Steam stand-in's overlay (as the real backend asks Steam to show it).
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

@@ -56,10 +56,10 @@ namespace Elbevo.UI.Screens
             // A null state or null player list leaves the list empty.
             _currentLobbyPlayers.AddRange(lobbyState?.Players ?? new List<PlayerDto>());
 
-            // Die Figurenreihe der Lobby-Buehne zeigt die besetzten Plaetze.
+            // Die Figurenreihe der Lobby-Buehne zeigt die menschlichen Mitspieler.
             if (lobbyLineup)
             {
-                lobbyLineup.SetOccupied(lobbyState?.Slots == null ? 0 : LobbySlots.OccupiedCount(lobbyState.Slots));
+                lobbyLineup.SetOccupied(_currentLobbyPlayers.Count);
             }
 
             RebuildLobbyCharacters(lobbyState);

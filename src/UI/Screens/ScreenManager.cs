@@ -494,7 +494,7 @@ namespace Elbevo.UI.Screens
         private MenuCameraFlow menuCameraFlow;
 
         [Tooltip("Optional. Die Figurenreihe auf der Lobby-Buehne, zu der die Kamera faehrt. Sie "
-               + "folgt der Zahl der besetzten Plaetze.")]
+               + "folgt der Zahl der menschlichen Mitspieler.")]
         [SerializeField]
         private MenuLobbyLineup lobbyLineup;
 

@@ -27,7 +27,7 @@ namespace UnityEngine.InputSystem
         internal InputActionMap _map;
         private Vector2 _value;
         private bool _inProgress, _pressed;
-        private int _pressedUpdate = -1, _releasedUpdate = -1, _performedUpdate = -1;
+        private int _pressedUpdate = -1, _performedUpdate = -1;
 
         internal InputAction(string name, Kind kind)
         {
@@ -51,9 +51,7 @@ namespace UnityEngine.InputSystem
             throw new InvalidOperationException($"Cannot read value of type '{typeof(TValue).Name}' from action '{name}'");
         }
 
-        public bool IsPressed() => _pressed;
         public bool WasPressedThisFrame() => _pressedUpdate == InputRuntime.UpdateCount;
-        public bool WasReleasedThisFrame() => _releasedUpdate == InputRuntime.UpdateCount;
 
         public struct CallbackContext
         {
@@ -135,7 +133,6 @@ namespace UnityEngine.InputSystem
             bool pressedNow = magnitude >= 0.5f;
             bool pressEdge = !_pressed && (pressedNow || tapped);
             if (pressEdge) _pressedUpdate = now;
-            if (_pressed && !pressedNow || tapped && !pressedNow) _releasedUpdate = now;
             _pressed = pressedNow;
 
             if (_kind == Kind.Button)
@@ -244,7 +241,6 @@ namespace UnityEngine.InputSystem
         private readonly List<InputActionMap> _maps = new();
         internal List<InputDevice> _devices; // null: every device; PlayerInput restricts it to its paired devices
 
-        public IReadOnlyList<InputActionMap> actionMaps => _maps;
 
         public InputAction this[string actionNameOrId] =>
             FindAction(actionNameOrId) ?? throw new KeyNotFoundException($"Cannot find action '{actionNameOrId}'");

@@ -29,12 +29,11 @@ namespace UnityEngine.InputSystem.Controls
         private const float PressPoint = 0.5f;
         private float _value;
         internal StickControl _stick; // set for a stick's up/down/left/right half-axis
-        private bool _downPending, _upPending, _down, _up;
+        private bool _downPending, _down;
 
         public override float ReadValue() => _value;
         public bool isPressed => _value >= PressPoint;
         public bool wasPressedThisFrame => _down;
-        public bool wasReleasedThisFrame => _up;
 
         internal override float Magnitude => _value;
         internal override bool PressedThisFrame => _down;
@@ -44,14 +43,12 @@ namespace UnityEngine.InputSystem.Controls
             bool was = isPressed;
             _value = value;
             if (!was && isPressed) _downPending = true;
-            if (was && !isPressed) _upPending = true;
         }
 
         internal override void Commit()
         {
             _down = _downPending;
-            _up = _upPending;
-            _downPending = _upPending = false;
+            _downPending = false;
         }
     }
 

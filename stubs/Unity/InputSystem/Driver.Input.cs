@@ -54,7 +54,6 @@ namespace UnityEngine
         }
 
         /// <summary>Removes a device (e.g. unplugging the pad).</summary>
-        public static void RemoveDevice(InputDevice device) => InputRuntime.Devices.Remove(device);
 
         /// <summary>Back to a fresh keyboard and mouse with no players and no enabled actions (between tests).</summary>
         public static void ResetInput() => InputRuntime.Reset();

@@ -83,7 +83,6 @@ namespace UnityEngine.InputSystem
 
         public GameObject playerPrefab { get; set; }
         public bool joiningEnabled { get; private set; } = true;
-        public int playerCount => PlayerInput.all.Count;
 
         public event Action<PlayerInput> onPlayerJoined;
         public event Action<PlayerInput> onPlayerLeft;

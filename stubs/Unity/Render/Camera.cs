@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public RenderTexture targetTexture { get; set; }
 
         public int pixelWidth => targetTexture ? targetTexture.width : Screen.width;

@@ -86,6 +86,19 @@ namespace Elbevo.Tests.Game
             Assert.DoesNotContain("Preparing match", Text);
             Shows("Respawns");
             Assert.True(Loaded("Assets/Scenes/Maps/Limbo.unity"));
+
+            // WorldRenderer.Init drew the map's terrain from its heights; the scenery's cut-out removed cells.
+            byte[,] heights = Elbevo.Networking.Sessions.WorldFactory.Build("Limbo", 4, 1, WeaponSetId.Classic, -1)._heightMap;
+            int width = heights.GetLength(0), depth = heights.GetLength(1);
+            var terrain = UnityEngine.Object.FindFirstObjectByType<MapRenderer>().TerrainRenderer;
+            Mesh mesh = terrain.GetComponent<MeshFilter>().sharedMesh;
+            Assert.Equal(width * depth, mesh.vertices.Length);
+            Assert.Equal(heights[7, 5] / 8f, mesh.vertices[5 * width + 7].y);
+            Assert.InRange(mesh.triangles.Length, 6, (width - 1) * (depth - 1) * 6 - 6);
+            var block = new MaterialPropertyBlock();
+            terrain.GetPropertyBlock(block);
+            Assert.NotNull(block.GetTexture(Shader.PropertyToID("_WalkMask")));
+
             var music = UnityEngine.Object.FindFirstObjectByType<AudioPlayer>();
             Assert.True(music.MusicIsPlaying);
 

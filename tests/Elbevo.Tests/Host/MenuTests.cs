@@ -185,7 +185,7 @@ namespace Elbevo.Tests.Host
         }
 
         [Fact]
-        public void LocalLobby_MapBotsRulesMusic_StartNeedsAnOpponent_AndTheLineupShowsTheOccupiedSlots()
+        public void LocalLobby_MapBotsRulesMusic_StartNeedsAnOpponent_AndTheLineupShowsTheHumanPlayers()
         {
             StartToMenu();
             Click("hostButton", 3f);
@@ -195,7 +195,7 @@ namespace Elbevo.Tests.Host
             Click("confirmCreateLobbyButton", 3f);
             Assert.Equal(MenuStation.Lobby, Find<MenuCameraDirector>().CurrentStation);
             Shows("Bot 3");
-            Assert.Equal(4, Find<MenuLobbyLineup>().Occupied);
+            Assert.Equal(1, Find<MenuLobbyLineup>().Occupied);   // the host; bots stand on no stand
 
             Click("lobbyTabRules");
             Shows("Classic");
@@ -206,7 +206,6 @@ namespace Elbevo.Tests.Host
             Click("lobbyTabPlayers");
 
             foreach (var row in new[] { 1, 2, 3 }) Click("slotTypeNext_" + row);
-            Assert.Equal(1, Find<MenuLobbyLineup>().Occupied);
             Shows("At least two players or bots are needed.");
             Assert.False(Driver.Find("startGameButton").enabledSelf);
 

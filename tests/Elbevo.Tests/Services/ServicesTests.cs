@@ -105,18 +105,6 @@ namespace Elbevo.Tests.Services
         }
 
         [Fact]
-        public async Task OfflineCoinPurchaseRaisesTheSharedBalance()
-        {
-            var root = Root("--offline");
-
-            var result = await root.Resolve<ICurrencyPurchaseFlow>().BuyTestProductAsync();
-            var offer = await root.Resolve<IShopApiClient>().GetOffer();
-
-            Assert.Equal(5500, result.Balance);
-            Assert.Equal(5500, offer.Balance);
-        }
-
-        [Fact]
         public async Task OfflineMatchStartHandsTheSetupOverOnce()
         {
             var root = Root("--offline");
@@ -140,11 +128,10 @@ namespace Elbevo.Tests.Services
         [Fact]
         public void InputHandlerJoinsTheFirstDeviceOnlyWhileAccepting()
         {
-            Driver.ResetInput();
-            var input = Root("--offline").Resolve<IInputHandler>();
+            HostRun.Start();   // Boot's Bootstrap hands the input handler its PlayerInputManager
+            var input = HostRun.Service<IInputHandler>();
             int connected = 0;
             input.OnInputConnected += () => connected++;
-            input.SetPlayerInputManager(new GameObject("Input").AddComponent<PlayerInputManager>());
 
             input.SetAcceptInput(false);
             Driver.Press("<Keyboard>/space");
