@@ -18,7 +18,10 @@ namespace Elbevo.Boot
             _hidden = hidden;
         }
 
-        [System.Runtime.CompilerServices.ModuleInitializer] internal static void Join() => MapCatalog.Source = new HiddenMapSource(EmbeddedMapSource.Listed, EmbeddedMapSource.Hidden);
+        // Gives the catalog its source as soon as the game assembly loads: the listed maps, and Tutorial by name.
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Join() => MapCatalog.Source = new HiddenMapSource(EmbeddedMapSource.Listed, EmbeddedMapSource.Hidden);
+
         public IEnumerable<string> Names => _listed.Names;
 
         public bool TryReadJson(string mapName, out string json)
