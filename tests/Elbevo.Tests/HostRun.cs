@@ -5,6 +5,7 @@ using System.Reflection;
 using Elbevo.Host;
 using Elbevo.Services;
 using Reflex.Extensions;
+using Steamworks;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -46,6 +47,37 @@ namespace Elbevo.Tests
             Click("ACCEPT", 0.5f);
             Click("NO", 3f);
             return dataPath;
+        }
+
+        /// <summary>First online start to the menu: any key, EULA accepted, the services answered, tutorial offer
+        /// declined, camera at rest.</summary>
+        public static void StartOnlineToMenu(string dataPath, string apiUrl)
+        {
+            Start(dataPath, "--api-url", apiUrl);
+            Key();
+            Click("ACCEPT");
+            RunUntil("tutorial first");
+            Click("NO", 3f);
+        }
+
+        /// <summary>Runs frames in real time (HTTP replies and the game server take real time) until the text shows
+        /// and done holds, at most the given seconds.</summary>
+        public static void RunUntil(string text, Func<bool> done = null, double seconds = 20) =>
+            RunUntil(() => Text.Contains(text) && (done == null || done()), () => $"'{text}' not in:\n{Text}", seconds);
+
+        public static void RunUntil(Func<bool> done, Func<string> failure, double seconds = 20)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            var last = 0.0;
+            while (!done())
+            {
+                Assert.True(clock.Elapsed.TotalSeconds < seconds, failure());
+                System.Threading.Thread.Sleep(10);
+                var now = clock.Elapsed.TotalSeconds;
+                Driver.Step((float)Math.Min(now - last, 0.05));
+                SteamAPI.RunCallbacks();   // SteamManager's per-frame call, for clients signed in through SteamAPI alone
+                last = now;
+            }
         }
 
         /// <summary>Game time in frames of dt (default 1/60 s).</summary>

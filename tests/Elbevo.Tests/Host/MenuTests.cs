@@ -27,17 +27,7 @@ namespace Elbevo.Tests.Host
 
         private void Start(params string[] args) => HostRun.Start(_dataPath, args);
 
-        /// <summary>Steps frames in real time until the text shows (HTTP replies take real time), at most 10 s.</summary>
-        private static void RunUntil(string text)
-        {
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (!Text.Contains(text) && clock.Elapsed.TotalSeconds < 10)
-            {
-                Driver.Step();
-                System.Threading.Thread.Sleep(5);
-            }
-            Shows(text);
-        }
+        private static void RunUntil(string text) => HostRun.RunUntil(text, seconds: 10);
 
         private static Transform StageChild(string name) => Find<MenuElbeVotand>().transform.Cast<Transform>().First(t => t.name == name);
 

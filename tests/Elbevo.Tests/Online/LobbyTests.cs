@@ -38,11 +38,7 @@ namespace Elbevo.Tests.Online
         {
             Environment.SetEnvironmentVariable("ELBEVO_STEAM_DIR", _steamDir);
             Environment.SetEnvironmentVariable("ELBEVO_STEAM_USER", "Alice");
-            HostRun.Start(Path.Combine(_steamDir, "alice"), "--api-url", _server.Url);
-            HostRun.Key();
-            HostRun.Click("ACCEPT");
-            AliceSees("tutorial first");
-            HostRun.Click("NO", 3f);
+            HostRun.StartOnlineToMenu(Path.Combine(_steamDir, "alice"), _server.Url);
             HostRun.Click("hostButton", 1f);
             HostRun.Click("confirmCreateLobbyButton");
             AliceSees("START");
@@ -108,7 +104,7 @@ namespace Elbevo.Tests.Online
             _bob.StandardInput.WriteLine(commands);
             var nextShow = DateTime.UtcNow;
             var since = "";
-            RunUntil(() =>
+            HostRun.RunUntil(() =>
             {
                 if (DateTime.UtcNow >= nextShow)
                 {
@@ -122,24 +118,8 @@ namespace Elbevo.Tests.Online
             }, () => $"Bob's screen after '{commands}' is not '{what}':\n{since}");
         }
 
-        private static void AliceSees(string text) => RunUntil(() => HostRun.Text.Contains(text), () => $"'{text}' not in:\n{HostRun.Text}");
+        private static void AliceSees(string text) => HostRun.RunUntil(text);
 
-        private static void RunUntil(Func<bool> done, string what) => RunUntil(done, () => what);
-
-        /// <summary>Runs Alice's frames in real time until done holds, at most 20 s.</summary>
-        private static void RunUntil(Func<bool> done, Func<string> failure)
-        {
-            var clock = Stopwatch.StartNew();
-            var last = 0.0;
-            while (!done())
-            {
-                Assert.True(clock.Elapsed.TotalSeconds < 20, failure());
-                Thread.Sleep(10);
-                var now = clock.Elapsed.TotalSeconds;
-                Driver.Step((float)Math.Min(now - last, 0.05));
-                SteamAPI.RunCallbacks();   // SteamManager's per-frame call, as in OnlineProgramTests
-                last = now;
-            }
-        }
+        private static void RunUntil(Func<bool> done, string what) => HostRun.RunUntil(done, () => what);
     }
 }

@@ -139,18 +139,7 @@ namespace Elbevo.Tests.Online
             return (platform, new ApiClient(_server.Url, platform));
         }
 
-        private static void PumpUntil(Func<bool> done, double seconds = 20)
-        {
-            var end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!done())
-            {
-                if (DateTime.UtcNow > end) throw new TimeoutException();
-                Driver.Step();
-                // SteamManager's per-frame call: these tests sign in through SteamAPI, with no SteamManager object.
-                SteamAPI.RunCallbacks();
-                Thread.Sleep(5);
-            }
-        }
+        private static void PumpUntil(Func<bool> done) => HostRun.RunUntil(done, () => "timed out");
 
         private static T Pump<T>(Task<T> task)
         {
@@ -186,11 +175,7 @@ namespace Elbevo.Tests.Online
         {
             Environment.SetEnvironmentVariable("ELBEVO_STEAM_DIR", _steamDir);
             Environment.SetEnvironmentVariable("ELBEVO_STEAM_USER", "Alice");
-            HostRun.Start(Path.Combine(_steamDir, "data"), "--api-url", _server.Url);
-            HostRun.Key();
-            HostRun.Click("ACCEPT");
-            RunUntil("tutorial first");
-            HostRun.Click("NO", 3f);
+            HostRun.StartOnlineToMenu(Path.Combine(_steamDir, "data"), _server.Url);
             HostRun.Click("hostButton", 1f);
             HostRun.Click("confirmCreateLobbyButton");
             RunUntil("START");
@@ -214,21 +199,6 @@ namespace Elbevo.Tests.Online
             Assert.Contains("1\nGames", HostRun.Text);
         }
 
-        /// <summary>Runs the program's frames in real time (the game server runs in real time) until the text
-        /// shows and done holds, at most 30 s.</summary>
-        private static void RunUntil(string text, Func<bool> done = null)
-        {
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            var last = 0.0;
-            while (!(HostRun.Text.Contains(text) && (done == null || done())) && clock.Elapsed.TotalSeconds < 30)
-            {
-                Thread.Sleep(10);
-                var now = clock.Elapsed.TotalSeconds;
-                Driver.Step((float)Math.Min(now - last, 0.05));
-                SteamAPI.RunCallbacks();   // as in PumpUntil
-                last = now;
-            }
-            HostRun.Shows(text);
-        }
+        private static void RunUntil(string text, Func<bool> done = null) => HostRun.RunUntil(text, done, 30);
     }
 }
