@@ -1,6 +1,7 @@
-// Entry point: starts the stand-in engine, loads Boot, runs a frame per 1/60 s and reads player commands from stdin.
+// Entry point: starts the stand-in engine, loads the first scene (Boot), runs a frame per 1/60 s and reads player commands from stdin.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.Threading;
@@ -14,19 +15,16 @@ namespace Elbevo.Host
 
         public static int Main(string[] args)
         {
-            // --api-url URL and --offline are read by the game code itself (Environment.GetCommandLineArgs).
-            for (int i = 0; i < args.Length; i++)
-            {
-                if (args[i] == "--api-url" && i + 1 < args.Length) i++;
-                else if (args[i] != "--offline")
-                {
-                    Console.Error.WriteLine($"Unknown argument '{args[i]}'. Usage: [--api-url URL] [--offline]");
-                    return 2;
-                }
-            }
+            var first = FirstScene(args);
+            if (first == null) return 2;
 
             Scenes.Start();
-            Driver.LoadFirstScene(Scenes.Boot);
+            try { Driver.LoadFirstScene(first); }
+            catch (KeyNotFoundException)
+            {
+                Console.Error.WriteLine($"Unknown scene '{first}'. Scenes: {Scenes.Boot}, {Scenes.MainMenu}, {Scenes.Game}");
+                return 2;
+            }
 
             var commands = new BlockingCollection<string>();
             new Thread(() =>
@@ -53,10 +51,30 @@ namespace Elbevo.Host
             return 0;
         }
 
+        /// <summary>Reads the start's settings and returns the first scene (Boot unless --scene names another); null,
+        /// with a message, for an unknown argument. --api-url URL, --offline and Steam's invite +connect_lobby ID stay
+        /// on the command line, where the game code itself reads them (Environment.GetCommandLineArgs).</summary>
+        public static string FirstScene(string[] args)
+        {
+            var scene = Scenes.Boot;
+            for (int i = 0; i < args.Length; i++)
+            {
+                if ((args[i] == "--api-url" || args[i] == "+connect_lobby") && i + 1 < args.Length) i++;
+                else if (args[i] == "--scene" && i + 1 < args.Length) scene = args[++i];
+                else if (args[i] != "--offline")
+                {
+                    Console.Error.WriteLine($"Unknown argument '{args[i]}'. Usage: [--api-url URL] [--offline] [--scene NAME] [+connect_lobby LOBBY_ID]");
+                    return null;
+                }
+            }
+            return scene;
+        }
+
         /// <summary>Runs one command; returns the number of frames to run before the next one.</summary>
         static long Run(string line)
         {
-            var parts = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+            // click takes the rest of the line (a text with spaces: "click Start tutorial"), set the rest as the value.
+            var parts = line.Trim().Split(' ', line.Trim().StartsWith("click ") ? 2 : 3, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 0) return 0;
             try
             {

@@ -28,13 +28,14 @@ namespace Elbevo.Tests
         }
 
         /// <summary>Starts the program on a data folder (new temp one if null) as `--offline` or with the given
-        /// arguments, and runs half a second; returns the data folder.</summary>
+        /// arguments (the first scene as the host reads it), and runs half a second; returns the data folder.</summary>
         public static string Start(string dataPath = null, params string[] args)
         {
             Driver.DataPath = dataPath ??= Directory.CreateTempSubdirectory("elbevo-run").FullName;
             Localization.Reload();   // a new process reads the language from its own PlayerPrefs
-            WithCommandLine(args.Length == 0 ? new[] { "--offline" } : args, () => { Scenes.Start(); return 0; });
-            Driver.LoadFirstScene(Scenes.Boot);
+            args = args.Length == 0 ? new[] { "--offline" } : args;
+            WithCommandLine(args, () => { Scenes.Start(); return 0; });
+            Driver.LoadFirstScene(Program.FirstScene(args));
             Run(0.5f);
             return dataPath;
         }

@@ -1,5 +1,5 @@
 // Stand-in driver part for UI Toolkit (UnityEngine.Driver is not a Unity API): loads UXML views, clicks and sets
-// elements by name (clicks also reach uGUI buttons by object name), sends navigation events to the focused element and reads the visible UI text.
+// elements by name (clicks also reach uGUI buttons, sets TMP input fields, by object name), sends navigation events to the focused element and reads the visible UI text.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,13 +34,14 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>Sets the value of the first shown, enabled Toggle ("true"/"false") or Slider (number) with this name, raising ChangeEvent.</summary>
+        /// <summary>Sets the value of the first shown, enabled Toggle ("true"/"false") or Slider (number) with this name, raising
+        /// ChangeEvent; else the text of a TMP input field on an active object of this name.</summary>
         public static bool Set(string name, string value)
         {
             var e = Named(name).FirstOrDefault(x => x.IsShown(true) && x.enabledInHierarchy && (x is Toggle || x is Slider));
             if (e is Toggle t) t.SetFromText(value, true);
             else if (e is Slider s) s.SetFromText(value, true);
-            else return false;
+            else return SetInputField(name, value);
             return true;
         }
 
@@ -92,6 +93,13 @@ namespace UnityEngine
             var button = Object.FindObjectsByType<UI.Button>(FindObjectsSortMode.None).FirstOrDefault(b => b.name == name && b.isActiveAndEnabled);
             button?.onClick.Invoke();
             return button != null;
+        }
+
+        private static bool SetInputField(string name, string value)
+        {
+            var field = Object.FindObjectsByType<TMPro.TMP_InputField>(FindObjectsSortMode.None).FirstOrDefault(f => f.name == name && f.isActiveAndEnabled);
+            if (field != null) field.text = value;
+            return field != null;
         }
 
         private static IEnumerable<VisualElement> Texted(string text)

@@ -285,9 +285,7 @@ namespace Elbevo.Tests.Game
         [Fact]
         public void DebugHud_StartsLocalDevMatch()
         {
-            Start();
-            Driver.LoadFirstScene(Scenes.Game);
-            Run(0.05f);
+            Start(null, "--offline", "--scene", Scenes.Game);
             Key();
             Click("startButton", 1f);
             Shows("Respawns");

@@ -36,13 +36,10 @@ namespace Elbevo.Tests.Online
         [Fact]
         public void GuestListsJoinsChangesAndLeavesTheLobby_AndSeesItClosedWhenTheHostLeaves()
         {
-            Environment.SetEnvironmentVariable("ELBEVO_STEAM_DIR", _steamDir);
-            Environment.SetEnvironmentVariable("ELBEVO_STEAM_USER", "Alice");
-            HostRun.StartOnlineToMenu(Path.Combine(_steamDir, "alice"), _server.Url);
-            HostRun.Click("hostButton", 1f);
-            HostRun.Click("confirmCreateLobbyButton");
-            AliceSees("START");
+            AliceHostsALobby();
             StartBob();
+            Bob("click ACCEPT", "tutorial first");
+            Bob("click NO", "Find lobby");
 
             Bob("click lobbyListButton", "Alice (1/4)");
             Bob("click Join", "Team 2\nBob");
@@ -67,8 +64,30 @@ namespace Elbevo.Tests.Online
             Bob("", "Lobby closed\nThe host has left. The lobby was closed.\nOK");
         }
 
-        /// <summary>Starts Bob's program and takes him through the first start to the menu.</summary>
-        private void StartBob()
+        [Fact]
+        public void InvitedPlayerStartsIntoTheHostsLobby()
+        {
+            AliceHostsALobby();
+            // What Steam starts an invited friend's game with; Alice's rich presence offers it.
+            StartBob(SteamStandIn.RichPresence["connect"].Split(' '));
+            Bob("click ACCEPT", "LOBBY", "Team 1\nAlice\nTeam 2\nBob");
+            AliceSees("Team 1\nAlice\nTeam 2\nBob");
+            lock (_bobLog) Assert.DoesNotContain("tutorial first", _bobLog.ToString());
+        }
+
+        private void AliceHostsALobby()
+        {
+            Environment.SetEnvironmentVariable("ELBEVO_STEAM_DIR", _steamDir);
+            Environment.SetEnvironmentVariable("ELBEVO_STEAM_USER", "Alice");
+            HostRun.StartOnlineToMenu(Path.Combine(_steamDir, "alice"), _server.Url);
+            HostRun.Click("hostButton", 1f);
+            HostRun.Click("confirmCreateLobbyButton");
+            AliceSees("START");
+        }
+
+        /// <summary>Starts Bob's program with the given arguments besides the backend's address and takes him through
+        /// the splash to the EULA.</summary>
+        private void StartBob(params string[] args)
         {
             var start = new ProcessStartInfo("dotnet")
             {
@@ -81,6 +100,7 @@ namespace Elbevo.Tests.Online
                     ["XDG_DATA_HOME"] = Path.Combine(_steamDir, "bob"),
                 },
             };
+            foreach (var arg in args) start.ArgumentList.Add(arg);
             _bob = Process.Start(start);
             _bob.OutputDataReceived += (_, e) => { lock (_bobLog) _bobLog.Append(e.Data).Append('\n'); };
             _bob.ErrorDataReceived += (_, e) => { lock (_bobLog) _bobLog.Append(e.Data).Append('\n'); };
@@ -88,8 +108,6 @@ namespace Elbevo.Tests.Online
             _bob.BeginErrorReadLine();
             _bob.StandardInput.AutoFlush = true;
             Bob("wait 0.3\npress <Keyboard>/space\nwait 0.1\nrelease <Keyboard>/space", "ACCEPT");
-            Bob("click ACCEPT", "tutorial first");
-            Bob("click NO", "Find lobby");
         }
 
         private void Bob(string commands, params string[] texts) =>
