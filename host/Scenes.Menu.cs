@@ -36,7 +36,11 @@ namespace Elbevo.Host
             var boot = new GameObject("Bootstrap");
             var audio = Set(Set(Set(boot.AddComponent<AudioPlayer>(), "musicSource", Child("Music", boot.transform).gameObject.AddComponent<AudioSource>()),
                 "sfxSources", new[] { Child("Sfx", boot.transform).gameObject.AddComponent<AudioSource>() }), "mixer", new AudioMixer());
-            Set(Set(boot.AddComponent<Bootstrap>(), "playerInputManager", boot.AddComponent<PlayerInputManager>()), "audioPlayer", audio);
+            // The player that joins: a PlayerInput prefab holding the project's actions asset (Player and UI maps).
+            var players = boot.AddComponent<PlayerInputManager>();
+            players.playerPrefab = Driver.NewPrefab("PlayerInput");
+            players.playerPrefab.AddComponent<PlayerInput>().actions = Resources.Load<InputActionAsset>("Input/Controls");
+            Set(Set(boot.AddComponent<Bootstrap>(), "playerInputManager", players), "audioPlayer", audio);
 
             // Above the menu (0): loading screen, progress indicator, then the confirmation box on top.
             Overlay<LoadingScreenController>("LoadingScreen", 10);

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.Resources and TextAsset: reads the "Resources" folder next to the running assembly.
 // <path>.json fills an asset of the caller's type (fields by serialized name, [FormerlySerializedAs] honoured;
-// a string in an Object-typed field is the Resources path of another asset), <path>.txt is a TextAsset.
+// a string in an Object-typed field is the Resources path of another asset), <path>.txt is a TextAsset,
+// <path>.inputactions an InputActionAsset.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -66,6 +67,8 @@ namespace UnityEngine
                 if (asset is GameObject prefab) AddChildren(prefab, json);
                 else Fill(asset, json, 0);
             }
+            else if (File.Exists(file + ".inputactions") && type.IsAssignableFrom(typeof(InputSystem.InputActionAsset)))
+                asset = InputSystem.InputActionAsset.FromJson(File.ReadAllText(file + ".inputactions"));
             else if (File.Exists(file + ".txt") && type.IsAssignableFrom(typeof(TextAsset)))
                 asset = new TextAsset(File.ReadAllText(file + ".txt")) { name = Path.GetFileName(path) };
             if (asset != null) _cache[path] = asset;

@@ -1,9 +1,10 @@
 // Stand-in for Unity Input System actions: InputActionAsset, InputActionMap, InputAction, InputBinding.
 // Actions read the controls their binding paths name on the devices they may use, once per input update,
-// and raise started/performed/canceled like Unity's Button and Value actions. The default asset (the
-// project's .inputactions is not shipped) is built from the table in InputActionAsset.Defaults.
+// and raise started/performed/canceled like Unity's Button and Value actions. The actions themselves are the
+// project's data (src/Resources/Input/Controls.inputactions), read by InputActionAsset.FromJson.
 using System;
 using System.Collections.Generic;
+using Newtonsoft.Json.Linq;
 using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
@@ -279,61 +280,34 @@ namespace UnityEngine.InputSystem
         public void Enable() { foreach (InputActionMap map in _maps) map.Enable(); }
         public void Disable() { foreach (InputActionMap map in _maps) map.Disable(); }
 
-        // The game's default actions. One line per action: "Map/Action|Type|binding|binding...".
-        // A binding is "path@group" or a composite "2DVector(up=path,down=path,...)@group".
-        private static readonly string[] Defaults =
-        {
-            "Player/Move|Vector2|2DVector(up=<Keyboard>/w,down=<Keyboard>/s,left=<Keyboard>/a,right=<Keyboard>/d)@Keyboard&Mouse|<Gamepad>/leftStick@Gamepad",
-            "Player/Look|Vector2|<Mouse>/delta@Keyboard&Mouse|<Gamepad>/rightStick@Gamepad",
-            "Player/Attack|Button|<Mouse>/leftButton@Keyboard&Mouse|<Gamepad>/rightTrigger@Gamepad",
-            "Player/Jump|Button|<Keyboard>/space@Keyboard&Mouse|<Gamepad>/buttonSouth@Gamepad",
-            "Player/Carry|Button|<Keyboard>/f@Keyboard&Mouse|<Gamepad>/buttonWest@Gamepad",
-            "Player/Action|Button|<Keyboard>/r@Keyboard&Mouse|<Gamepad>/buttonEast@Gamepad",
-            "Player/Destroy|Button|<Mouse>/rightButton@Keyboard&Mouse|<Gamepad>/leftTrigger@Gamepad",
-            "Player/SwitchHellmet|Button|<Keyboard>/tab@Keyboard&Mouse|<Gamepad>/buttonNorth@Gamepad",
-            "Player/SwitchTask|Button|<Keyboard>/leftShift@Keyboard&Mouse|<Gamepad>/dpad/down@Gamepad",
-            "Player/RotateCamLeft|Button|<Keyboard>/q@Keyboard&Mouse|<Gamepad>/leftShoulder@Gamepad",
-            "Player/RotateCamRight|Button|<Keyboard>/e@Keyboard&Mouse|<Gamepad>/rightShoulder@Gamepad",
-            "Player/RotateVehicleTop|Axis|1DAxis(negative=<Keyboard>/leftArrow,positive=<Keyboard>/rightArrow)@Keyboard&Mouse|1DAxis(negative=<Gamepad>/rightStick/left,positive=<Gamepad>/rightStick/right)@Gamepad",
-            "Player/AimVehicleTop|Axis|1DAxis(negative=<Keyboard>/downArrow,positive=<Keyboard>/upArrow)@Keyboard&Mouse|1DAxis(negative=<Gamepad>/rightStick/down,positive=<Gamepad>/rightStick/up)@Gamepad",
-            "Player/Menu|Button|<Keyboard>/escape@Keyboard&Mouse|<Gamepad>/start@Gamepad",
-        };
-
-        internal static InputActionAsset CreateDefault()
+        // Reads the project's .inputactions JSON: maps, their actions (type; a Value action's expectedControlType,
+        // Vector2 or Axis) and bindings (path, groups, action, and composites followed by their parts).
+        public static InputActionAsset FromJson(string json)
         {
             var asset = CreateInstance<InputActionAsset>();
-            asset.name = "DefaultActions";
-            foreach (string line in Defaults)
+            JObject root = JObject.Parse(json);
+            asset.name = (string)root["name"];
+            foreach (JToken mapJson in root["maps"])
             {
-                string[] fields = line.Split('|');
-                int slash = fields[0].IndexOf('/');
-                string mapName = fields[0].Substring(0, slash);
-                InputActionMap map = asset.FindActionMap(mapName);
-                if (map == null)
+                var map = new InputActionMap((string)mapJson["name"]) { _asset = asset };
+                asset._maps.Add(map);
+                foreach (JToken actionJson in mapJson["actions"])
                 {
-                    map = new InputActionMap(mapName) { _asset = asset };
-                    asset._maps.Add(map);
+                    InputAction.Kind kind = (string)actionJson["type"] == "Button" ? InputAction.Kind.Button
+                        : (string)actionJson["expectedControlType"] == "Vector2" ? InputAction.Kind.Vector2 : InputAction.Kind.Axis;
+                    map.Add(new InputAction((string)actionJson["name"], kind));
                 }
-                var action = new InputAction(fields[0].Substring(slash + 1), Enum.Parse<InputAction.Kind>(fields[1]));
-                for (int i = 2; i < fields.Length; i++)
+                foreach (JToken binding in mapJson["bindings"])
                 {
-                    int at = fields[i].LastIndexOf('@');
-                    string path = fields[i].Substring(0, at), group = fields[i].Substring(at + 1);
-                    int open = path.IndexOf('(');
-                    if (open < 0)
+                    map.FindAction((string)binding["action"], true).AddBinding(new InputBinding
                     {
-                        action.AddBinding(new InputBinding { name = string.Empty, path = path, groups = group });
-                        continue;
-                    }
-                    string composite = path.Substring(0, open);
-                    action.AddBinding(new InputBinding { name = composite, path = composite, groups = string.Empty, isComposite = true });
-                    foreach (string part in path.Substring(open + 1, path.Length - open - 2).Split(','))
-                    {
-                        string[] nameAndPath = part.Split('=');
-                        action.AddBinding(new InputBinding { name = nameAndPath[0], path = nameAndPath[1], groups = group, isPartOfComposite = true });
-                    }
+                        name = (string)binding["name"] ?? string.Empty,
+                        path = (string)binding["path"],
+                        groups = (string)binding["groups"] ?? string.Empty,
+                        isComposite = (bool?)binding["isComposite"] ?? false,
+                        isPartOfComposite = (bool?)binding["isPartOfComposite"] ?? false,
+                    });
                 }
-                map.Add(action);
             }
             return asset;
         }

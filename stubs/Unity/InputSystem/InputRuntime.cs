@@ -1,5 +1,5 @@
 // Stand-in for the Input System's update: device list, `.current`, binding path lookup, and the per-frame
-// update (frame edges, joining, control scheme switch, actions) run from Driver.BeforeUpdate.
+// update (frame edges, joining, control scheme switch, actions, then the UI input) run from Driver.BeforeUpdate.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.DualShock;
@@ -119,6 +119,7 @@ namespace UnityEngine.InputSystem
                 if (!map.enabled) continue;
                 foreach (InputAction action in map.actions) action.Update();
             }
+            UIInput.Update();
         }
 
         private static bool IsPaired(InputDevice device)

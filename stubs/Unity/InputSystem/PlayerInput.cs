@@ -1,5 +1,5 @@
 // Stand-in for Unity Input System PlayerInput and PlayerInputManager.
-// A player owns its own copy of the default actions (unless one was assigned), restricted to its paired
+// A player uses the actions asset assigned to it (the prefab's reference), restricted to its paired
 // devices; the scheme is "Keyboard&Mouse" or "Gamepad". The manager joins a player when an unpaired device
 // presses a button while joining is enabled.
 using System;
@@ -41,8 +41,7 @@ namespace UnityEngine.InputSystem
         private void OnEnable()
         {
             InputRuntime.EnsureInit();
-            actions ??= InputActionAsset.CreateDefault();
-            actions._devices = _devices;
+            if (actions != null) actions._devices = _devices;
             // Like Unity, a player that was not joined with a device takes the first scheme's devices.
             if (_devices.Count == 0) Pair(Keyboard.current);
             s_all.Add(this);

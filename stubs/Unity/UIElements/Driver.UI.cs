@@ -1,6 +1,5 @@
 // Stand-in driver part for UI Toolkit (UnityEngine.Driver is not a Unity API): loads UXML views, clicks and sets
 // elements by name (clicks also reach uGUI buttons, sets TMP input fields, by object name), sends navigation events to the focused element and reads the visible UI text.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -56,11 +55,10 @@ namespace UnityEngine
             return sb.ToString();
         }
 
-        /// <summary>Sends NavigationMoveEvent ("up", "down", "left", "right", "next", "previous") to the focused element;
-        /// unless a handler stopped it, focus moves to the next/previous focusable element in tree order.</summary>
-        public static void Navigate(string direction)
+        /// <summary>Sends NavigationMoveEvent to the focused element; unless a handler stopped it, focus moves to the
+        /// next/previous focusable element in tree order.</summary>
+        public static void Navigate(NavigationMoveEvent.Direction dir)
         {
-            var dir = Enum.Parse<NavigationMoveEvent.Direction>(direction, true);
             var evt = new NavigationMoveEvent { direction = dir };
             var current = Focused;
             EventDispatcher.Send(current ?? RuntimePanel.Instance.visualTree, evt);
@@ -71,13 +69,13 @@ namespace UnityEngine
             if (index >= 0 && index < all.Count) all[index].Focus();
         }
 
-        /// <summary>Sends NavigationSubmitEvent to the focused element; unless stopped, a Button clicks and a Toggle flips.</summary>
+        /// <summary>Sends NavigationSubmitEvent to the focused element; unless stopped, a shown Button clicks and a Toggle flips.</summary>
         public static void Submit()
         {
             var current = Focused;
             var evt = new NavigationSubmitEvent();
             EventDispatcher.Send(current ?? RuntimePanel.Instance.visualTree, evt);
-            if (evt.isPropagationStopped || current == null || !current.enabledInHierarchy) return;
+            if (evt.isPropagationStopped || current == null || !current.canGrabFocus) return;   // a hidden focused button clicks no more
             if (current is Button b) { b.RaiseClicked(); EventDispatcher.Send(b, new ClickEvent()); }
             else if (current is Toggle t) t.value = !t.value;
         }

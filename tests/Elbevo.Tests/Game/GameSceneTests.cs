@@ -217,7 +217,7 @@ namespace Elbevo.Tests.Game
             Click("pauseSettingsButton");
             Click("closePauseSettingsButton");
             Click("leaveGameButton");
-            Driver.Submit();
+            Key("<Keyboard>/enter");                                        // the dialog's focused Leave
             Run(0.5f);
             InMenu();
             AssertNoException();

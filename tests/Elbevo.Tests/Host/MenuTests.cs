@@ -224,6 +224,22 @@ namespace Elbevo.Tests.Host
         }
 
         [Fact]
+        public void KeysAndGamepadDriveTheMenu()
+        {
+            StartToMenu();                              // focus on the Play panel's Host game
+            Key("<Gamepad>/dpad/up", 0.95f);            // a move at once, then every 0.1 s after 0.5 s: six
+            Key("<Gamepad>/buttonSouth", 0.1f);
+            Run(3f);
+            Shows("No replays recorded yet.");
+
+            Click("exitButton");
+            Shows("Are you sure you want to exit?");
+            Key("<Keyboard>/escape");
+            Assert.DoesNotContain("Are you sure you want to exit?", Text);
+            Assert.False(Driver.QuitRequested);
+        }
+
+        [Fact]
         public void Online_PurchaseAsksAndShowsTheServersRefusal_AndASecondStartKeepsTheSavedLoadout()
         {
             var steamDir = Directory.CreateTempSubdirectory("elbevo-menu-steam").FullName;
