@@ -98,7 +98,12 @@ namespace Elbevo.Server
             _net.Register<NotifyIsReadyMessage>(MessageType.NotifyIsReady, OnReady);
             _net.Register<ReplicateData>(MessageType.Replicate, OnInput);
 
-            Port = _net.Listen(address, port, key => _phase == Phase.Waiting && _humans.Any(h => h.Ticket == key && h.Connection < 0));
+            Port = _net.Listen(address, port, key =>
+            {
+                if (_phase == Phase.Waiting && _humans.Any(h => h.Ticket == key && h.Connection < 0)) return true;
+                Log($"refused a connection (join ticket '{key}')");
+                return false;
+            });
             if (Port == 0)
             {
                 _net.Disconnect();
