@@ -88,17 +88,21 @@ namespace UnityEngine
         // A uGUI button (UnityEngine.UI.Button) on an active object of this name: its onClick fires.
         private static bool ClickUguiButton(string name)
         {
-            var button = Object.FindObjectsByType<UI.Button>(FindObjectsSortMode.None).FirstOrDefault(b => b.name == name && b.isActiveAndEnabled);
+            var button = ActiveNamed<UI.Button>(name);
             button?.onClick.Invoke();
             return button != null;
         }
 
         private static bool SetInputField(string name, string value)
         {
-            var field = Object.FindObjectsByType<TMPro.TMP_InputField>(FindObjectsSortMode.None).FirstOrDefault(f => f.name == name && f.isActiveAndEnabled);
+            var field = ActiveNamed<TMPro.TMP_InputField>(name);
             if (field != null) field.text = value;
             return field != null;
         }
+
+        // A uGUI/TMP component on an active object of this name.
+        private static T ActiveNamed<T>(string name) where T : Behaviour =>
+            Object.FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault(c => c.name == name && c.isActiveAndEnabled);
 
         private static IEnumerable<VisualElement> Texted(string text)
         {
