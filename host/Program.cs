@@ -74,7 +74,8 @@ namespace Elbevo.Host
         static long Run(string line)
         {
             // click takes the rest of the line (a text with spaces: "click Start tutorial"), set the rest as the value.
-            var parts = line.Trim().Split(' ', line.Trim().StartsWith("click ") ? 2 : 3, StringSplitOptions.RemoveEmptyEntries);
+            var text = line.Trim();
+            var parts = text.Split(' ', text.StartsWith("click ") ? 2 : 3, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 0) return 0;
             try
             {
