@@ -1099,6 +1099,19 @@ namespace Elbevo.Game
                 }
             }
 
+            if (!idleController)
+            {
+                for (var i = 0; i < _calmBones.Count; i++)
+                {
+                    _calmBones[i].localRotation = _calmRest[i];
+                }
+
+                if (_hips)
+                {
+                    _hips.localPosition = _hipsRest;
+                }
+            }
+
             // Gait runs after the calm blend, so the hip offset and turn are not faded back out.
             ApplyGait();
 
