@@ -76,10 +76,10 @@ namespace Elbevo.Game.Gameplay
                 animator.SetFloat(steering < 0 ? s_speedRight : s_speedLeft, 1);
 
                 leftChainAnimator.SetFloat(s_speed, 1);
-                leftChainAnimator.SetFloat(s_multiplier, steering < 0 ? 1 : -1);
+                leftChainAnimator.SetFloat(s_multiplier, steering < 0 ? -1 : 1);
 
                 rightChainAnimator.SetFloat(s_speed, 1);
-                rightChainAnimator.SetFloat(s_multiplier, steering < 0 ? -1 : 1);
+                rightChainAnimator.SetFloat(s_multiplier, steering < 0 ? 1 : -1);
             }
             else
             {
