@@ -24,6 +24,9 @@ namespace Elbevo.Game.Utils
         void Awake()
         {
             _parentTransform = transform.parent;
+            // Smoothing switched on in the inspector runs from the start.
+            if (smoothRotation)
+                SetSmoothRotation(true);
         }
 
         public void SetSmoothRotation(bool value)
@@ -34,14 +37,23 @@ namespace Elbevo.Game.Utils
             {
                 _lastParentRotation = _parentTransform.rotation;
             }
+            else
+            {
+                // Without smoothing the child follows its parent fully again.
+                _visualRotationOffset = Quaternion.identity;
+                transform.localRotation = _visualRotationOffset;
+            }
         }
 
         public bool IsSmoothingRotation => _isSmoothingRotation;
 
         void Update()
         {
+            if (!_isSmoothingRotation)
+                return;
+
             Vector3 positionDelta = _parentTransform.position - _lastParentPosition;
-            Quaternion deltaRotation = _parentTransform.rotation * Quaternion.Inverse(_lastParentRotation);
+            Quaternion deltaRotation = Quaternion.Inverse(_lastParentRotation) * _parentTransform.rotation;
 
             if (positionDelta.magnitude > teleportThreshold)
             {
