@@ -260,7 +260,7 @@ namespace Elbevo.Game
                     break;
 
                 case Mode.Approach:
-                    if (!IsAlive (wisp.Victim))
+                    if (!IsAlive (wisp.Victim) || now >= wisp.ModeUntil)
                     {
                         wisp.Mode = Mode.Wander;
                         break;
