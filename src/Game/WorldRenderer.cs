@@ -208,6 +208,13 @@ public class WorldRenderer : MonoBehaviour
         // _mapLoadOperation so that progress is then reported through MapVisualsReady.
         operation.completed += _ =>
         {
+            // Wurde die Kulisse waehrend des Ladens abgebaut, wird die Szene wieder entladen.
+            if (_mapLoadOperation != operation)
+            {
+                var stale = UnityEngine.SceneManagement.SceneManager.GetSceneByPath(path);
+                if (stale.isLoaded) UnityEngine.SceneManagement.SceneManager.UnloadSceneAsync(stale);
+                return;
+            }
             try { ApplyThemeFrom(path); }
             finally { MapVisualsReady = true; _mapLoadOperation = null; }
         };
@@ -523,6 +530,9 @@ public class WorldRenderer : MonoBehaviour
         RestorePostProcessing();
         if (edgeWall) edgeWall.Clear();
         HomeFieldRings.Clear();
+
+        // Eine noch ladende Kulisse wird nach dem Laden entladen statt aufgebaut.
+        _mapLoadOperation = null;
 
         // Nur die selbst geladene Szene entladen -- eine schon vorhandene bleibt.
         if (string.IsNullOrEmpty(_loadedMapScenePath)) return;
