@@ -25,7 +25,8 @@ namespace Elbevo.Services
             // levels, 7 becomes 3.
             get => Mathf.Clamp(PlayerPrefs.GetInt(QualityKey, QualitySettings.GetQualityLevel()), 0, QualitySettings.names.Length - 1);
             // Render scale is applied again because a quality level can bring its own URP asset.
-            set { PlayerPrefs.SetInt(QualityKey, value); QualitySettings.SetQualityLevel(value, applyExpensiveChanges: true); ApplyRenderScale(RenderScale); }
+            // A saved vSync is applied again because a quality level can bring its own vSync count.
+            set { PlayerPrefs.SetInt(QualityKey, value); QualitySettings.SetQualityLevel(value, applyExpensiveChanges: true); if (PlayerPrefs.HasKey(VSyncKey)) QualitySettings.vSyncCount = VSync ? 1 : 0; ApplyRenderScale(RenderScale); }
         }
 
         public static bool Fullscreen
