@@ -45,6 +45,7 @@ namespace Elbevo.Services.Implementations
 
             _mode = mode;
             _search = new CancellationTokenSource();
+            var token = _search.Token;
 
             try
             {
@@ -60,7 +61,7 @@ namespace Elbevo.Services.Implementations
 
             // Not awaited. From here on, errors reach listeners through OnFailed and are never
             // thrown to the caller of StartAsync.
-            _ = SearchLoop(_search.Token);
+            _ = SearchLoop(token);
         }
 
         public async Task CancelAsync()

@@ -101,6 +101,12 @@ namespace Elbevo.Tests.Online
             Assert.All(progress, p => Assert.False(p.Found));
             Assert.False(flow.IsSearching);
             Assert.Equal("None", Pump(queue.GetStatus()).State);
+
+            // A cancel while the enqueue request is still out ends the search without an error.
+            var enqueueing = flow.StartAsync(MatchmakingMode.Ranked1v1);
+            Pump(flow.CancelAsync());
+            Pump(enqueueing);
+            Assert.False(flow.IsSearching);
         }
 
         [Fact]
