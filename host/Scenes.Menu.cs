@@ -58,7 +58,7 @@ namespace Elbevo.Host
                 .Select((s, i) => new MenuCameraDirector.MenuCameraStop { station = s, splinePosition = i }).ToList();
             var stands = new[] { MenuStation.Splash, MenuStation.Main, MenuStation.Play, MenuStation.Shop, MenuStation.Loadout,
                     MenuStation.LoadoutCharacter, MenuStation.LoadoutBase }
-                .Select(s => new MenuElbeVotand.StationStand { station = s, stand = Child("Stand " + s, stage.transform) }).ToList();
+                .Select(s => new MenuHellmetStand.StationStand { station = s, stand = Child("Stand " + s, stage.transform) }).ToList();
             var hellmetPrefab = Hellmet(Driver.NewPrefab("Hellmet"));
             var figure = Hellmet(Child("LoadoutSlot", stage.transform).gameObject);
 
@@ -69,10 +69,10 @@ namespace Elbevo.Host
             var director = Set(Set(stage.AddComponent<MenuCameraDirector>(), "menuCamera", camera), "stops", stops);
             var fade = Set(stage.AddComponent<MenuStageFade>(), "uiDocument", document);
             var flow = Set(Set(Set(stage.AddComponent<MenuCameraFlow>(), "director", director), "stageFade", fade), "uiDocument", document);
-            var votand = Set(Set(Set(stage.AddComponent<MenuElbeVotand>(), "director", director), "hellmet", figure.transform), "stands", stands);
+            var hellmetStand = Set(Set(Set(stage.AddComponent<MenuHellmetStand>(), "director", director), "hellmet", figure.transform), "stands", stands);
             var diorama = Set(Set(Set(Set(Child("BaseDiorama", stage.transform).gameObject.AddComponent<MenuBaseDiorama>(),
                 "platform", Part("Platform", LoadoutSlot.Platform, stage.transform)), "house", Part("House", LoadoutSlot.House, stage.transform)),
-                "stand", stands.Last().stand), "elbeVotand", votand);
+                "stand", stands.Last().stand), "hellmetStand", hellmetStand);
             var lineup = Set(Child("LobbyLineup", stage.transform).gameObject.AddComponent<MenuLobbyLineup>(), "hullPrefab", hellmetPrefab);
             Child("IdleCreature", stage.transform).gameObject.AddComponent<MenuIdleCreature>();
             stage.AddComponent<MenuAtmosphere>();

@@ -124,7 +124,7 @@ namespace Elbevo.Game
             if (baseState._activeHellmetIndex != -1)
             {
                 byte hellmetId = baseState._hellmetIds[baseState._activeHellmetIndex];
-                ElbeVotate hellmet = default;
+                HellmetState hellmet = default;
                 world.GetHellmetById(hellmetId, ref hellmet);
 
                 look = GetLook(world, hellmet, cam);
@@ -196,7 +196,7 @@ namespace Elbevo.Game
         /// Mouse aims toward the cursor's point on a plane. Pad aims with the right stick turned by
         /// the camera yaw. Both return zero for no aim.
         /// </summary>
-        private System.Numerics.Vector2 GetLook(Core.ECS.Entities.World world, ElbeVotate hellmet, Camera cam)
+        private System.Numerics.Vector2 GetLook(Core.ECS.Entities.World world, HellmetState hellmet, Camera cam)
         {
             bool isMouse = _input.currentControlScheme == "Keyboard&Mouse";
             

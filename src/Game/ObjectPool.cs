@@ -48,7 +48,7 @@ namespace Elbevo.Game
 
         #endregion
 
-        public ObjectPool<HellmetController, ElbeVotate> HellmetPool { get; set; } = new();
+        public ObjectPool<HellmetController, HellmetState> HellmetPool { get; set; } = new();
         public ObjectPool<Gameplay.BoxScript, BoxState> BoxPool { get; set; } = new();
         public ObjectPool<Gameplay.BaseManager, BaseState> BasePool { get; set; } = new();
         public ObjectPool<Gameplay.Item, ItemState> ItemPool { get; set; } = new();

@@ -276,7 +276,7 @@ namespace Elbevo.Networking
             if (shownBase._activeHellmetIndex != -1)
             {
                 var activeHellmetId = shownBase._hellmetIds[shownBase._activeHellmetIndex];
-                ElbeVotate activeHellmet = default;
+                HellmetState activeHellmet = default;
                 state.GetHellmetById(activeHellmetId, ref activeHellmet);
                 ingameHud.SetAmmo(activeHellmet._ammo);
                 ingameHud.SetHealth(activeHellmet._health);
@@ -284,13 +284,12 @@ namespace Elbevo.Networking
                 // Kamera folgt dem gezeigten Helden, auch im Fahrzeug.
                 CameraManager.Instance.SetObservingHellmet(activeHellmetId, activeHellmet._vehicleId != 0);
 
-                const int ElbeVolotCount = 4;
-                var hellmetHealths = new int?[ElbeVolotCount];
-                var weaponTypes = new WeaponType[ElbeVolotCount];
-                var isSuperElbevo = new bool[ElbeVolotCount];
+                var hellmetHealths = new int?[BaseState.MaxHellmets];
+                var weaponTypes = new WeaponType[BaseState.MaxHellmets];
+                var isSuperElbevo = new bool[BaseState.MaxHellmets];
                 for (var i = 0; i < shownBase._hellmetIds.Length; i++)
                 {
-                    ElbeVotate hellmet = default;
+                    HellmetState hellmet = default;
                     var id = shownBase._hellmetIds[i];
                     if (state.GetHellmetById(id, ref hellmet) != -1)
                     {
@@ -310,7 +309,7 @@ namespace Elbevo.Networking
             {
                 CameraManager.Instance.SetObservingHellmet(null);
                 _minimapCenter = new System.Numerics.Vector3(playerBase._baseHousePosition._x, 0, playerBase._baseHousePosition._y);
-                ingameHud.SetState(new int?[4], -1);
+                ingameHud.SetState(new int?[BaseState.MaxHellmets], -1);
             }
 
             UpdateCrosshair(state, playerBase, shownBase);
@@ -366,7 +365,7 @@ namespace Elbevo.Networking
             }
 
             var activeHellmetId = playerBase._hellmetIds[playerBase._activeHellmetIndex];
-            ElbeVotate activeHellmet = default;
+            HellmetState activeHellmet = default;
             if (state.GetHellmetById(activeHellmetId, ref activeHellmet) == -1
                 || activeHellmet._vehicleId != 0)
             {

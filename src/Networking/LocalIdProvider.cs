@@ -52,7 +52,7 @@ namespace Elbevo.Networking
 						world.ReturnFreeId(id);
 					}
 				}
-				else if (obj is ElbeVopawnEvent elbeVopawn)
+				else if (obj is HellmetSpawnEvent hellmetSpawn)
 				{
 					byte id = world.GetFreeId();
 					if (id == 0)
@@ -60,7 +60,7 @@ namespace Elbevo.Networking
 						continue;
 					}
 
-					if (!world.SpawnHellmet(id, elbeVopawn.PlayerId, elbeVopawn.Position, elbeVopawn.IsSuperHellmet, elbeVopawn.IsRespawn))
+					if (!world.SpawnHellmet(id, hellmetSpawn.PlayerId, hellmetSpawn.Position, hellmetSpawn.IsSuperHellmet, hellmetSpawn.IsRespawn))
 					{
 						world.ReturnFreeId(id);
 					}

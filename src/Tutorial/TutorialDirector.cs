@@ -116,7 +116,7 @@ namespace Elbevo.Tutorial
             world.GetBaseById(PlayerBaseId, ref playerBase);
             BaseState targetBase = default;
             world.GetBaseById(TargetBaseId, ref targetBase);
-            bool hasHellmet = TryGetActiveHellmet(world, playerBase, out ElbeVotate hellmet);
+            bool hasHellmet = TryGetActiveHellmet(world, playerBase, out HellmetState hellmet);
 
             if (_step < 0)
                 Enter(Step.Move);
@@ -200,7 +200,7 @@ namespace Elbevo.Tutorial
         /// <summary>
         /// Finish never completes here; only Complete moves it to Done.
         /// </summary>
-        private bool IsDone(World world, BaseState playerBase, BaseState targetBase, bool hasHellmet, ElbeVotate hellmet)
+        private bool IsDone(World world, BaseState playerBase, BaseState targetBase, bool hasHellmet, HellmetState hellmet)
         {
             switch (_step)
             {
@@ -230,7 +230,7 @@ namespace Elbevo.Tutorial
             }
         }
 
-        private Vector3? MarkerPosition(World world, BaseState playerBase, BaseState targetBase, bool hasHellmet, ElbeVotate hellmet)
+        private Vector3? MarkerPosition(World world, BaseState playerBase, BaseState targetBase, bool hasHellmet, HellmetState hellmet)
         {
             // Without an active hellmet, distances are measured from the platform. A null result
             // hides the marker.
@@ -252,7 +252,7 @@ namespace Elbevo.Tutorial
                 case Step.Switch: return OtherHellmet(world, playerBase, hasHellmet ? hellmet._id : (byte)0, out Vector3 other) ? other + Vector3.up * 2.4f : null;
                 case Step.Target:
                 case Step.Finish:
-                    return TryGetActiveHellmet(world, targetBase, out ElbeVotate enemy) ? enemy._position.FromVec3() + Vector3.up * 2.4f : null;
+                    return TryGetActiveHellmet(world, targetBase, out HellmetState enemy) ? enemy._position.FromVec3() + Vector3.up * 2.4f : null;
                 case Step.House:
                     // The house's 2D _y is world Z. Height is the map height plus 3.2.
                     var house = new Vector3(targetBase._baseHousePosition._x, 0f, targetBase._baseHousePosition._y);
@@ -307,7 +307,7 @@ namespace Elbevo.Tutorial
         private static bool OtherHellmet(World world, BaseState playerBase, byte activeId, out Vector3 position)
         {
             // Returns the first other hellmet in list order.
-            ElbeVotate state = default;
+            HellmetState state = default;
             for (int i = 0; i < playerBase._hellmetCount; i++)
             {
                 byte id = playerBase._hellmetIds[i];
@@ -326,7 +326,7 @@ namespace Elbevo.Tutorial
         /// </summary>
         private static byte FindUnarmedHellmet(World world, BaseState playerBase, byte activeId, out Vector3 position)
         {
-            ElbeVotate state = default;
+            HellmetState state = default;
             for (int i = 0; i < playerBase._hellmetCount; i++)
                 if (playerBase._hellmetIds[i] != activeId && world.GetHellmetById(playerBase._hellmetIds[i], ref state) != -1 && state._weaponType == WeaponType.None)
                 {
@@ -337,7 +337,7 @@ namespace Elbevo.Tutorial
             return 0;
         }
 
-        private static bool HasWeapon(bool hasHellmet, ElbeVotate hellmet) => hasHellmet && hellmet._weaponType != WeaponType.None;
+        private static bool HasWeapon(bool hasHellmet, HellmetState hellmet) => hasHellmet && hellmet._weaponType != WeaponType.None;
 
         /// <summary>
         /// Any filled slot counts, whether or not it belongs to the current order.
@@ -350,7 +350,7 @@ namespace Elbevo.Tutorial
             return false;
         }
 
-        private static bool TryGetActiveHellmet(World world, BaseState playerBase, out ElbeVotate hellmet)
+        private static bool TryGetActiveHellmet(World world, BaseState playerBase, out HellmetState hellmet)
         {
             hellmet = default;
             // An index below 0 means the base has no active hellmet.

@@ -15,7 +15,7 @@ namespace Elbevo.Core.ECS
         private const int BoxesPerSpawner = 5;
         private const float PickupRange = 1.1f;
 
-        private static void PickUpBox(World world, ref ElbeVotate h)
+        private static void PickUpBox(World world, ref HellmetState h)
         {
             int index = World.IndexOf(world._boxes, world._boxCount, h._boxInRangeId);
             if (index < 0) return;
@@ -29,7 +29,7 @@ namespace Elbevo.Core.ECS
         }
 
         /// <summary>The throw of BoxThrowPreview: from the carry point, own horizontal velocity + 7 forward + 8 up.</summary>
-        private static void ThrowBox(World world, ref ElbeVotate h)
+        private static void ThrowBox(World world, ref HellmetState h)
         {
             int index = World.IndexOf(world._boxes, world._boxCount, h._carryingBoxId);
             h._carryingBoxId = 0;
@@ -165,7 +165,7 @@ namespace Elbevo.Core.ECS
         /// Destroy near the own platform with a finished order cashes it in (boxes gone, reward, order back to
         /// None); otherwise it smashes the box in range.
         /// </summary>
-        private void DestroyOrCashIn(World world, ref ElbeVotate h)
+        private void DestroyOrCashIn(World world, ref HellmetState h)
         {
             ref var b = ref world._bases[h._baseId - 1];
             var surface = new Vector3(b._constructionSurface._x, h._position.Y, b._constructionSurface._y);
@@ -193,7 +193,7 @@ namespace Elbevo.Core.ECS
                     break;
                 case BoxRewardKind.Hellmet:
                     if (b._hellmetCount < world._maxElbevoPerPlayer)
-                        world._spawnEvents.Add(new ElbeVopawnEvent
+                        world._spawnEvents.Add(new HellmetSpawnEvent
                         {
                             PlayerId = b._id, Position = world.HellmetSpawnPosition(baseIndex, b._hellmetCount),
                             IsSuperHellmet = reward.IsSuperHellmet,
@@ -273,7 +273,7 @@ namespace Elbevo.Core.ECS
         }
 
         /// <summary>Applies the item; false when it would do nothing (ammo without a weapon, health when full).</summary>
-        private static bool TakeItem(ref ElbeVotate h, ItemType item)
+        private static bool TakeItem(ref HellmetState h, ItemType item)
         {
             var weapon = WeaponOf(item);
             if (weapon != WeaponType.None)

@@ -34,7 +34,7 @@ namespace Elbevo.Core.ECS
 
         internal static float WeaponRange(WeaponType type) => Weapon(type).range;
 
-        private void Fire(World world, ref ElbeVotate h)
+        private void Fire(World world, ref HellmetState h)
         {
             var w = Weapon(h._weaponType);
             if (h._cooldownTicks > 0 || !TracersLeft(world, w.pellets)) return;
@@ -78,7 +78,7 @@ namespace Elbevo.Core.ECS
             return used + pellets <= MaxPelletsPerTick;
         }
 
-        private static void Launch(World world, in ElbeVotate h, Vector3 from, Vector3 velocity, ProjectileType type)
+        private static void Launch(World world, in HellmetState h, Vector3 from, Vector3 velocity, ProjectileType type)
         {
             world._spawnEvents.Add(new ProjectileSpawnEvent
             {
@@ -86,7 +86,7 @@ namespace Elbevo.Core.ECS
             });
         }
 
-        private void Melee(World world, in ElbeVotate h, int damage, Vector3 forward)
+        private void Melee(World world, in HellmetState h, int damage, Vector3 forward)
         {
             var reach = h._position + forward * 1.2f;
             for (int i = 0; i < world._hellmetCount; i++)
@@ -232,7 +232,7 @@ namespace Elbevo.Core.ECS
         private void DamageVehicle(World world, int index, int damage, byte attackerBase)
         {
             ref var v = ref world._vehicles[index];
-            var driver = new ElbeVotate();
+            var driver = new HellmetState();
             byte side = world.GetHellmetById(v._hellmetId, ref driver) >= 0 ? driver._baseId : (byte)0;
             if (v._health <= 0 || !MayHurt(world, attackerBase, side)) return;
             v._health = (short)Math.Max(0, v._health - damage);
@@ -319,7 +319,7 @@ namespace Elbevo.Core.ECS
 
         // ---- vehicles ----
 
-        private static void EnterVehicle(World world, ref ElbeVotate h)
+        private static void EnterVehicle(World world, ref HellmetState h)
         {
             for (int i = 0; i < world._vehicleCount; i++)
             {
@@ -333,7 +333,7 @@ namespace Elbevo.Core.ECS
         }
 
         /// <summary>Throttle and steering from the raw stick, turret from vehicleTop or the aim, Action leaves.</summary>
-        private void ControlVehicle(World world, ref ElbeVotate h, Intent intent)
+        private void ControlVehicle(World world, ref HellmetState h, Intent intent)
         {
             int index = World.IndexOf(world._vehicles, world._vehicleCount, h._vehicleId);
             if (index < 0) { h._vehicleId = 0; return; }
@@ -381,7 +381,7 @@ namespace Elbevo.Core.ECS
             {
                 var v = world._vehicles[i];
                 if (v._hellmetId == 0 || MathF.Abs(v._throttle) < 0.1f) continue;
-                var driver = new ElbeVotate();
+                var driver = new HellmetState();
                 if (world.GetHellmetById(v._hellmetId, ref driver) < 0) continue;
                 for (int h = 0; h < world._hellmetCount; h++)
                 {

@@ -51,7 +51,7 @@ namespace Elbevo.Core.ECS
             if (!world._spectator && world.GetBaseById(localPlayerId, ref local) && !world.IsBot(localPlayerId) && local._activeHellmetIndex >= 0)
             {
                 activeId = local._hellmetIds[local._activeHellmetIndex];
-                ElbeVotate active = default;
+                HellmetState active = default;
                 ApplyIntent(world, world.GetHellmetById(activeId, ref active), input, true);
             }
 
@@ -68,7 +68,7 @@ namespace Elbevo.Core.ECS
         }
 
         /// <summary>Bot bases drive all their hellmets; a player's base only the ones not under control.</summary>
-        private static bool IsAiDriven(World world, in ElbeVotate h)
+        private static bool IsAiDriven(World world, in HellmetState h)
         {
             if (world.IsBot(h._baseId)) return true;
             ref var owner = ref world._bases[h._baseId - 1];
@@ -181,10 +181,10 @@ namespace Elbevo.Core.ECS
             if (intent._action && h._carryingBoxId == 0) EnterVehicle(world, ref h);
         }
 
-        private static bool IsGrounded(World world, in ElbeVotate h) =>
+        private static bool IsGrounded(World world, in HellmetState h) =>
             h._position.Y <= world.GetMapHeight(h._position.X, h._position.Z) + 0.05f;
 
-        private void MoveHellmet(World world, ref ElbeVotate h)
+        private void MoveHellmet(World world, ref HellmetState h)
         {
             if (h._vehicleId != 0)
             {
@@ -225,7 +225,7 @@ namespace Elbevo.Core.ECS
         private static Vector3 Flat(Vector3 v) => new Vector3(v.X, 0f, v.Z);
 
         /// <summary>Release point of a throw: 1.5 above the feet, one unit ahead (as BoxThrowPreview).</summary>
-        private static Vector3 CarryPosition(in ElbeVotate h) => h._position + Vector3.UnitY * 1.5f + Forward(h._yaw);
+        private static Vector3 CarryPosition(in HellmetState h) => h._position + Vector3.UnitY * 1.5f + Forward(h._yaw);
 
         // ---- bases and the match end ----
 
@@ -244,7 +244,7 @@ namespace Elbevo.Core.ECS
                 if (--b._respawnTicks > 0) continue;
                 b._respawnTicks = 0;
                 b._respawnsLeft--;
-                world._spawnEvents.Add(new ElbeVopawnEvent
+                world._spawnEvents.Add(new HellmetSpawnEvent
                     { PlayerId = b._id, Position = world.HellmetSpawnPosition(i, 0), IsRespawn = true });
             }
         }

@@ -77,7 +77,7 @@ namespace Elbevo.Game.Gameplay
 
         // Zeigt die vorhergesagte Flugkurve als Punkte und die Landestelle als Markierung. Ohne
         // Landung in der Prognose bleibt die Markierung aus, bei einem Aufprall ist sie ausgegraut.
-        public void Show(World world, ElbeVotate? hellmet, Vector3 feet, Color color, Camera camera,
+        public void Show(World world, HellmetState? hellmet, Vector3 feet, Color color, Camera camera,
             float tickSeconds)
         {
             // Nothing is shown unless the hellmet carries a box.
@@ -150,7 +150,7 @@ namespace Elbevo.Game.Gameplay
         }
 
         // Rueckgabe: Anzahl der Prognose-Punkte in _path. Mit Landung: landing ist die Zellmitte am Boden.
-        private static int Predict(World world, in ElbeVotate hellmet, Vector3 feet, float dt, Vector3[] path,
+        private static int Predict(World world, in HellmetState hellmet, Vector3 feet, float dt, Vector3[] path,
             out Vector3? landing, out bool bounces)
         {
             landing = null;

@@ -1,5 +1,6 @@
 using Elbevo.Game.Gameplay;
 using UnityEngine;
+using UnityEngine.Serialization;
 
 namespace Elbevo.UI.MenuCamera
 {
@@ -17,7 +18,7 @@ namespace Elbevo.UI.MenuCamera
                  "der Plattform gehoben.")]
         [SerializeField] private Transform stand;
 
-        [SerializeField] private MenuElbeVotand elbeVotand;
+        [FormerlySerializedAs("elbeVotand")] [SerializeField] private MenuHellmetStand hellmetStand;
 
         [Tooltip("So weit sinken die Fuesse in die Plattform ein -- die Oberkante der Bounds liegt an " +
                  "Kanten und Zierteilen hoeher als die Trittflaeche.")]
@@ -71,7 +72,7 @@ namespace Elbevo.UI.MenuCamera
             stand.position = position;
 
             // Runs after the stand moved, so the hellmet stand works from the new position.
-            if (elbeVotand) elbeVotand.Refresh();
+            if (hellmetStand) hellmetStand.Refresh();
         }
     }
 }

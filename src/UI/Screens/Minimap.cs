@@ -22,7 +22,7 @@ namespace Elbevo.UI.Screens
         /// </summary>
         private const float PixelsPerUnit = 3.5f;
 
-        private const float ElbeVoize = 7f;
+        private const float HellmetSize = 7f;
         private const float BoxSize = 4f;
         private const float ItemSize = 5f;
         private const float VehicleSize = 8f;
@@ -191,9 +191,9 @@ namespace Elbevo.UI.Screens
 
             for (int hellmetIndex = 0; hellmetIndex < world._hellmetCount; hellmetIndex++)
             {
-                ElbeVotate item = world._elbevo[hellmetIndex];
+                HellmetState item = world._elbevo[hellmetIndex];
                 if (item._health == 0) continue;
-                Place(item._position.X, item._position.Z, ElbeVoize, TeamColor(item._baseId), square: false);
+                Place(item._position.X, item._position.Z, HellmetSize, TeamColor(item._baseId), square: false);
             }
 
             // Ueberzaehlige Markierungen vom letzten Frame ausblenden.

@@ -411,12 +411,12 @@ namespace Elbevo.Tests.Game
             return b;
         }
 
-        public static ElbeVotate Me() => Active(1);
+        public static HellmetState Me() => Active(1);
 
-        private static ElbeVotate Active(byte baseId)
+        private static HellmetState Active(byte baseId)
         {
             var b = Base(baseId);
-            ElbeVotate h = default;
+            HellmetState h = default;
             if (b._activeHellmetIndex >= 0) World().GetHellmetById(b._hellmetIds[b._activeHellmetIndex], ref h);
             return h;
         }
@@ -443,7 +443,7 @@ namespace Elbevo.Tests.Game
             var b = Base(1);
             for (int i = 0; i < b._hellmetCount; i++)
             {
-                ElbeVotate h = default;
+                HellmetState h = default;
                 if (w.GetHellmetById(b._hellmetIds[i], ref h) >= 0 && h._weaponType == WeaponType.None) return false;
             }
             return true;

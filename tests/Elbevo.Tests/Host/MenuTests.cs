@@ -29,7 +29,7 @@ namespace Elbevo.Tests.Host
 
         private static void RunUntil(string text) => HostRun.RunUntil(text, seconds: 10);
 
-        private static Transform StageChild(string name) => Find<MenuElbeVotand>().transform.Cast<Transform>().First(t => t.name == name);
+        private static Transform StageChild(string name) => Find<MenuHellmetStand>().transform.Cast<Transform>().First(t => t.name == name);
 
         private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindFirstObjectByType<T>();
 

@@ -61,7 +61,7 @@ namespace Elbevo.Core.ECS.Ai
             return AttackSomething(world, ref h, intent);
         }
 
-        private static Intent Build(World world, ref ElbeVotate h, Intent intent, bool botBase)
+        private static Intent Build(World world, ref HellmetState h, Intent intent, bool botBase)
         {
             ref var ai = ref h._hellmetAi;
             int baseIndex = h._baseId - 1;
@@ -119,7 +119,7 @@ namespace Elbevo.Core.ECS.Ai
         /// <summary>A weapon while a squad member lacks one, then more hellmets, then explosives.</summary>
         private static BoxBuildType ChooseOrder(World world, in BaseState own)
         {
-            var h = new ElbeVotate();
+            var h = new HellmetState();
             for (int i = 0; i < own._hellmetCount; i++)
                 if (world.GetHellmetById(own._hellmetIds[i], ref h) >= 0 && h._weaponType == WeaponType.None)
                     return BoxBuildType.High_Damage;
@@ -127,7 +127,7 @@ namespace Elbevo.Core.ECS.Ai
         }
 
         /// <summary>Enemy towers nearby first, then the nearest standing enemy house, then any enemy hellmet.</summary>
-        private static Intent AttackSomething(World world, ref ElbeVotate h, Intent intent)
+        private static Intent AttackSomething(World world, ref HellmetState h, Intent intent)
         {
             var pos = Flat(h._position);
             float best = 16f;
@@ -160,7 +160,7 @@ namespace Elbevo.Core.ECS.Ai
         }
 
         /// <summary>Faces the target and fires in range; melee and distant targets are approached.</summary>
-        private static Intent Attack(World world, ref ElbeVotate h, Intent intent, Vector2 target, float radius)
+        private static Intent Attack(World world, ref HellmetState h, Intent intent, Vector2 target, float radius)
         {
             var pos = Flat(h._position);
             float range = Simulation.WeaponRange(h._weaponType);
@@ -172,7 +172,7 @@ namespace Elbevo.Core.ECS.Ai
         }
 
         /// <summary>Walks along the AI map (re-planned every few ticks) and jumps at steps.</summary>
-        private static Intent MoveTo(World world, ref ElbeVotate h, Intent intent, Vector2 goal, float stop)
+        private static Intent MoveTo(World world, ref HellmetState h, Intent intent, Vector2 goal, float stop)
         {
             ref var ai = ref h._hellmetAi;
             var pos = Flat(h._position);
@@ -193,7 +193,7 @@ namespace Elbevo.Core.ECS.Ai
             return intent;
         }
 
-        private static bool WillLandOnPlatform(World world, in ElbeVotate h, float yaw, int baseIndex)
+        private static bool WillLandOnPlatform(World world, in HellmetState h, float yaw, int baseIndex)
         {
             var forward = new Vector3(MathF.Sin(yaw), 0f, MathF.Cos(yaw));
             var position = h._position + Vector3.UnitY * 1.5f + forward;
@@ -204,7 +204,7 @@ namespace Elbevo.Core.ECS.Ai
             return false;
         }
 
-        private static int NearestEnemy(World world, in ElbeVotate h, float range)
+        private static int NearestEnemy(World world, in HellmetState h, float range)
         {
             int found = -1;
             float best = range;
@@ -218,7 +218,7 @@ namespace Elbevo.Core.ECS.Ai
             return found;
         }
 
-        private static bool NearestWeaponItem(World world, in ElbeVotate h, float range, out Vector2 at)
+        private static bool NearestWeaponItem(World world, in HellmetState h, float range, out Vector2 at)
         {
             at = default;
             float best = range;

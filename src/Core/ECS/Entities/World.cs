@@ -46,7 +46,7 @@ namespace Elbevo.Core.ECS.Entities
 
         public BaseState[] _bases;
         public int _baseCount;
-        public ElbeVotate[] _elbevo;
+        public HellmetState[] _elbevo;
         public int _hellmetCount;
         public BoxState[] _boxes;
         public int _boxCount;
@@ -112,7 +112,7 @@ namespace Elbevo.Core.ECS.Entities
             _bases = new BaseState[_baseCount];
             _teamOfBase = new byte[_baseCount + 1];
             _botOfBase = new bool[_baseCount + 1];
-            _elbevo = new ElbeVotate[Math.Max(1, _baseCount) * _maxElbevoPerPlayer];
+            _elbevo = new HellmetState[Math.Max(1, _baseCount) * _maxElbevoPerPlayer];
             _boxes = new BoxState[p._maxBoxes];
             _items = new ItemState[p._maxItems];
             _projectiles = new ProjectileState[p._maxProjectiles];
@@ -178,7 +178,7 @@ namespace Elbevo.Core.ECS.Entities
             copy._bases = new BaseState[_bases.Length];
             for (int i = 0; i < _bases.Length; i++)
                 copy._bases[i] = new BaseState { _hellmetIds = new byte[BaseState.MaxHellmets], _slots = new byte[BaseState.SlotCount] };
-            copy._elbevo = new ElbeVotate[_elbevo.Length];
+            copy._elbevo = new HellmetState[_elbevo.Length];
             copy._boxes = new BoxState[_boxes.Length];
             copy._items = new ItemState[_items.Length];
             copy._projectiles = new ProjectileState[_projectiles.Length];
@@ -282,7 +282,7 @@ namespace Elbevo.Core.ECS.Entities
         }
 
         /// <summary>Index in _elbevo, or -1 (always for id 0).</summary>
-        public int GetHellmetById(byte id, ref ElbeVotate hellmet)
+        public int GetHellmetById(byte id, ref HellmetState hellmet)
         {
             int index = IndexOf(_elbevo, _hellmetCount, id);
             if (index >= 0) hellmet = _elbevo[index];
@@ -397,7 +397,7 @@ namespace Elbevo.Core.ECS.Entities
             if (owner._hellmetCount >= _maxElbevoPerPlayer) return false;
 
             var toCentre = new Vector2(_width * 0.5f - position.X, _height * 0.5f - position.Z);
-            _elbevo[_hellmetCount++] = new ElbeVotate
+            _elbevo[_hellmetCount++] = new HellmetState
             {
                 _id = id,
                 _baseId = playerId,

@@ -16,10 +16,10 @@ using Object = UnityEngine.Object;
 
 namespace Elbevo.Game.Gameplay.Hellmet {
     /// <summary>
-    /// Pooled view of one soldier, driven each tick by SetState from ElbeVotate. Init runs once
+    /// Pooled view of one soldier, driven each tick by SetState from HellmetState. Init runs once
     /// per spawn, and Reset runs before the object returns to the pool.
     /// </summary>
-    public class HellmetController : MonoBehaviour, IPoolObject<ElbeVotate> {
+    public class HellmetController : MonoBehaviour, IPoolObject<HellmetState> {
         [SerializeField]
         private float flashDuration = 0.15f;
         [Tooltip(
@@ -79,7 +79,7 @@ namespace Elbevo.Game.Gameplay.Hellmet {
 
         [Header("Superhellmet-Effekt")]
         [Tooltip(
-            "Partikeleffekt, der nur waehrend des Superhellmet-Buffs laeuft (elbeVotate._isSuper, kommt aus der Simulation -- BigHeart-Buff). Standardmaessig deaktiviert am Prefab -- ApplySuperVisuals schaltet ihn per SetActive dazu, statt ihn zu instanziieren/zerstoeren, damit ein An/Aus keinen GC-Alloc kostet."
+            "Partikeleffekt, der nur waehrend des Superhellmet-Buffs laeuft (hellmet._isSuper, kommt aus der Simulation -- BigHeart-Buff). Standardmaessig deaktiviert am Prefab -- ApplySuperVisuals schaltet ihn per SetActive dazu, statt ihn zu instanziieren/zerstoeren, damit ein An/Aus keinen GC-Alloc kostet."
         )]
         [SerializeField]
         private GameObject superParticleEffect;
@@ -125,7 +125,7 @@ namespace Elbevo.Game.Gameplay.Hellmet {
 
         [Header("Panzer Ein-/Ausstieg")]
         [Tooltip(
-            "Wie lange der sichtbare Sprung in den bzw. aus dem Panzer dauert, in Sekunden. Steuerung und Kamera wechseln sofort mit elbeVotate._vehicleId (siehe ActionSystem/CameraManager) -- das hier ist rein die sichtbare Bewegung des Koerpers, der optisch noch nachspringt.")]
+            "Wie lange der sichtbare Sprung in den bzw. aus dem Panzer dauert, in Sekunden. Steuerung und Kamera wechseln sofort mit hellmet._vehicleId (siehe ActionSystem/CameraManager) -- das hier ist rein die sichtbare Bewegung des Koerpers, der optisch noch nachspringt.")]
         [SerializeField]
         private float vehicleTransitionDuration = 0.3f;
 
@@ -385,29 +385,29 @@ namespace Elbevo.Game.Gameplay.Hellmet {
             }
         }
 
-        public void Init(ElbeVotate elbeVotate, World world) {
-            transform.position = elbeVotate._position.FromVec3();
-            transform.rotation = Quaternion.Euler(0, elbeVotate._yaw * Mathf.Rad2Deg, 0);
+        public void Init(HellmetState hellmet, World world) {
+            transform.position = hellmet._position.FromVec3();
+            transform.rotation = Quaternion.Euler(0, hellmet._yaw * Mathf.Rad2Deg, 0);
 
             // baseId must be 1 or higher and within the bounds of MatchData colors and PlayerData.
             // A baseId of 0 gives index -1.
-            var teamIndex = elbeVotate._baseId - 1;
+            var teamIndex = hellmet._baseId - 1;
             SetColor(MatchData.Instance.colors[teamIndex],
                 MatchData.Instance.GetPalette(teamIndex));
-            ApplyOcclusionStencilBit(elbeVotate._baseId);
+            ApplyOcclusionStencilBit(hellmet._baseId);
 
             // Anfangswert setzen, damit der allererste Treffer (0 -> 85) als Schadensschub erkannt wird
-            _previousHealth = elbeVotate._health;
+            _previousHealth = hellmet._health;
 
             // Skins aus der Lobby kommen pro Spieler ueber MatchData.PlayerData.
-            var data = MatchData.Instance.PlayerData[elbeVotate._baseId - 1];
+            var data = MatchData.Instance.PlayerData[hellmet._baseId - 1];
             ApplySkin(data.HelmetName, data.FaceName, data.BodyName, data.LegsName);
-            ApplyNameplate(elbeVotate, data.Name);
+            ApplyNameplate(hellmet, data.Name);
         }
 
         // Name + Lebensbalken ueber dem Hellmet (siehe HellmetNameplate). Der eigene Hellmet bekommt
         // keinen.
-        private void ApplyNameplate(ElbeVotate elbeVotate, string playerName) {
+        private void ApplyNameplate(HellmetState hellmet, string playerName) {
             if (!_nameplate) {
                 return;
             }
@@ -415,15 +415,15 @@ namespace Elbevo.Game.Gameplay.Hellmet {
             var localBaseId = MatchData.Instance.LocalBaseId;
 
             // The local player's own hellmet never shows a nameplate.
-            if (elbeVotate._baseId == localBaseId) {
+            if (hellmet._baseId == localBaseId) {
                 _nameplate.SetVisible(false);
                 return;
             }
 
             _nameplate.SetVisible(true);
-            _nameplate.SetPlayer(playerName, MatchData.Instance.IsAlly(elbeVotate._baseId, localBaseId));
+            _nameplate.SetPlayer(playerName, MatchData.Instance.IsAlly(hellmet._baseId, localBaseId));
             // MaxHellmetHealth is a float, so this is float division: 85 gives 0.85.
-            _nameplate.SetHealth(elbeVotate._health / MaxHellmetHealth);
+            _nameplate.SetHealth(hellmet._health / MaxHellmetHealth);
         }
 
         private void Update() {
@@ -739,33 +739,33 @@ namespace Elbevo.Game.Gameplay.Hellmet {
             }
         }
 
-        public void SetState(ElbeVotate elbeVotate) {
-            _baseStep = elbeVotate._hellmetAi._baseStep;
-            _buildStep = elbeVotate._hellmetAi._buildStep;
-            _boxInRangeId = elbeVotate._boxInRangeId;
-            _look = elbeVotate._hellmetAi._look;
-            _placementSpot = elbeVotate._hellmetAi._placementSpot;
-            _targetNode = elbeVotate._hellmetAi._targetNode;
-            _buildStepTimer = elbeVotate._hellmetAi._buildStepTimer;
-            _combatTimer = elbeVotate._hellmetAi._combatTimer;
-            _playerInAggroRange = elbeVotate._hellmetAi._playerInAggroRange;
-            _combatState = elbeVotate._hellmetAi._combatState;
+        public void SetState(HellmetState hellmet) {
+            _baseStep = hellmet._hellmetAi._baseStep;
+            _buildStep = hellmet._hellmetAi._buildStep;
+            _boxInRangeId = hellmet._boxInRangeId;
+            _look = hellmet._hellmetAi._look;
+            _placementSpot = hellmet._hellmetAi._placementSpot;
+            _targetNode = hellmet._hellmetAi._targetNode;
+            _buildStepTimer = hellmet._hellmetAi._buildStepTimer;
+            _combatTimer = hellmet._hellmetAi._combatTimer;
+            _playerInAggroRange = hellmet._hellmetAi._playerInAggroRange;
+            _combatState = hellmet._hellmetAi._combatState;
 
             // This plays on any weapon change, including a change to None.
-            if (_activeWeapon != elbeVotate._weaponType) {
+            if (_activeWeapon != hellmet._weaponType) {
                 _audioManager.PlaySFX(pickupGunSound, transform.position);
-                _activeWeapon = elbeVotate._weaponType;
+                _activeWeapon = hellmet._weaponType;
             }
 
-            if (_isSuper != elbeVotate._isSuper) {
-                _isSuper = elbeVotate._isSuper;
+            if (_isSuper != hellmet._isSuper) {
+                _isSuper = hellmet._isSuper;
                 ApplySuperVisuals(_isSuper);
             }
 
-            if (elbeVotate._vehicleId == 0) {
-                hellmetAnimator.SetVelocity(elbeVotate._linearVelocity.FromVec3());
-                _pendingGroundPosition = elbeVotate._position.FromVec3();
-                _pendingGroundYaw = elbeVotate._yaw * Mathf.Rad2Deg;
+            if (hellmet._vehicleId == 0) {
+                hellmetAnimator.SetVelocity(hellmet._linearVelocity.FromVec3());
+                _pendingGroundPosition = hellmet._position.FromVec3();
+                _pendingGroundYaw = hellmet._yaw * Mathf.Rad2Deg;
 
                 // A parent here means the hellmet was still seated in a vehicle. The start pose is
                 // read before unparenting.
@@ -782,7 +782,7 @@ namespace Elbevo.Game.Gameplay.Hellmet {
                     transform.position = _pendingGroundPosition;
                     transform.rotation = Quaternion.Euler(0f, _pendingGroundYaw, 0f);
                 }
-            } else if (!transform.parent && ObjectPool.Instance.VehiclePool.TryGetById(elbeVotate._vehicleId, out var vehicle) && vehicle) {
+            } else if (!transform.parent && ObjectPool.Instance.VehiclePool.TryGetById(hellmet._vehicleId, out var vehicle) && vehicle) {
                 var attachPoint = vehicle.VisualObject.HellmetAttachPoint.transform;
                 // The start pose is taken in world space before SetParent. SetParent keeps the
                 // world pose, so the jump starts where the body stood.
@@ -795,12 +795,12 @@ namespace Elbevo.Game.Gameplay.Hellmet {
             }
 
             // Carrying a box overrides the weapon. Inside a vehicle, no weapon is shown.
-            if (elbeVotate._carryingBoxId != 0) {
+            if (hellmet._carryingBoxId != 0) {
                 SetAllWeaponsFalse();
                 boxRig.weight = 1f;
             } else {
-                if (elbeVotate._vehicleId == 0) {
-                    ShowWeapon(elbeVotate._weaponType);
+                if (hellmet._vehicleId == 0) {
+                    ShowWeapon(hellmet._weaponType);
                     boxRig.weight = 0f;
                 } else {
                     SetAllWeaponsFalse();
@@ -808,40 +808,40 @@ namespace Elbevo.Game.Gameplay.Hellmet {
                 }
             }
 
-            if (elbeVotate._weaponType == WeaponType.None) {
+            if (hellmet._weaponType == WeaponType.None) {
                 SetAllWeaponsFalse();
             }
 
-            BoxInRangeId = elbeVotate._boxInRangeId;
-            Ammo = elbeVotate._ammo;
+            BoxInRangeId = hellmet._boxInRangeId;
+            Ammo = hellmet._ammo;
 
             // Schadensschub erkennen: Lebenspunkte fallen gegenueber dem letzten State -- das loest den
             // Hit-Flash aus. Heilungen/Schaden bei Anfangswert -1 (allererster State) zaehlen nicht.
-            if (_previousHealth >= 0 && elbeVotate._health < _previousHealth) {
-                TriggerHitFlash(elbeVotate._externalVelocity.FromVec3());
+            if (_previousHealth >= 0 && hellmet._health < _previousHealth) {
+                TriggerHitFlash(hellmet._externalVelocity.FromVec3());
             }
 
-            _previousHealth = elbeVotate._health;
-            Health = elbeVotate._health;
+            _previousHealth = hellmet._health;
+            Health = hellmet._health;
 
             // Lebensbalken im Namensschild nachfuehren.
             if (_nameplate) {
-                _nameplate.SetHealth(elbeVotate._health / MaxHellmetHealth);
+                _nameplate.SetHealth(hellmet._health / MaxHellmetHealth);
             }
 
             // Smoothing stays off during vehicle rides and jumps so it cannot fight the jump. It
             // comes back only on the next SetState after the jump has ended.
-            if (!visualObject.IsSmoothingPosition && elbeVotate._vehicleId == 0 && _vehicleTransitionElapsed < 0f) {
+            if (!visualObject.IsSmoothingPosition && hellmet._vehicleId == 0 && _vehicleTransitionElapsed < 0f) {
                 visualObject.SetSmoothPosition(true);
             }
 
-            if (visualObject.IsSmoothingPosition && elbeVotate._vehicleId != 0) {
+            if (visualObject.IsSmoothingPosition && hellmet._vehicleId != 0) {
                 visualObject.SetSmoothPosition(false);
             }
 
             // Zerquetscht (Panzer): plattgedrueckt darstellen
             visualObject.transform.localScale =
-                elbeVotate._isCrushed
+                hellmet._isCrushed
                     ? new Vector3(1.35f, 0.30f, 1.35f)
                     : Vector3.one;
         }

@@ -50,7 +50,7 @@ namespace Elbevo.Tests.Core.ECS
             public int Active(byte baseId)
             {
                 var b = World._bases[baseId - 1];
-                var h = new ElbeVotate();
+                var h = new HellmetState();
                 return World.GetHellmetById(b._hellmetIds[b._activeHellmetIndex], ref h);
             }
         }

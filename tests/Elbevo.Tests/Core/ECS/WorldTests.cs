@@ -33,7 +33,7 @@ namespace Elbevo.Tests.Core.ECS
             Assert.Equal(players * 2, world._hellmetCount);
             foreach (var b in world._bases)
             {
-                var hellmet = new ElbeVotate();
+                var hellmet = new HellmetState();
                 Assert.True(world.GetHellmetById(b._hellmetIds[b._activeHellmetIndex], ref hellmet) >= 0);
                 Assert.Equal(b._id, hellmet._baseId);
             }

@@ -27,7 +27,7 @@ namespace Elbevo.Tests.Core.Net
 
         private static ReconcileData EmptySnapshot(int tick) => new ReconcileData
         {
-            _tick = tick, _bases = new BaseState[0], _elbevo = new ElbeVotate[0], _boxes = new BoxState[0], _items = new ItemState[0],
+            _tick = tick, _bases = new BaseState[0], _elbevo = new HellmetState[0], _boxes = new BoxState[0], _items = new ItemState[0],
             _projectiles = new ProjectileState[0], _vehicles = new VehicleState[0], _towers = new TowerState[0],
         };
 

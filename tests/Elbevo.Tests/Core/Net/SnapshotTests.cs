@@ -101,7 +101,7 @@ namespace Elbevo.Tests.Core.Net
             // The local player's active hellmet is predicted: a difference there is a divergence.
             BaseState local = default;
             client.GetBaseById(1, ref local);
-            ElbeVotate active = default;
+            HellmetState active = default;
             client._elbevo[client.GetHellmetById(local._hellmetIds[local._activeHellmetIndex], ref active)]._health -= 10;
             client.ApplyUnpredicted(data, 1);
             Assert.True(client.IsDifferent(data, ref reason));

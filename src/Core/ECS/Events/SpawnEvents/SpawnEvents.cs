@@ -20,7 +20,7 @@ namespace Elbevo.Core.ECS.Events.SpawnEvents
         public VehicleType Type { get; set; }
     }
 
-    public sealed class ElbeVopawnEvent : SpawnEvent
+    public sealed class HellmetSpawnEvent : SpawnEvent
     {
         public byte PlayerId { get; set; }
         public bool IsSuperHellmet { get; set; }

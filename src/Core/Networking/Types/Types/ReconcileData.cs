@@ -22,7 +22,7 @@ namespace Elbevo.Core.Networking.Types.Types
         public EndGameReason _endReason;
 
         public BaseState[] _bases;
-        public ElbeVotate[] _elbevo;
+        public HellmetState[] _elbevo;
         public BoxState[] _boxes;
         public ItemState[] _items;
         public ProjectileState[] _projectiles;

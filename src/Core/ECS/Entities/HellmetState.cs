@@ -8,7 +8,7 @@ namespace Elbevo.Core.ECS.Entities
     /// One hellmet. _position is the feet; _yaw in radians, 0 = +Z, forward = (sin, cos). _cooldownTicks blocks
     /// the next shot; _lastHitBaseId is credited with the kill.
     /// </summary>
-    public struct ElbeVotate : IEntity
+    public struct HellmetState : IEntity
     {
         public byte _id;
         public PredictionId _predictionId;

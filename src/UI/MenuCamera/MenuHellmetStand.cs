@@ -8,7 +8,7 @@ namespace Elbevo.UI.MenuCamera
     /// every travel and at stations that have no stand.
     /// </summary>
     [DisallowMultipleComponent]
-    public class MenuElbeVotand : MonoBehaviour
+    public class MenuHellmetStand : MonoBehaviour
     {
         [System.Serializable]
         public struct StationStand
@@ -34,13 +34,13 @@ namespace Elbevo.UI.MenuCamera
         {
             if (!hellmet)
             {
-                Debug.LogWarning("[MenuElbeVotand] Keine Figur zugewiesen.", this);
+                Debug.LogWarning("[MenuHellmetStand] Keine Figur zugewiesen.", this);
                 return;
             }
 
             if (!director)
             {
-                Debug.LogError("[MenuElbeVotand] Kein MenuCameraDirector zugewiesen -- die Figur bleibt stehen, wo sie gerade steht.", this);
+                Debug.LogError("[MenuHellmetStand] Kein MenuCameraDirector zugewiesen -- die Figur bleibt stehen, wo sie gerade steht.", this);
                 return;
             }
 
