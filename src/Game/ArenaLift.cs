@@ -192,7 +192,7 @@ namespace Elbevo.Game
             if (!track || !clip)
                 return;
 
-            _impactTimes.AddRange(track.GetCueTimes("drop"));
+            _impactTimes.AddRange(track.GetCueTimes(MusicTrack.DropCue));
             if (_impactTimes.Count > 0)
                 return;
 

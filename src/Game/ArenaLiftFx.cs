@@ -308,7 +308,7 @@ namespace Elbevo.Game
                 parameters.velocity = new Vector3(Range(-1.5f, 1.5f), direction * speed * Range(0.85f, 1.1f), Range(-1.5f, 1.5f));
                 parameters.startLifetime = lifetime * Range(0.8f, 1.2f);
                 parameters.startSize = Range(0.18f, 0.4f);
-                parameters.startColor = (Color)Color.Lerp(new Color(1f, 0.55f, 0.2f), new Color(1f, 0.85f, 0.5f), Range(0f, 1f));
+                parameters.startColor = Color.Lerp(new Color(1f, 0.55f, 0.2f), new Color(1f, 0.85f, 0.5f), Range(0f, 1f));
                 if (_streaks)
                     _streaks.Emit(parameters, 1);
             }
@@ -320,7 +320,7 @@ namespace Elbevo.Game
                 parameters.velocity = new Vector3(Range(-2f, 2f), direction * speed * Range(0.45f, 0.75f), Range(-2f, 2f));
                 parameters.startLifetime = lifetime * 1.6f;
                 parameters.startSize = Range(0.25f, 0.6f);
-                parameters.startColor = (Color)new Color(0.35f, 0.3f, 0.28f, Range(0.5f, 0.9f));
+                parameters.startColor = new Color(0.35f, 0.3f, 0.28f, Range(0.5f, 0.9f));
                 if (_ash)
                     _ash.Emit(parameters, 1);
             }
@@ -512,7 +512,7 @@ namespace Elbevo.Game
                     parameters.velocity = new Vector3(Range(-2f, 2f), Range(1.5f, 4f), Range(-2f, 2f));
                     parameters.startLifetime = Range(1.6f, 2.8f);
                     parameters.startSize = Range(3f, 6.5f);
-                    parameters.startColor = (Color)new Color(0.32f, 0.24f, 0.2f, Range(0.35f, 0.6f));
+                    parameters.startColor = new Color(0.32f, 0.24f, 0.2f, Range(0.35f, 0.6f));
                     _dust.Emit(parameters, 1);
                 }
             }
@@ -535,7 +535,6 @@ namespace Elbevo.Game
                 //Eine zufaellige der vier Kanten, nicht die ganze Flaeche.
                 int side = _random.Next(4);
                 float along = Range(-1f, 1f);
-                Vector3 normal;
                 Vector3 basis;
 
                 switch (side)
@@ -548,16 +547,15 @@ namespace Elbevo.Game
 
                 // basis is horizontal and points outward from the centre, so its normalized form
                 // pushes the sparks away from the arena.
-                normal = basis;
                 // Sparks start 4 m below the centre height and rise with 14 to 30 m/s upward
                 // speed.
                 parameters.position = center + basis + Vector3.down * 4f;
                 parameters.velocity = new Vector3(Range(-4f, 4f), Range(14f, 30f), Range(-4f, 4f)) +
-                                      normal.normalized * Range(1f, 6f);
+                                      basis.normalized * Range(1f, 6f);
                 parameters.startLifetime = Range(1.2f, 2.4f);
                 parameters.startSize = Range(0.25f, 0.6f);
                 parameters.startColor =
-                    (Color)Color.Lerp(new Color(1f, 0.45f, 0.1f), new Color(1f, 0.8f, 0.35f), Range(0f, 1f));
+                    Color.Lerp(new Color(1f, 0.45f, 0.1f), new Color(1f, 0.8f, 0.35f), Range(0f, 1f));
                 _sparks.Emit(parameters, 1);
             }
         }

@@ -578,7 +578,7 @@ namespace Elbevo.Game
         }
 
         private const int SpectrumSize = 512;
-        private readonly float[] _spectrum = new float[512];
+        private readonly float[] _spectrum = new float[SpectrumSize];
         private float _bassEnvelope;
         private float _bassReference;
 
@@ -655,12 +655,12 @@ namespace Elbevo.Game
 
         private IEnumerator VolumeUp(float target)
         {
-            float count = 0f;
+            float elapsed = 0f;
 
-            while (count < 1f)
+            while (elapsed < 1f)
             {
-                count += Time.deltaTime;
-                _musicLevel = count * target;
+                elapsed += Time.deltaTime;
+                _musicLevel = elapsed * target;
                 ApplyMusicVolume();
                 yield return null;
             }

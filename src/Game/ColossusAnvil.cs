@@ -179,9 +179,9 @@ namespace Elbevo.Game {
             // waveStrength, and the front sits 0.7 x 34 = 23.8 m out.
             float k = 1f - t / waveDuration;
             float amplitude = waveStrength * k * k;
-            Vector3 ts = transform.position;
+            Vector3 origin = transform.position;
             Shader.SetGlobalVector(ImpactWaveId,
-                new Vector4(t * waveSpeed, amplitude, ts.x, ts.z));
+                new Vector4(t * waveSpeed, amplitude, origin.x, origin.z));
             Shader.SetGlobalVector(ImpactWaveShapeId, new Vector4(waveShape.x, waveShape.y, 0f, 0f));
             // The extra crack glow fades at 4/s regardless of waveDuration, down to about 0.4% at
             // 1.4 s.

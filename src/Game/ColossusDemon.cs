@@ -568,10 +568,10 @@ namespace Elbevo.Game
             float startRadius = new Vector2(startOffset.x, startOffset.z).magnitude;
             float endRadius = new Vector2(endOffset.x, endOffset.z).magnitude;
             // Ausrichtung am Start und am Ziel relativ zum Blick auf die Mitte.
-            var startOffset_ = Quaternion.Inverse(FacingCenter(startPosition)) * startRotation;
+            var startStance = Quaternion.Inverse(FacingCenter(startPosition)) * startRotation;
             // Both rotations are kept relative to facing the centre. Circling the arc keeps the
             // stance toward the platform while it blends from the start stance to the end stance.
-            var endOffset_ = Quaternion.Inverse(FacingCenter(target)) * targetRotation;
+            var endStance = Quaternion.Inverse(FacingCenter(target)) * targetRotation;
             // Ramp is at most half the duration, and WalkTo makes both inputs at least 0.1, so
             // ramp is never zero.
             var ramp = Mathf.Min(stepTime, duration * 0.5f);
@@ -624,7 +624,7 @@ namespace Elbevo.Game
                 }
                 // Ausrichtung zur Mitte, zwischen Start- und Zielversatz gemischt.
                 var offset = FacingCenter(position) *
-                    Quaternion.Slerp(startOffset_, endOffset_, shape);
+                    Quaternion.Slerp(startStance, endStance, shape);
                 // Im Gang dreht er sich teilweise in Laufrichtung.
                 var walking = Quaternion.LookRotation(_moveDir, Vector3.up);
                 transform.SetPositionAndRotation(position,
@@ -642,10 +642,10 @@ namespace Elbevo.Game
 
         private Quaternion FacingCenter(Vector3 position)
         {
-            var outward = _walkCenter - position;
-            outward.y = 0f;
-            return outward.sqrMagnitude > 0.000001f
-                ? Quaternion.LookRotation(outward, Vector3.up)
+            var toCenter = _walkCenter - position;
+            toCenter.y = 0f;
+            return toCenter.sqrMagnitude > 0.000001f
+                ? Quaternion.LookRotation(toCenter, Vector3.up)
                 : transform.rotation;
         }
 
@@ -675,7 +675,7 @@ namespace Elbevo.Game
         private IEnumerator PunchRoutine(Arm arm, Vector3 hit, bool right)
         {
             var idleGoal = arm.Desired;
-            var arm0 = Flat(model.right) * arm.Side;
+            var outward = Flat(model.right) * arm.Side;
 
             // Ausholen: ueber die Aufschlagstelle heben und etwas zum Koerper zuruecknehmen.
             PlanHammer(arm, hit, ImpactShoulder(arm), out var wristGoal, out var pole);
@@ -684,7 +684,7 @@ namespace Elbevo.Game
             var prepared = wristGoal + Vector3.up * windupLift - across * windupBack;
             // Im weiten Bogen ausholen: die Hand schwingt von ihrer Ruhestelle seitlich
             // nach aussen und kommt dann auf die Ausholstelle zu.
-            var via = Vector3.Lerp(idleGoal, prepared, 0.5f) + arm0 * 3f;
+            var via = Vector3.Lerp(idleGoal, prepared, 0.5f) + outward * 3f;
             // Move uses via as a quadratic Bézier control point, so the hand bends toward it but
             // does not pass through it. The point is the midpoint pushed 3 m outward on this arm's
             // side.
@@ -692,8 +692,8 @@ namespace Elbevo.Game
                 Mirror(torsoWindup, arm.Side), via, pole);
 
             // Nach dem Ausholen neu planen: die Schulter steht jetzt anders.
-            PlanHammer(arm, hit, ImpactShoulder(arm), out var agentGoal, out pole);
-            yield return Move(arm, prepared, agentGoal, strikeTime, 1f, 1f, false,
+            PlanHammer(arm, hit, ImpactShoulder(arm), out var strikeGoal, out pole);
+            yield return Move(arm, prepared, strikeGoal, strikeTime, 1f, 1f, false,
                 Mirror(torsoStrike, arm.Side), null, pole);
             Impacted?.Invoke(hit, right);
             // Impacted fires at the end of the strike move, about StrikeLead after the routine
@@ -702,7 +702,7 @@ namespace Elbevo.Game
 
             // The return blends the elbow back to the chest-relative rest direction and the torso
             // back to zero.
-            yield return Move(arm, agentGoal, IdleGoal(arm), returnTime, 1f, idleFist, true,
+            yield return Move(arm, strikeGoal, IdleGoal(arm), returnTime, 1f, idleFist, true,
                 Vector3.zero, null, null, true);
             arm.Routine = null;
         }
@@ -714,9 +714,9 @@ namespace Elbevo.Game
             // The current twist is taken out of the shoulder's offset from the pivot and only this
             // arm's strike lean is put in. This predicts where the shoulder stands at impact.
             var local = Quaternion.Inverse(_twist) * (arm.Upper.position - pivot);
-            var torque = model.rotation * Quaternion.Euler(Mirror(torsoStrike, arm.Side)) *
+            var strikeLean = model.rotation * Quaternion.Euler(Mirror(torsoStrike, arm.Side)) *
                          Quaternion.Inverse(model.rotation);
-            return pivot + torque * local;
+            return pivot + strikeLean * local;
         }
 
         // MARK: Hammerfaust
@@ -766,8 +766,8 @@ namespace Elbevo.Game
             var handDir = handVector.normalized;
             pole = Vector3.ProjectOnPlane(elbow - shoulder, handDir);
             // Zeigt der Ellenbogen nicht genug nach unten und zum Koerper, die Ersatzrichtung nehmen.
-            var outward = Vector3.ProjectOnPlane(Vector3.down - heading * 0.5f, handDir);
-            var belowDir = outward.normalized;
+            var downBack = Vector3.ProjectOnPlane(Vector3.down - heading * 0.5f, handDir);
+            var belowDir = downBack.normalized;
             // A dot below 0.2 means the planned elbow points more than about 78° away from the
             // down-and-back direction.
             if (pole.sqrMagnitude < 0.0001f ||
@@ -784,8 +784,7 @@ namespace Elbevo.Game
                 arm.LowerLength, pole, out var elbowSide);
             var forearm = wrist - elbowPoint;
             var lowerAxis = forearm.normalized;
-            var bend = elbowSide;
-            var across = Vector3.Cross(bend, handVector.normalized);
+            var across = Vector3.Cross(elbowSide, handVector.normalized);
             across.Normalize();
             // The forearm rotation is built the same way SolveArm builds it: forward along the
             // forearm, up = elbow side × shoulder-to-wrist, times LowerFrame. That way
@@ -805,7 +804,7 @@ namespace Elbevo.Game
 
             // Handgelenk und Ellenbogen, wenn der Unterarm um den Winkel unter die
             // Waagrechte geneigt ist.
-            void Solve(float degrees, out Vector3 w, out Vector3 e)
+            void Solve(float degrees, out Vector3 solvedWrist, out Vector3 solvedElbow)
             {
                 var radians = degrees * Mathf.Deg2Rad;
                 var direction = (heading * Mathf.Cos(radians) +
@@ -814,8 +813,8 @@ namespace Elbevo.Game
                 // The wrist sits hammerReach behind the contact along the forearm and hammerDrop
                 // above it, at right angles to the forearm, as the two tooltips describe. The
                 // elbow lies one forearm length further back.
-                w = contact - direction * hammerReach - downward * hammerDrop;
-                e = w - direction * arm.LowerLength;
+                solvedWrist = contact - direction * hammerReach - downward * hammerDrop;
+                solvedElbow = solvedWrist - direction * arm.LowerLength;
             }
 
             // Abweichung der Schulterdistanz des Ellenbogens von der Oberarmlaenge (Meter).
@@ -924,19 +923,19 @@ namespace Elbevo.Game
                 var raw = Mathf.Clamp01(t / Mathf.Max(duration, 0.001f));
                 // With easeOut the motion decelerates, 1 - (1 - r)²; otherwise r² accelerates, so
                 // the strike speeds up into the impact. The fist blends linearly on raw.
-                var linear = easeOut ? 1f - (1f - raw) * (1f - raw) : raw * raw;
+                var eased = easeOut ? 1f - (1f - raw) * (1f - raw) : raw * raw;
                 // Mit Zwischenpunkt als quadratische Kurve, sonst geradlinig.
                 arm.Desired = via.HasValue
-                    ? Vector3.Lerp(Vector3.Lerp(a, via.Value, linear), Vector3.Lerp(via.Value, b, linear), linear)
-                    : Vector3.Lerp(a, b, linear);
+                    ? Vector3.Lerp(Vector3.Lerp(a, via.Value, eased), Vector3.Lerp(via.Value, b, eased), eased)
+                    : Vector3.Lerp(a, b, eased);
                 arm.Fist = Mathf.Lerp(fistFrom, fistTo, raw);
                 if (torso.HasValue)
                 {
-                    arm.Torso = Vector3.Lerp(torsoFrom, torso.Value, linear);
+                    arm.Torso = Vector3.Lerp(torsoFrom, torso.Value, eased);
                 }
                 if (pole.HasValue || poleToRest)
                 {
-                    arm.PoleT = linear;
+                    arm.PoleT = eased;
                 }
                 yield return null;
             }
@@ -1258,13 +1257,13 @@ namespace Elbevo.Game
                 pole = Vector3.Lerp(arm.LastSide, side.normalized, side.magnitude / 0.3f);
             }
 
-            var wrist = ElbowOnCircle(upper, goal, arm.UpperLength, arm.LowerLength,
+            var elbow = ElbowOnCircle(upper, goal, arm.UpperLength, arm.LowerLength,
                 pole, out var chosen);
             arm.LastSide = chosen;
 
             var bend = Vector3.Cross(chosen, toGoal);
             // Degenerate geometry leaves the bones unchanged this frame.
-            if (bend.sqrMagnitude < 0.000001f || (goal - wrist).sqrMagnitude < 0.000001f)
+            if (bend.sqrMagnitude < 0.000001f || (goal - elbow).sqrMagnitude < 0.000001f)
             {
                 return;
             }
@@ -1273,8 +1272,8 @@ namespace Elbevo.Game
             // The point from ElbowOnCircle is the elbow. The upper bone aims at it and the lower
             // bone from it to the goal, both with the bend axis as up, which is the arm-plane
             // normal UpperFrame and LowerFrame expect.
-            arm.Upper.rotation = Quaternion.LookRotation(wrist - upper, bend) * arm.UpperFrame;
-            arm.Lower.rotation = Quaternion.LookRotation(goal - wrist, bend) * arm.LowerFrame;
+            arm.Upper.rotation = Quaternion.LookRotation(elbow - upper, bend) * arm.UpperFrame;
+            arm.Lower.rotation = Quaternion.LookRotation(goal - elbow, bend) * arm.LowerFrame;
             arm.Hand.rotation = arm.Lower.rotation * arm.HandLocal;
         }
 

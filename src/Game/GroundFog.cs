@@ -406,12 +406,12 @@ namespace Elbevo.Game
             for (int i = _trail.Count - 1; i >= 0 && n < MaxHoles; i--)
             {
                 TrailPoint point = _trail[i];
-                // age runs from 1 (new) to 0 (at trailLife). Halfway through, the radius is 1.5 *
+                // remaining runs from 1 (new) to 0 (at trailLife). Halfway through, the radius is 1.5 *
                 // 0.5^0.6 ≈ 0.99 m.
-                float age = 1f - (now - point.Time) / trailLife;
+                float remaining = 1f - (now - point.Time) / trailLife;
                 // aeltere Punkte schrumpfen -- die Schneise laeuft aus.
                 _holes[n++] = new Vector4(point.Position.x, point.Position.y, point.Position.z,
-                    hellmetRadius * Mathf.Pow(Mathf.Clamp01(age), 0.6f));
+                    hellmetRadius * Mathf.Pow(Mathf.Clamp01(remaining), 0.6f));
             }
 
             foreach (Transform t in _items)

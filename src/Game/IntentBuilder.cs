@@ -25,7 +25,7 @@ namespace Elbevo.Game
 
         private PlayerInput _input;
         private InputActionAsset _actions;
-        private int _localePlayerId;
+        private int _localPlayerId;
         private IBuildWheel _buildWheel;
         private Vector2 _wheelAnchor;
 
@@ -42,11 +42,11 @@ namespace Elbevo.Game
         /// <summary>
         /// Enables the Player map and subscribes the one-shot handlers.
         /// </summary>
-        public void Init(PlayerInput input, int localePlayerId, IBuildWheel buildWheel)
+        public void Init(PlayerInput input, int localPlayerId, IBuildWheel buildWheel)
         {
             _input = input;
             _actions = input.actions;
-            _localePlayerId = localePlayerId;
+            _localPlayerId = localPlayerId;
             _buildWheel = buildWheel;
             _actions.FindActionMap("Player").Enable();
 
@@ -117,7 +117,7 @@ namespace Elbevo.Game
 
             Vector2 stick = _input.actions["Move"].ReadValue<Vector2>();
             BaseState baseState = default;
-            world.GetBaseById((byte)_localePlayerId, ref baseState);
+            world.GetBaseById((byte)_localPlayerId, ref baseState);
 
             System.Numerics.Vector2 look = System.Numerics.Vector2.Zero;
             bool inVehicle = false;
@@ -154,11 +154,11 @@ namespace Elbevo.Game
 
             float fire = _input.actions["Attack"].ReadValue<float>();
             // Analog triggers count as pressed above half travel.
-            var fireM = fire > 0.5f;
+            var firePressed = fire > 0.5f;
             float jump = _input.actions["Jump"].ReadValue<float>();
-            var jumpM = jump > 0.5f;
+            var jumpPressed = jump > 0.5f;
 
-            System.Numerics.Vector2 frame = new System.Numerics.Vector2(
+            System.Numerics.Vector2 vehicleTop = new System.Numerics.Vector2(
                 _input.actions["RotateVehicleTop"].ReadValue<float>(),
                 _input.actions["AimVehicleTop"].ReadValue<float>());
 
@@ -166,10 +166,10 @@ namespace Elbevo.Game
                 world._tick,
                 moveInput,
                 look,
-                frame,
-                jumpM,
+                vehicleTop,
+                jumpPressed,
                 _carryPerformed,
-                fireM,
+                firePressed,
                 _switchHellmetPerformed,
                 _destroyPerformed,
                 _actionPerformed,

@@ -289,7 +289,7 @@ namespace Elbevo.Game
             int h = collisionMap.GetLength(1);
             // Heights are stored in steps of 1/8 unit, so minHeight 6 gives 48 steps. The minimum
             // of 1 keeps equal neighbours from counting as an edge.
-            int floor = Mathf.Max(1, Mathf.RoundToInt(minHeight / 0.125f));
+            int minStep = Mathf.Max(1, Mathf.RoundToInt(minHeight / 0.125f));
             List<Vector3> vertices = new List<Vector3>();
             List<Vector2> uvs = new List<Vector2>();
             List<Vector3> normals = new List<Vector3>();
@@ -351,8 +351,8 @@ namespace Elbevo.Game
                         int a = collisionMap[x, z], b = collisionMap[x + 1, z];
                         // side is +1 when the cell at x+1 is higher and -1 when the cell at x is
                         // higher. The wall stands at the lower height.
-                        if (b - a >= floor) { newSide = 1; top = a; }
-                        else if (a - b >= floor) { newSide = -1; top = b; }
+                        if (b - a >= minStep) { newSide = 1; top = a; }
+                        else if (a - b >= minStep) { newSide = -1; top = b; }
                     }
                     // A run ends where the edge stops or flips to the other side; a flip starts a
                     // new run at once.
@@ -376,8 +376,8 @@ namespace Elbevo.Game
                     if (x < w)
                     {
                         int a = collisionMap[x, z], b = collisionMap[x, z + 1];
-                        if (b - a >= floor) { newSide = 1; top = a; }
-                        else if (a - b >= floor) { newSide = -1; top = b; }
+                        if (b - a >= minStep) { newSide = 1; top = a; }
+                        else if (a - b >= minStep) { newSide = -1; top = b; }
                     }
                     if (newSide != side)
                     {

@@ -32,7 +32,7 @@ namespace Elbevo.Game
         private Texture2D _walkMask;
         private byte[,] _heights;
         private List<Vector2> _baseSites;
-        private bool _mapBaseSites;
+        private bool _hasMapBaseSites;
         private List<Rect> _cutouts;
         private SplatmapSettings _themeSplatmap;
         private TerrainDetailScatter.DetailLayer[] _themeLayers;
@@ -62,7 +62,7 @@ namespace Elbevo.Game
         public void SetBaseSites(ShortVector2[] spawnPoints)
         {
             _baseSites = ToSites(spawnPoints);
-            _mapBaseSites = true;
+            _hasMapBaseSites = true;
         }
 
         public void DrawMap(World world)
@@ -72,7 +72,7 @@ namespace Elbevo.Game
 
             _heights = (byte[,])heights.Clone();
             // Without map data the bases of the start package stand in for the map's own.
-            if (!_mapBaseSites)
+            if (!_hasMapBaseSites)
             {
                 _baseSites = new List<Vector2>();
                 for (int i = 0; i < world._baseCount; i++)

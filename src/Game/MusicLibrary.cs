@@ -45,7 +45,7 @@ namespace Elbevo.Game
         /// Loaded once, on first access, and then cached. Sorted by title with the current culture,
         /// ignoring case.
         /// </summary>
-        public static IReadOnlyList<MusicTrack> All => _all ??= Resources.LoadAll<MusicTrack>("Music")
+        public static IReadOnlyList<MusicTrack> All => _all ??= Resources.LoadAll<MusicTrack>(MusicTrack.ResourcesFolder)
             .OrderBy(t => t.Title, System.StringComparer.CurrentCultureIgnoreCase).ToArray();
 
         /// <summary>

@@ -497,8 +497,8 @@ namespace Elbevo.Game
             var shape = ps.shape;
             shape.enabled = false;
 
-            var color = ps.colorOverLifetime;
-            color.enabled = true;
+            var colorOverLifetime = ps.colorOverLifetime;
+            colorOverLifetime.enabled = true;
             var gradient = new Gradient();
             gradient.SetKeys(
                 new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
@@ -508,7 +508,7 @@ namespace Elbevo.Game
                     new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, 0.1f),
                     new GradientAlphaKey(1f, 0.85f), new GradientAlphaKey(0f, 1f)
                 });
-            color.color = gradient;
+            colorOverLifetime.color = gradient;
 
             var renderer = go.GetComponent<ParticleSystemRenderer>();
             renderer.renderMode = ParticleSystemRenderMode.Stretch;

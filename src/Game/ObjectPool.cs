@@ -95,9 +95,9 @@ namespace Elbevo.Game
             
             for (var i = 0; i < numElbevo; i++)
             {
-                var buddy = Instantiate(hellmetController);
-                InjectPooledObject(buddy.gameObject);
-                HellmetPool.Register(buddy);
+                var hellmet = Instantiate(hellmetController);
+                InjectPooledObject(hellmet.gameObject);
+                HellmetPool.Register(hellmet);
             }
 
             for (var i = 0; i < numBoxes; i++)

@@ -93,7 +93,7 @@ namespace Elbevo.Game
         public void Release(byte id)
         {
             T obj = _entityObjects[id];
-            ((IPoolObject<State>)obj).Reset();
+            obj.Reset();
             obj.gameObject.SetActive(false);
             _freeObjects.Enqueue(obj);
             _entityObjects.Remove(id);
@@ -102,7 +102,7 @@ namespace Elbevo.Game
         public void ReleasePredicted(PredictionId key)
         {
             T obj = _predictedObjects[key];
-            ((IPoolObject<State>)obj).Reset();
+            obj.Reset();
             obj.gameObject.SetActive(false);
             _freeObjects.Enqueue(obj);
             _predictedObjects.Remove(key);

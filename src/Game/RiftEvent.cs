@@ -347,11 +347,11 @@ namespace Elbevo.Game
         private float Flash(float elapsed)
         {
             // Example: flashTime 2 rises over 0.25 s, stays at 1 until 0.6 s, then fades to 0 at 2
-            // s. Note that hold is a point in time, not a length. The 0.1 floor keeps the
+            // s. Note that holdEnd is a point in time, not a length. The 0.1 floor keeps the
             // divisions away from zero.
             float total = Mathf.Max(flashTime, 0.1f);
             float rise = total * 0.125f;
-            float hold = total * 0.3f;
+            float holdEnd = total * 0.3f;
             if (elapsed >= total)
             {
                 return 0f;
@@ -362,12 +362,12 @@ namespace Elbevo.Game
                 return Mathf.SmoothStep(0f, 1f, elapsed / rise);
             }
 
-            if (elapsed < hold)
+            if (elapsed < holdEnd)
             {
                 return 1f;
             }
 
-            return Mathf.SmoothStep(1f, 0f, (elapsed - hold) / (total - hold));
+            return Mathf.SmoothStep(1f, 0f, (elapsed - holdEnd) / (total - holdEnd));
         }
 
         private void CreateScreenVolume()

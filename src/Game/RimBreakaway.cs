@@ -174,18 +174,18 @@ namespace Elbevo.Game
             if (slabs.Length == 0) return;
             float now = Time.time;
             // Origin of the wave on the perimeter, in 0..1, as used by WaveDistance.
-            float pattern = (float)_random.NextDouble();
+            float waveOrigin = (float)_random.NextDouble();
             for (int i = 0; i < slabs.Length; i++)
                 if (_state[i] == State.Rest) {
                     // Start delay in seconds. The point opposite the origin waits breakWave. The
                     // inner wall (layer 0) waits layerDelay longer, plus up to 0.15 s of jitter.
-                    // Example: perimeter 0.3, pattern 0.8 gives 1 * 4 + 0.35 = 4.35 s.
-                    float wave = WaveDistance(slabs[i].perimeter, pattern) * breakWave
+                    // Example: perimeter 0.3, waveOrigin 0.8 gives 1 * 4 + 0.35 = 4.35 s.
+                    float delay = WaveDistance(slabs[i].perimeter, waveOrigin) * breakWave
                                + (slabs[i].layer == 0 ? layerDelay : 0f)
                                + (float)_random.NextDouble() * 0.15f;
                     // Only slabs at rest are scheduled; ones already under way keep their timing.
                     _state[i] = State.Shaking;
-                    _shakeAt[i] = now + wave;
+                    _shakeAt[i] = now + delay;
                     _fallAt[i] = _shakeAt[i] + shakeTime;
                 }
             _busy = true;
@@ -199,7 +199,7 @@ namespace Elbevo.Game
         public void Restore()
         {
             float now = Time.time;
-            float pattern = (float)_random.NextDouble();
+            float waveOrigin = (float)_random.NextDouble();
             for (int i = 0; i < slabs.Length; i++)
                 switch (_state[i]) {
                     case State.Rest:
@@ -225,7 +225,7 @@ namespace Elbevo.Game
                         // root of the fraction of the hide time already fallen. Example: with
                         // riseTime 2.2 and half the fall time elapsed, 2.2 * sqrt(0.5) ≈ 1.56 s.
                         _riseDuration[i] = riseTime * Mathf.Sqrt(Mathf.Clamp01(phase / Mathf.Max(fallDuration, 0.01f)));
-                        _riseAt[i] = now + WaveDistance(slabs[i].perimeter, pattern) * riseWave
+                        _riseAt[i] = now + WaveDistance(slabs[i].perimeter, waveOrigin) * riseWave
                                    + (slabs[i].layer == 1 ? layerDelay : 0f);
                         SetSlabVisible(i, true);
                         break;

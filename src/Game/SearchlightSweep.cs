@@ -247,7 +247,7 @@ namespace Elbevo.Game
 				float oblique = 1 + ground.magnitude * 1.2f;
 				// This is the cone's diameter at the target, because the quad is one unit wide.
 				// For example, at 40 units and 6.5°, 2·40·0.114 ≈ 9.1.
-				float radius = 2 * distance * Mathf.Tan(beamAngle * Mathf.Deg2Rad);
+				float diameter = 2 * distance * Mathf.Tan(beamAngle * Mathf.Deg2Rad);
 				// A vertical beam has no horizontal direction, so the rotation falls back to
 				// identity.
 				Quaternion turn = ground.sqrMagnitude > 0.0001f
@@ -256,14 +256,14 @@ namespace Elbevo.Game
 				// The spot is lifted 0.06 above the ground height so it does not lie flush with
 				// the ground.
 				pool.transform.SetPositionAndRotation(new Vector3(target.x, center.y + 0.06f, target.z), turn);
-				pool.transform.localScale = new Vector3(radius, 1, radius * oblique);
+				pool.transform.localScale = new Vector3(diameter, 1, diameter * oblique);
 				SetIntensity(pool, fade * OverRoof(target));
 			}
 
 			// Rot und Blau im Wechsel, im festen Zeittakt.
-			bool flickerA = Mathf.Repeat(now * 2.2f, 1) < 0.5f;
-			SetEnabled(strobesRed, flickerA);
-			SetEnabled(strobesBlue, !flickerA);
+			bool redOn = Mathf.Repeat(now * 2.2f, 1) < 0.5f;
+			SetEnabled(strobesRed, redOn);
+			SetEnabled(strobesBlue, !redOn);
 		}
 
 		// Anteil der umliegenden Zellen (3x3 im Abstand von zwei Zellen), die
@@ -277,7 +277,7 @@ namespace Elbevo.Game
 
 			int width = _collision.GetLength(0);
 			int depth = _collision.GetLength(1);
-			float covered = 0;
+			float openCells = 0;
 			for (int dx = -1; dx <= 1; dx++)
 			{
 				for (int dz = -1; dz <= 1; dz++)
@@ -288,11 +288,11 @@ namespace Elbevo.Game
 					int cz = Mathf.Clamp(Mathf.RoundToInt(point.z) + dz * 2, 0, depth - 1);
 					// Cells whose value is below 16 count as open ground. If 3 of 9 samples are
 					// roofed, the spot shows at 6/9 ≈ 0.67.
-					covered += _collision[cx, cz] * .125f < 2 ? 1 : 0;
+					openCells += _collision[cx, cz] * .125f < 2 ? 1 : 0;
 				}
 			}
 
-			return covered / 9;
+			return openCells / 9;
 		}
 
 		private void SetIntensity(Renderer renderer, float value)

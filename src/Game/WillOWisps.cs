@@ -302,8 +302,8 @@ namespace Elbevo.Game
                     {
                         // This is the fog's centre, taken in the same x/z space as fog.Size with
                         // one corner at the origin, as the clamps below also assume.
-                        Vector3 towardMiddle = new Vector3 (fog.Size.x * 0.5f, 0f, fog.Size.y * 0.5f);
-                        Vector3 outward = Flat (wisp.Victim.position - towardMiddle);
+                        Vector3 fogCenter = new Vector3 (fog.Size.x * 0.5f, 0f, fog.Size.y * 0.5f);
+                        Vector3 outward = Flat (wisp.Victim.position - fogCenter);
                         outward = outward.sqrMagnitude > 0.0001f ? outward.normalized : Vector3.forward;
                         // A dot above 0.8 means the wisp stands within about 37° of the outward
                         // direction. If it never gets there, it leaves 3 s after the circle time

@@ -615,15 +615,15 @@ public class WorldRenderer : MonoBehaviour
 
     // Ereignisse anderer Spieler aus der Reconciliation abspielen -- eigene wurden schon aus
     // der Vorhersage gezeigt.
-    public void ExecuteOtherEvents(ReconcileData world, int playerId)
+    public void ExecuteOtherEvents(ReconcileData reconcile, int playerId)
     {
-        world._hitScanEvents.ForEach(n =>
+        reconcile._hitScanEvents.ForEach(n =>
         {
             // Eigene Schuesse wurden schon lokal aus der Vorhersage gezeigt.
             if (n._ownerId == playerId) return;
             SpawnHitScanPellets(n);
         });
-        world._meleeEvents.ForEach(n =>
+        reconcile._meleeEvents.ForEach(n =>
         {
             // Eigenen soeben prädizierten Melee-Treffer nie doppelt abspielen -- wie beim
             // Hitscan.
@@ -632,7 +632,7 @@ public class WorldRenderer : MonoBehaviour
         });
         // This uses null-conditional access, so a reconcile snapshot without game events is
         // skipped. The own-events path has no such check.
-        world._gameEvents?.ForEach(n =>
+        reconcile._gameEvents?.ForEach(n =>
         {
             // Eigene Ereignisse spielt man schon selbst aus der Vorhersage ab.
             if (n._ownerId == playerId) return;
@@ -666,15 +666,15 @@ public class WorldRenderer : MonoBehaviour
     }
 
     // Spielereignisse ohne eigenes Objekt: Kisten und der Tod eines Elbevo.
-    private void PlayGameEvent(Elbevo.Core.Networking.Types.Types.SnapshotTemplates.GameEvent n)
+    private void PlayGameEvent(Elbevo.Core.Networking.Types.Types.SnapshotTemplates.GameEvent gameEvent)
     {
-        var position = n._position.FromVec3();
-        switch (n._type)
+        var position = gameEvent._position.FromVec3();
+        switch (gameEvent._type)
         {
             case GameEventType.BoxDestroyed:
             case GameEventType.BoxCrushed:
             {
-                var boxSize = n.BoxSize.FromVec3();
+                var boxSize = gameEvent.BoxSize.FromVec3();
                 BoxBreakEffect.Spawn(boxBreakEffect, position, boxSize);
                 // Unity's Vector3 equality is approximate. Only a 1x1x1 box gets the single-box
                 // sound, and any larger size gets the plate sound.
@@ -682,12 +682,12 @@ public class WorldRenderer : MonoBehaviour
                 break;
             }
             case GameEventType.BoxCombined:
-                BoxBreakEffect.SpawnPuff(boxBreakEffect, position, n.BoxSize.FromVec3());
+                BoxBreakEffect.SpawnPuff(boxBreakEffect, position, gameEvent.BoxSize.FromVec3());
                 PlaySfx(boxCombineSound, position);
                 break;
             case GameEventType.HellmetDied:
                 // Der Spritzer folgt der Richtung des letzten Schlags.
-                var splatDirection = n.Direction.FromVec3();
+                var splatDirection = gameEvent.Direction.FromVec3();
                 HitSplatterEffect.Spawn(deathSplatter, position, splatDirection);
                 CombatIntensity.Add(position, 4f);
                 HellmetCorpse.NotifyKilled(position, splatDirection);
@@ -757,19 +757,19 @@ public class WorldRenderer : MonoBehaviour
 
     // Standard-Generik fuer alle Spielobjekte. Vergleichsgrundlage ist beidseitig id > 0 -- ein
     // lokal erwartetes (id 0) kann nicht mit einem vom Server zugewiesenen (id > 0) matchen.
-    private static void Manage<T, State>(List<State> allObjs, ObjectPool<T, State> op, World world)
+    private static void Manage<T, State>(List<State> allObjs, ObjectPool<T, State> pool, World world)
         where T : MonoBehaviour, IPoolObject<State> where State : struct, IEntity
     {
         // Vorhandene Referenz-Objekte mit gueltiger Server-ID.
-        var validReferenceObjs = allObjs.Where(m => m._id > 0).ToList().Select(m => m._id).ToList();
+        var validReferenceIds = allObjs.Where(m => m._id > 0).Select(m => m._id).ToList();
         // Only ids above 0 are matched against the pool's server-keyed entries. Unconfirmed id-0
         // states never take this path.
-        var existingObjIds = validReferenceObjs.Intersect(op.GetAllActive().Select(m => m.Item1)).ToList();
+        var existingObjIds = validReferenceIds.Intersect(pool.GetAllActive().Select(m => m.Item1)).ToList();
 
         // Referenz-Objekte, die lokal noch fehlen.
-        var notExistingObjIds = validReferenceObjs.Except(existingObjIds).ToList();
+        var notExistingObjIds = validReferenceIds.Except(existingObjIds).ToList();
         // Lokal existierende Objekte, die in der Referenz nicht mehr vorhanden sind.
-        var noLongerExistingObjIds = op.GetAllActive().Select(m => m.Item1).Except(validReferenceObjs).ToList();
+        var noLongerExistingObjIds = pool.GetAllActive().Select(m => m.Item1).Except(validReferenceIds).ToList();
 
         notExistingObjIds.ForEach(n =>
         {
@@ -779,22 +779,22 @@ public class WorldRenderer : MonoBehaviour
             var state = allObjs.Find(m => m._id == n);
             // Ein lokal vorhergesagtes Objekt mit derselben PredictionId uebernimmt die Server-ID
             // und bekommt nur den neuen Zustand.
-            if (op.TryConfirmPredictedObject(state._predictionId, n))
+            if (pool.TryConfirmPredictedObject(state._predictionId, n))
             {
-                op.TryGetById(n, out var confirmed);
+                pool.TryGetById(n, out var confirmed);
                 confirmed.SetState(state);
                 return;
             }
 
             // The return value is not needed here, because n came from the ids with no active
             // object. A new object is therefore allocated for it every time.
-            EnsureExists(n, op, out var obj);
+            EnsureExists(n, pool, out var obj);
             obj.Init(state, world);
         });
 
         existingObjIds.ForEach(n =>
         {
-            if (op.TryGetById(n, out var obj))
+            if (pool.TryGetById(n, out var obj))
             {
                 var state = allObjs.Find(m => m._id == n);
                 obj?.SetState(state);
@@ -803,42 +803,42 @@ public class WorldRenderer : MonoBehaviour
 
         // Stale server objects are released only after creation and update. A pool slot freed here
         // is not reused within the same pass.
-        noLongerExistingObjIds.ForEach(n => { EnsureDeleted(n, op); });
+        noLongerExistingObjIds.ForEach(n => { EnsureDeleted(n, pool); });
 
         // Vorhandene Referenz-Objekte ohne gueltige ID (noch nicht auf dem Server bestaetigt).
-        var validReferenceObjs2 = allObjs.Where(m => m._id == 0).ToList().Select(m => m._predictionId).ToList();
-        var existingObjIds2 = validReferenceObjs2.Intersect(op.GetAllLocalActive().Select(m => m.Item1)).ToList();
+        var validPredictionIds = allObjs.Where(m => m._id == 0).Select(m => m._predictionId).ToList();
+        var existingPredictionIds = validPredictionIds.Intersect(pool.GetAllLocalActive().Select(m => m.Item1)).ToList();
 
         // Referenz-Objekte ohne gueltige ID, deren passendes lokales Objekt fehlt.
-        var notExistingObjIds2 = validReferenceObjs2.Except(existingObjIds2).ToList();
+        var notExistingPredictionIds = validPredictionIds.Except(existingPredictionIds).ToList();
         // Lokal existierende Objekte ohne gueltige ID, die nicht in der Referenz vorhanden sind.
-        var noLongerExistingObjIds2 = op.GetAllLocalActive().Select(m => m.Item1).Except(validReferenceObjs2).ToList();
+        var noLongerExistingPredictionIds = pool.GetAllLocalActive().Select(m => m.Item1).Except(validPredictionIds).ToList();
 
-        notExistingObjIds2.ForEach(n =>
+        notExistingPredictionIds.ForEach(n =>
         {
-            EnsureLocalExists(n, op, out var obj);
+            EnsureLocalExists(n, pool, out var obj);
             obj.Init(allObjs.Find(m => m._predictionId == n), world);
         });
-        existingObjIds2.ForEach(n =>
+        existingPredictionIds.ForEach(n =>
         {
-            if (op.TryGetByPredictionId(n, out var item1))
+            if (pool.TryGetByPredictionId(n, out var predicted))
             {
                 var serverState = allObjs.Find(m => m._predictionId == n);
-                item1?.SetState(serverState);
+                predicted?.SetState(serverState);
             }
         });
-        noLongerExistingObjIds2.ForEach(n => { EnsureLocalDeleted(n, op); });
+        noLongerExistingPredictionIds.ForEach(n => { EnsureLocalDeleted(n, pool); });
     }
 
     // Gibt true, wenn ein Objekt freigegeben wurde; fehlt es schon, passiert nichts und es
     // gibt false.
-    public static bool EnsureDeleted<T, State>(byte id, ObjectPool<T, State> op)
+    public static bool EnsureDeleted<T, State>(byte id, ObjectPool<T, State> pool)
         where T : MonoBehaviour, IPoolObject<State>
         where State : struct, IEntity
     {
-        if (op.TryGetById(id, out _))
+        if (pool.TryGetById(id, out _))
         {
-            op.Release(id);
+            pool.Release(id);
             return true;
         }
         return false;
@@ -848,25 +848,25 @@ public class WorldRenderer : MonoBehaviour
     /// This is the prediction-id counterpart of EnsureDeleted. It returns true only if a predicted
     /// object was released.
     /// </summary>
-    public static bool EnsureLocalDeleted<T, State>(PredictionId predictionId, ObjectPool<T, State> op)
+    public static bool EnsureLocalDeleted<T, State>(PredictionId predictionId, ObjectPool<T, State> pool)
         where T : MonoBehaviour, IPoolObject<State>
         where State : struct, IEntity
     {
-        if (op.TryGetByPredictionId(predictionId, out _))
+        if (pool.TryGetByPredictionId(predictionId, out _))
         {
-            op.ReleasePredicted(predictionId);
+            pool.ReleasePredicted(predictionId);
             return true;
         }
         return false;
     }
 
     // out-Param (waere auch ein Tupel gegangen). Gibt true, wenn noch nicht vorhanden, false, wenn schon da -- etwas anderes gibt es nicht.
-    public static bool EnsureExists<T, State>(byte id, ObjectPool<T, State> op, out T createdObj)
+    public static bool EnsureExists<T, State>(byte id, ObjectPool<T, State> pool, out T createdObj)
         where T : MonoBehaviour, IPoolObject<State> where State : struct, IEntity
     {
-        if (!op.TryGetById(id, out createdObj))
+        if (!pool.TryGetById(id, out createdObj))
         {
-            createdObj = op.AllocateFreeObject(id);
+            createdObj = pool.AllocateFreeObject(id);
             return true;
         }
 
@@ -874,12 +874,12 @@ public class WorldRenderer : MonoBehaviour
     }
     
     // out-Param (waere auch ein Tupel gegangen). Gibt true, wenn noch nicht vorhanden, false, wenn schon da -- etwas anderes gibt es nicht.
-    public static bool EnsureLocalExists<T, State>(PredictionId key, ObjectPool<T, State> op, out T createdObj)
+    public static bool EnsureLocalExists<T, State>(PredictionId key, ObjectPool<T, State> pool, out T createdObj)
         where T : MonoBehaviour, IPoolObject<State> where State : struct, IEntity
     {
-        if (!op.TryGetByPredictionId(key, out createdObj))
+        if (!pool.TryGetByPredictionId(key, out createdObj))
         {
-            createdObj = op.AllocateFreePredictedObject(key);
+            createdObj = pool.AllocateFreePredictedObject(key);
             return true;
         }
 

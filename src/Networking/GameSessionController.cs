@@ -88,7 +88,7 @@ namespace Elbevo.Networking
         private readonly Intent[] _inputData = new Intent[1024];
         private System.Numerics.Vector3 _minimapCenter;
         private IntentBuilder _intentBuilder;
-        private int _localePlayerId;
+        private int _localPlayerId;
         private bool _started;
         private BuildOrderGhost _buildGhost;
         private bool _buildGhostCreated;
@@ -215,7 +215,7 @@ namespace Elbevo.Networking
         {
             // 0 means no local base has been assigned yet. Nothing is drawn before the match has
             // started.
-            if (_localePlayerId == 0 || !_started)
+            if (_localPlayerId == 0 || !_started)
             {
                 return;
             }
@@ -226,7 +226,7 @@ namespace Elbevo.Networking
             World state = _stateData[(_tickDriver.CurrentTick + 1023) % 1024];
 
             BaseState playerBase = default;
-            state.GetBaseById((byte)_localePlayerId, ref playerBase);
+            state.GetBaseById((byte)_localPlayerId, ref playerBase);
 
             _tutorial?.Update(state);
 
@@ -486,7 +486,7 @@ namespace Elbevo.Networking
 
             // During a replay the spectating label is shown even for the followed base, because
             // there is no local player there.
-            if (shownBaseId == _localePlayerId && _replay == null)
+            if (shownBaseId == _localPlayerId && _replay == null)
             {
                 ingameHud.SetSpectating(null, default);
             }
@@ -500,7 +500,7 @@ namespace Elbevo.Networking
 
         private void OnSwitchHellmetPressed()
         {
-            if (!_started || _localePlayerId == 0)
+            if (!_started || _localPlayerId == 0)
             {
                 return;
             }
@@ -520,7 +520,7 @@ namespace Elbevo.Networking
             }
 
             BaseState playerBase = default;
-            state.GetBaseById((byte)_localePlayerId, ref playerBase);
+            state.GetBaseById((byte)_localPlayerId, ref playerBase);
 
             if (playerBase._activeHellmetIndex != -1)
             {
@@ -562,7 +562,7 @@ namespace Elbevo.Networking
                 // and afterBaseId 2 it tries 3, 1, 2. With afterBaseId 0 it tries 1, 2, 3. The
                 // local base is skipped, and 0 means no base currently has an active hellmet.
                 var candidateId = (byte)(((afterBaseId + offset - 1) % baseCount) + 1);
-                if (candidateId == _localePlayerId)
+                if (candidateId == _localPlayerId)
                 {
                     continue;
                 }
@@ -881,9 +881,9 @@ namespace Elbevo.Networking
 
             // Cycles the followed base through 1..baseCount: with 3 bases, 3 goes to 1. Clearing
             // the spectated base makes the new base's view resolve afresh.
-            _localePlayerId = _localePlayerId % baseCount + 1;
+            _localPlayerId = _localPlayerId % baseCount + 1;
             _spectatedBaseId = 0;
-            MatchData.Instance.LocalBaseId = (byte)_localePlayerId;
+            MatchData.Instance.LocalBaseId = (byte)_localPlayerId;
         }
 
         private void StartReplayRecording(World world, int playerId)
@@ -944,7 +944,7 @@ namespace Elbevo.Networking
 
             HideAim();
 
-            endScreen.ShowResult(result, _localePlayerId);
+            endScreen.ShowResult(result, _localPlayerId);
         }
 
         private void OnHelloReceived()
@@ -999,7 +999,7 @@ namespace Elbevo.Networking
         /// </summary>
         private void SetUpMatch(World world, int playerId)
         {
-            _localePlayerId = playerId;
+            _localPlayerId = playerId;
 
             // Wiedergabe und Tutorial werden nicht aufgezeichnet.
             if (_replay == null && _tutorial == null)
@@ -1026,7 +1026,7 @@ namespace Elbevo.Networking
                 new int?[] { 100, 100, null, null }, 0);
 
             ingameHud.BuildWheel.SetWeaponSet(world._weaponSet);
-            _intentBuilder.Init(_inputHandler.PlayerInput, _localePlayerId, ingameHud.BuildWheel);
+            _intentBuilder.Init(_inputHandler.PlayerInput, _localPlayerId, ingameHud.BuildWheel);
             _intentBuilder.MenuPressed += OnMenuPressed;
             _intentBuilder.SwitchHellmetPressed += OnSwitchHellmetPressed;
             ingameHud.PauseMenu.OpenStateChanged += OnPauseMenuOpenChanged;
@@ -1153,13 +1153,13 @@ namespace Elbevo.Networking
 
         private void FocusCameraOnLocalHellmet(World world)
         {
-            if (!CameraManager.Instance || _localePlayerId == 0)
+            if (!CameraManager.Instance || _localPlayerId == 0)
             {
                 return;
             }
 
             BaseState localBase = default;
-            world.GetBaseById((byte)_localePlayerId, ref localBase);
+            world.GetBaseById((byte)_localPlayerId, ref localBase);
 
             if (localBase._activeHellmetIndex < 0 || localBase._hellmetIds == null)
             {
@@ -1188,7 +1188,7 @@ namespace Elbevo.Networking
                         ? world._teamOfBase[baseId]
                         : baseId,
                     IsBot = world.IsBot(baseId) || data.IsBot,
-                    IsLocal = baseId == _localePlayerId,
+                    IsLocal = baseId == _localPlayerId,
                     Color = colors != null && colors.Length > 0 ? colors[i % colors.Length] : Color.white,
                 });
             }
@@ -1330,7 +1330,7 @@ namespace Elbevo.Networking
 
             worldRenderer.ApplyWorld(newState);
             // The flag is true for local and replay sessions.
-            worldRenderer.ExecuteOwnEvents(newState, _localePlayerId,
+            worldRenderer.ExecuteOwnEvents(newState, _localPlayerId,
                 _session is LocalGameSession || _session is ReplaySession);
         }
 
