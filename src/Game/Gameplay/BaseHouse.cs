@@ -100,7 +100,7 @@ namespace Elbevo.Game.Gameplay
             }
             if (fireEffects)
             {   
-                fireEffects.UpdateHealth(_health, 500f);
+                fireEffects.UpdateHealth(_health, World.HouseHealth);
             }
         }
 

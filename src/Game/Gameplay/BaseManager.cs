@@ -46,9 +46,9 @@ namespace Elbevo.Game.Gameplay
                 baseState._constructionSurface._y);
             // Base ids start at 1, while palettes and colours are indexed from 0, so _id 1 reads
             // entry 0.
-            var playerId = baseState._id - 1;
+            var teamIndex = baseState._id - 1;
             view.Show(MatchData.Instance.GetPartSkin(baseState._id, LoadoutSlot.Platform),
-                MatchData.Instance.GetPalette(playerId), MatchData.Instance.colors[playerId]);
+                MatchData.Instance.GetPalette(teamIndex), MatchData.Instance.colors[teamIndex]);
             _surfaceDestroyed = baseState._constructionSurfaceDestroyed;
             ApplyDestroyed(_surfaceDestroyed);
         }

@@ -88,7 +88,7 @@ namespace Elbevo.Game.Gameplay
             }
 
             var count = Predict(world, hellmet.Value, feet, tickSeconds, _path, out var landing, out var bounces);
-            var toCamera = camera.transform.rotation;
+            var cameraRotation = camera.transform.rotation;
             for (var i = 0; i < MaxDots; i++)
             {
                 var dot = _dots[i];
@@ -99,7 +99,7 @@ namespace Elbevo.Game.Gameplay
                 }
 
                 // Dots take the camera rotation so they face it.
-                dot.transform.SetPositionAndRotation(_path[i], toCamera);
+                dot.transform.SetPositionAndRotation(_path[i], cameraRotation);
                 var c = color;
                 // Fades from 0.9 on the first dot to 0.35 on the last. Max(1, ...) keeps a single
                 // dot from dividing by zero.

@@ -11,7 +11,7 @@ namespace Elbevo.Game.Gameplay
         /// <summary>
         /// Slots 0-3 are the floor layer, and 4-7 the layer above on the same four cells.
         /// </summary>
-        private const int SlotCount = 8;
+        private const int SlotCount = BaseState.SlotCount;
         /// <summary>
         /// Slightly under one unit, so neighbouring ghosts stay visibly apart.
         /// </summary>

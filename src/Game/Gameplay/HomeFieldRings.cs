@@ -138,18 +138,18 @@ namespace Elbevo.Game.Gameplay
 
             // u and v run from 0 to 1, so offsets span ±size / 2. At size 9.52 each cell is about
             // 0.4 units wide.
-            for (var cellZ = 0; cellZ < verticesPerSide; cellZ++)
+            for (var vertexZ = 0; vertexZ < verticesPerSide; vertexZ++)
             {
-                for (var cellX = 0; cellX < verticesPerSide; cellX++)
+                for (var vertexX = 0; vertexX < verticesPerSide; vertexX++)
                 {
-                    var u = cellX / (float)GridCells;
-                    var v = cellZ / (float)GridCells;
+                    var u = vertexX / (float)GridCells;
+                    var v = vertexZ / (float)GridCells;
                     var dx = (u - 0.5f) * size;
                     var dz = (v - 0.5f) * size;
                     // Sampled in world XZ but stored relative to the centre, which is where the
                     // ring object sits.
                     var height = MapRenderer.SampleMeshHeight(heightMap, centerX + dx, centerZ + dz);
-                    var index = cellZ * verticesPerSide + cellX;
+                    var index = vertexZ * verticesPerSide + vertexX;
                     vertices[index] = new Vector3(dx, height + GroundOffset, dz);
                     uv[index] = new Vector2(u, v);
                 }

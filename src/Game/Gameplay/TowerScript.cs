@@ -307,7 +307,7 @@ namespace Elbevo.Game.Gameplay
             _previousHealth = state._health;
 
             // Feldmarker haben 120, Verteidigungstuerme 150 Leben.
-            short maxHealth = _isBeacon ? (short)120 : (short)150;
+            short maxHealth = _isBeacon ? World.BeaconHealth : World.TowerHealth;
             // 0 at full health and 1 at zero. A beacon at 60 gives 0.5. Health above the maximum
             // clamps to 0.
             _damage = 1f - Mathf.Clamp01((float)state._health / maxHealth);

@@ -199,9 +199,9 @@ namespace Elbevo.Game.Gameplay
             // 200 is the assumed maximum health. With a threshold of 0.45, the hull shakes below
             // 90 health.
             if (fireEffects)
-                fireEffects.UpdateHealth(vehicleState._health, 200f);
+                fireEffects.UpdateHealth(vehicleState._health, World.VehicleHealth);
             if (hullShake)
-                hullShake.SetActive(vehicleState._health < 200f * hullShakeThreshold);
+                hullShake.SetActive(vehicleState._health < World.VehicleHealth * hullShakeThreshold);
         }
     }
 }

@@ -119,7 +119,7 @@ namespace Elbevo.Game.Gameplay.Hellmet {
 
         private const int FirstOcclusionStencilBit = 0x10;
         private const int MaxOcclusionStencilBits = 4;
-        private const float MaxHellmetHealth = 100f;
+        private const float MaxHellmetHealth = World.HellmetHealth;
 
         private HellmetNameplate _nameplate;
 
@@ -309,9 +309,9 @@ namespace Elbevo.Game.Gameplay.Hellmet {
                     return;
                 }
 
-                var column = material.GetColor(SilhouetteColorId);
+                var currentColor = material.GetColor(SilhouetteColorId);
                 // Only RGB follows the team colour. The alpha set on the material is kept.
-                material.SetColor(SilhouetteColorId, new Color(color.r, color.g, color.b, column.a));
+                material.SetColor(SilhouetteColorId, new Color(color.r, color.g, color.b, currentColor.a));
             });
         }
 

@@ -329,32 +329,32 @@ namespace Elbevo.Game.Gameplay.Hellmet
         {
             // Negative means Begin has not run yet, so the corpse stays idle.
             if (_start < 0f) return;
-            var local = Time.time - _start;
+            var elapsed = Time.time - _start;
 
             // Waehrend des Falls allmaehlich in Schussrichtung drehen.
-            var progress = Mathf.SmoothStep(0f, 1f, local / fallTime);
+            var progress = Mathf.SmoothStep(0f, 1f, elapsed / fallTime);
             transform.rotation = _baseRotation * Quaternion.Euler(0f, _twist * progress, 0f);
 
             float glow;
             // Glow phases with defaults: 0 to 3.5 over 0.1 s, down to 2.5 by 0.55 s, then to 0.15
             // by 0.9 s.
-            if (local < flashTime) glow = Mathf.Lerp(0f, glowPeak, local / flashTime);
-            else if (local < fallTime) glow = Mathf.Lerp(glowPeak, glowFalling, (local - flashTime) / (fallTime - flashTime));
-            else glow = Mathf.Lerp(glowFalling, glowAsh, Mathf.InverseLerp(fallTime, charTime.y, local));
+            if (elapsed < flashTime) glow = Mathf.Lerp(0f, glowPeak, elapsed / flashTime);
+            else if (elapsed < fallTime) glow = Mathf.Lerp(glowPeak, glowFalling, (elapsed - flashTime) / (fallTime - flashTime));
+            else glow = Mathf.Lerp(glowFalling, glowAsh, Mathf.InverseLerp(fallTime, charTime.y, elapsed));
 
-            var charred = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(charTime.x, charTime.y, local));
+            var charred = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(charTime.x, charTime.y, elapsed));
             // Dissolve is linear, from 0 at 0.75 s to 1 at 1.75 s.
-            var dissolve = Mathf.InverseLerp(dissolveTime.x, dissolveTime.y, local);
+            var dissolve = Mathf.InverseLerp(dissolveTime.x, dissolveTime.y, elapsed);
 
             // Das erste Aufflackern faerbt weiss -- sonst ist bei einem ohnehin blauen Hellmet
             // kaum ein Unterschied zum Leuchten danach.
-            var flash = flashWhite * (1f - Mathf.InverseLerp(flashTime, fallTime, local));
+            var flash = flashWhite * (1f - Mathf.InverseLerp(flashTime, fallTime, elapsed));
             _block.SetColor(GlowColorId, Color.Lerp(_teamColor, Color.white, flash));
 
             ApplyMaterial(glow, charred, dissolve);
 
             // Embers burst exactly once, on the first frame at or after the fall ends.
-            if (!_embersDone && local >= fallTime)
+            if (!_embersDone && elapsed >= fallTime)
             {
                 _embersDone = true;
                 EmitEmbers();
