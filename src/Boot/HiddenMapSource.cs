@@ -20,7 +20,7 @@ namespace Elbevo.Boot
 
         // Gives the catalog its source as soon as the game assembly loads: the listed maps, and Tutorial by name.
         [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void Join() => MapCatalog.Source = new HiddenMapSource(EmbeddedMapSource.Listed, EmbeddedMapSource.Hidden);
+        internal static void SetAsCatalogSource() => MapCatalog.Source = new HiddenMapSource(EmbeddedMapSource.Listed, EmbeddedMapSource.Hidden);
 
         public IEnumerable<string> Names => _listed.Names;
 

@@ -105,7 +105,7 @@ namespace Elbevo.Networking
         private byte _spectatedBaseId;
 
         // Wiedergabe: Sprungweite fuer Vor- und Zurueckspulen.
-        private const int ReplaySeekTicks = 320; // 5 Sekunden
+        private const int ReplaySeekTicks = ReplayFormat.ChunkTicks; // 5 Sekunden
 
         private static readonly float[] ReplaySpeeds = { 0.25f, 0.5f, 1f, 2f, 4f };
         private readonly ReplayRecorder _replayRecorder = new ReplayRecorder();
@@ -242,8 +242,8 @@ namespace Elbevo.Networking
             // The other base is shown only when the local base has no active hellmet and _isOut is
             // set. With no hellmet and not out, the local base stays shown and the respawn
             // countdown runs instead.
-            var watchingOpponent = playerBase._activeHellmetIndex == -1 && !playerBase._isOut;
-            if (playerBase._activeHellmetIndex == -1 && !watchingOpponent)
+            var awaitingRespawn = playerBase._activeHellmetIndex == -1 && !playerBase._isOut;
+            if (playerBase._activeHellmetIndex == -1 && !awaitingRespawn)
             {
                 _spectatedBaseId = ResolveSpectatedBaseId(state);
                 if (_spectatedBaseId != 0)
@@ -257,7 +257,7 @@ namespace Elbevo.Networking
             ingameHud.SetRespawns(!playerBase._isOut, playerBase._respawnsLeft, playerBase.HasStandingHouse);
             // Rounds ticks up to whole seconds, so the countdown only shows 0 once it has really
             // elapsed. At 64 ticks, 65 ticks show 2, 64 show 1 and 0 show 0.
-            ingameHud.SetRespawnCountdown(watchingOpponent ? (playerBase._respawnTicks + tickRate - 1) / tickRate : 0);
+            ingameHud.SetRespawnCountdown(awaitingRespawn ? (playerBase._respawnTicks + tickRate - 1) / tickRate : 0);
             // Same round-up: 100 ticks of grace left at 64 ticks show 2 seconds.
             ingameHud.SetHouseGrace((state._houseGraceEndTick - state._tick + tickRate - 1) / tickRate);
             ingameHud.SetBuildOrder(shownBase._boxOrderType, state._weaponSet.GetReward(shownBase._boxOrderType));
@@ -390,7 +390,7 @@ namespace Elbevo.Networking
 
             // Nur anzeigen, wenn DIESER Held gerade Munition verliert --
             // nicht beim Wechsel des Helden.
-            var justReloaded = activeHellmetId == _crosshairHellmetId
+            var justFired = activeHellmetId == _crosshairHellmetId
                 && activeHellmet._ammo < _crosshairAmmo;
 
             // The baseline is taken every frame, so after a hellmet switch the first comparison is
@@ -401,7 +401,7 @@ namespace Elbevo.Networking
             var aimTarget = observedPosition
                 + new Vector3(forward.x * CrosshairDistance, CrosshairHeight, forward.y * CrosshairDistance);
 
-            ingameHud.SetCrosshair(aimTarget, camera, usesMouse, justReloaded);
+            ingameHud.SetCrosshair(aimTarget, camera, usesMouse, justFired);
         }
 
         private void HideAim()
@@ -649,8 +649,8 @@ namespace Elbevo.Networking
                 : WeaponSetId.Classic;
 
             // -1 heisst "Unbegrenzt".
-            var maxTicks = setup.MatchDurationMinutes == -1
-                ? -1
+            var maxTicks = setup.MatchDurationMinutes == LobbySettingsDto.UnlimitedDuration
+                ? LocalGameSession.UnlimitedTicks
                 : setup.MatchDurationMinutes > 0
                     ? setup.MatchDurationMinutes * 60 * tickRate
                     : 19200;
@@ -660,7 +660,7 @@ namespace Elbevo.Networking
             var session = new LocalGameSession(setup.MapName, weaponSet,
                 setup.HostTeam, setup.BotTeams, setup.FriendlyFire, maxTicks, devSpectator, setup.PlayerName,
                 // Startzahl der Helden auf 1 bis 4 begrenzen.
-                (byte)Mathf.Clamp(setup.StartElbevo, 1, 4))
+                (byte)Mathf.Clamp(setup.StartElbevo, LobbySettingsDto.MinStartElbevo, LobbySettingsDto.MaxStartElbevo))
             {
                 // Die auf dem Vorbereitungsschirm gewaehlte Musik.
                 MusicId = setup.MusicId ?? string.Empty
@@ -722,7 +722,7 @@ namespace Elbevo.Networking
 
             _tutorial = new TutorialDirector(ingameHud);
 
-            var session = new LocalGameSession("Tutorial", WeaponSetId.Classic, 1, false, false, -1);
+            var session = new LocalGameSession(TutorialDirector.MapName, WeaponSetId.Classic, 1, false, false, TutorialDirector.MaxTicks);
             // PrepareWorld is subscribed before AttachSession adds Init. Delegates run in
             // subscription order, so the tutorial prepares the world before the match is set up.
             session.WorldInitialized += _tutorial.PrepareWorld;
@@ -1067,21 +1067,21 @@ namespace Elbevo.Networking
         private void ShowTrackOnLoadingScreen(string mapName, string musicId)
         {
             // Gewaehlte Musik bekannt? Dann sofort Titel und Komponist zeigen.
-            MusicTrack anchored = MusicTrack.Load(musicId);
-            if (anchored)
+            MusicTrack chosenTrack = MusicTrack.Load(musicId);
+            if (chosenTrack)
             {
-                _loadingScreen.SetTrack(anchored.Title, anchored.Composer);
+                _loadingScreen.SetTrack(chosenTrack.Title, chosenTrack.Composer);
                 return;
             }
 
             // Sonst die Standardmusik des Kartenthemas nachladen.
-            var anchorLoad = MapTheme.LoadAsync(mapName);
-            if (anchorLoad == null)
+            var themeLoad = MapTheme.LoadAsync(mapName);
+            if (themeLoad == null)
             {
                 return;
             }
 
-            anchorLoad.completed += _ =>
+            themeLoad.completed += _ =>
             {
                 // The asset can finish after loading has ended or the map has changed. The title
                 // is then dropped instead of being written onto a stale screen.
@@ -1091,7 +1091,7 @@ namespace Elbevo.Networking
                     return;
                 }
 
-                var theme = anchorLoad.asset as MapTheme;
+                var theme = themeLoad.asset as MapTheme;
                 MusicTrack track = theme ? theme.DefaultTrack : null;
                 if (track)
                 {

@@ -298,7 +298,7 @@ namespace Elbevo.Tutorial
             int mask = BaseState.GetOrderSlotMask(playerBase._boxOrderType);
             if (mask == 0)
                 return false;
-            for (int i = 0; i < playerBase._slots.Length && i < 8; i++)
+            for (int i = 0; i < playerBase._slots.Length && i < BaseState.SlotCount; i++)
                 if ((mask & (1 << i)) != 0 && playerBase._slots[i] == 0)
                     return false;
             return true;

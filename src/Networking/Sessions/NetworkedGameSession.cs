@@ -181,7 +181,7 @@ namespace Elbevo.Networking.Sessions
             // Delta-Snapshots werden gegen ihre Basis aus dem Ring dekodiert.
             if (message.NeedsBaseline)
             {
-                var slot = (int)(message.BaselineTick % ReceivedSnapshotHistory);
+                var slot = message.BaselineTick % ReceivedSnapshotHistory;
                 // BaselineTick < 0 is tested first so the short circuit keeps a negative slot from
                 // indexing the arrays. The stored tick must also match: with 256 slots, tick 300
                 // lands in slot 44 and overwrites tick 44.
@@ -204,7 +204,7 @@ namespace Elbevo.Networking.Sessions
 
             // Stored even when older than the newest tick, so a late snapshot can still serve as a
             // baseline for later deltas.
-            var ownSlot = (int)(message.Tick % ReceivedSnapshotHistory);
+            var ownSlot = message.Tick % ReceivedSnapshotHistory;
             _receivedSnapshots[ownSlot] = message.GameState;
             _receivedSnapshotTicks[ownSlot] = message.Tick;
             // Only a strictly newer tick is announced. Late or repeated ticks are stored without

@@ -42,7 +42,7 @@ namespace Elbevo.Networking.Sessions
             {
                 _width = map.HeightMap.GetLength(0),
                 _height = map.HeightMap.GetLength(1),
-                _maxElbevoPerPlayer = 4,
+                _maxElbevoPerPlayer = BaseState.MaxHellmets,
                 _maxBoxes = map.MaxBoxes,
                 _maxItems = 50,
                 _maxProjectiles = 20,
