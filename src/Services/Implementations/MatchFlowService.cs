@@ -130,7 +130,7 @@ namespace Elbevo.Services.Implementations
         {
             // The base count is kept within 1..4 before it reaches the match API and the slot
             // table.
-            baseCount = Math.Clamp(baseCount, 1, 4);
+            baseCount = Math.Clamp(baseCount, 1, LobbySlots.MaxBases);
             LobbySettingsDto settings = new LobbySettingsDto();
             List<LobbySlotDto> rows = LobbySlots.CreateDefault(baseCount, LobbySlotType.Open);
 
@@ -244,8 +244,8 @@ namespace Elbevo.Services.Implementations
                 MatchDurationMinutes = int.TryParse(_lobby.GetData("duration"), out int dur) ? dur : defaults.MatchDurationMinutes,
                 FriendlyFire = string.IsNullOrEmpty(ff) ? defaults.FriendlyFire : ff == "1",
                 IsPrivate = _lobby.GetData("private") == "1",
-                StartElbevo = int.TryParse(_lobby.GetData("startelbevo"), out int sh)
-                    ? Math.Clamp(sh, 1, 4)
+                StartElbevo = int.TryParse(_lobby.GetData("startelbevo"), out int startElbevo)
+                    ? Math.Clamp(startElbevo, LobbySettingsDto.MinStartElbevo, LobbySettingsDto.MaxStartElbevo)
                     : defaults.StartElbevo,
                 MusicId = _lobby.GetData("music") ?? string.Empty,
             };
@@ -664,10 +664,10 @@ namespace Elbevo.Services.Implementations
             _skinRefreshGeneration++;
         }
 
-        private (PlayerDto localPlayer, List<PlayerDto> players) BuildPlayers()
+        private (PlayerDto host, List<PlayerDto> others) BuildPlayers()
         {
-            PlayerDto localPlayer = null;
-            List<PlayerDto> players = new List<PlayerDto>();
+            PlayerDto host = null;
+            List<PlayerDto> others = new List<PlayerDto>();
             IReadOnlyList<LobbyMember> members = _lobby.GetMembers();
             for (int i = 0; i < members.Count; i++)
             {
@@ -683,12 +683,12 @@ namespace Elbevo.Services.Implementations
                 // The first owner goes into the first tuple slot, which AssignPlayers treats as
                 // the host. Every other member, including the local one when not owner, goes into
                 // the list.
-                if (member.IsOwner && localPlayer == null)
-                    localPlayer = player;
+                if (member.IsOwner && host == null)
+                    host = player;
                 else
-                    players.Add(player);
+                    others.Add(player);
             }
-            return (localPlayer, players);
+            return (host, others);
         }
 
         private void RaiseLobbyState()
@@ -700,15 +700,15 @@ namespace Elbevo.Services.Implementations
             LobbyMember owner = members.FirstOrDefault(m => m.IsOwner);
             string map = _lobby.GetData("map");
 
-            var (localPlayer, players) = BuildPlayers();
+            var (host, others) = BuildPlayers();
             List<LobbySlotDto> slots = ReadSlots();
-            LobbySlots.AssignPlayers(slots, localPlayer, players);
+            LobbySlots.AssignPlayers(slots, host, others);
             int open = LobbySlots.OpenCount(slots);
 
             List<PlayerDto> roster = new List<PlayerDto>();
             // The roster lists the owner first, then the others in lobby order.
-            if (localPlayer != null) roster.Add(localPlayer);
-            roster.AddRange(players);
+            if (host != null) roster.Add(host);
+            roster.AddRange(others);
 
             var dto = new LobbyStateDto
             {

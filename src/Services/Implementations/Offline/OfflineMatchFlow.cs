@@ -75,7 +75,7 @@ namespace Elbevo.Services.Implementations.Offline
             _mapName = mapName;
             // baseCount is clamped to 1..4, e.g. 0 becomes 1 and 7 becomes 4; new slots start as
             // bots.
-            _rows = LobbySlots.CreateDefault(Math.Clamp(baseCount, 1, 4), LobbySlotType.Bot);
+            _rows = LobbySlots.CreateDefault(Math.Clamp(baseCount, 1, LobbySlots.MaxBases), LobbySlotType.Bot);
             _settings = new LobbySettingsDto();
             _hostTeam = 1;
             _inLobby = true;
@@ -157,8 +157,8 @@ namespace Elbevo.Services.Implementations.Offline
                 PlayerName = LocalDisplayName,
                 // Custom-Match-Einstellung, sonst der Standardwert
                 StartElbevo = _allowStartElbevo
-                    ? Math.Clamp(_settings.StartElbevo, 1, 4)
-                    : 2,
+                    ? Math.Clamp(_settings.StartElbevo, LobbySettingsDto.MinStartElbevo, LobbySettingsDto.MaxStartElbevo)
+                    : LobbySettingsDto.OfflineStartElbevo,
                 MusicId = _settings.MusicId ?? string.Empty
             });
             // OnHostStarted fires before OnGameAllocated, so listeners see the start before the

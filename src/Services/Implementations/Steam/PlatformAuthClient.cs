@@ -79,7 +79,7 @@ namespace Elbevo.Services.Implementations.Steam
             {
                 var login = SteamManager.Initialized
                     ? await LoginWithSteamAsync()
-                    : await LoginForDevelopmentAsync();
+                    : await FailWithoutSteamAsync();
 
                 lock (_tokenLock)
                 {
@@ -160,7 +160,7 @@ namespace Elbevo.Services.Implementations.Steam
             _pendingHandle = HAuthTicket.Invalid;
         }
 
-        private Task<AccessTokenDto> LoginForDevelopmentAsync()
+        private Task<AccessTokenDto> FailWithoutSteamAsync()
         {
             throw new InvalidOperationException("Steam laeuft nicht. Starte das Spiel ueber Steam.");
         }

@@ -22,7 +22,7 @@ namespace Elbevo.Services.Models.GameApi
         /// <summary>
         /// Any value other than 1, including unknown ones, counts as a skin here.
         /// </summary>
-        public bool IsMusic => Kind == 1;
+        public bool IsMusic => Kind == ShopItemKind.Music;
 
         public string SkinName { get; set; } = string.Empty;
 
