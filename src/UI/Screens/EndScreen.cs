@@ -18,7 +18,7 @@ namespace Elbevo.UI.Screens
         private VisualElement _root;
         private VisualElement _endScreen;
         private VisualElement _scoreList;
-        private Label _labelText;
+        private Label _headlineLabel;
         private Label _reasonText;
         private Button _quitButton;
 
@@ -33,7 +33,7 @@ namespace Elbevo.UI.Screens
         public void ShowResult(MatchResult result, int localPlayerId)
         {
             // Relies on Awake having found every element. There are no null checks here.
-            _labelText.text = GetHeadline(result, localPlayerId);
+            _headlineLabel.text = GetHeadline(result, localPlayerId);
             _reasonText.text = GetReason(result);
             BuildScoreList(result, localPlayerId);
             _endScreen.style.display = DisplayStyle.Flex;
@@ -43,7 +43,7 @@ namespace Elbevo.UI.Screens
         /// <summary>Irgend einen custom Text zeigen</summary>
         public void ShowScreen(string text)
         {
-            _labelText.text = text;
+            _headlineLabel.text = text;
             _reasonText.text = string.Empty;
             _scoreList.Clear();
             _endScreen.style.display = DisplayStyle.Flex;
@@ -165,7 +165,7 @@ namespace Elbevo.UI.Screens
             _root = GetComponent<UIDocument>().rootVisualElement;
             _endScreen = _root.Q<VisualElement>("endScreen");
             _scoreList = _root.Q<VisualElement>("scoreList");
-            _labelText = _root.Q<Label>("labelText");
+            _headlineLabel = _root.Q<Label>("labelText");
             _reasonText = _root.Q<Label>("reasonText");
             _quitButton = _root.Q<Button>("quitButton");
             // Paired with the removal in OnDestroy.

@@ -287,10 +287,10 @@ namespace Elbevo.UI.Screens
             // buttons below are dereferenced without checks.
             if (_weaponSetValueLabel == null)
                 return;
-            var schema = WeaponSets.All;
-            _weaponSetValueLabel.text = schema[WeaponSetIndexOf(_lobbySettings.WeaponSet)].DisplayName;
+            var sets = WeaponSets.All;
+            _weaponSetValueLabel.text = sets[WeaponSetIndexOf(_lobbySettings.WeaponSet)].DisplayName;
             _matchDurationValueLabel.text =
-                _lobbySettings.MatchDurationMinutes == -1
+                _lobbySettings.MatchDurationMinutes == LobbySettingsDto.UnlimitedDuration
                     ? Localization.Get("lobby.duration.unlimited")
                     : Localization.Get("lobby.duration.minutes")
                                   .Replace("{0}", _lobbySettings.MatchDurationMinutes.ToString());
@@ -303,7 +303,7 @@ namespace Elbevo.UI.Screens
             _lobbySettingsBlock?.EnableInClassList("lobby-settings--readonly", !editable);
             // With a single weapon set, both step buttons stay disabled even for the host. The
             // duration buttons depend only on host status.
-            var cyclable = schema.Length > 1;
+            var cyclable = sets.Length > 1;
             _weaponSetPrevButton.SetEnabled(editable && cyclable);
             _weaponSetNextButton.SetEnabled(editable && cyclable);
             _matchDurationPrevButton.SetEnabled(editable);

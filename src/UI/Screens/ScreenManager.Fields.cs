@@ -114,6 +114,6 @@ namespace Elbevo.UI.Screens
         /// Local matches offer one more entry than online ones, -1, which never appears in the
         /// online list.
         /// </summary>
-        private static readonly int[] LocalMatchDurationOptions = { 5, 10, 15, -1 };
+        private static readonly int[] LocalMatchDurationOptions = { 5, 10, 15, LobbySettingsDto.UnlimitedDuration };
     }
 }

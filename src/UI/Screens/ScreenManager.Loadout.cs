@@ -52,8 +52,7 @@ namespace Elbevo.UI.Screens
 
             foreach ((LoadoutSlot slot, _, _) in LoadoutCategories)
             {
-                LoadoutSlot categorySlot = slot;
-                Button chip = new(() => OpenLoadoutCategory(categorySlot));
+                Button chip = new(() => OpenLoadoutCategory(slot));
                 chip.AddToClassList("loadout-category");
                 Label name = new() { pickingMode = PickingMode.Ignore };
                 name.AddToClassList("loadout-category__label");
@@ -330,9 +329,8 @@ namespace Elbevo.UI.Screens
             focusItemId ??= equipped;
 
             Button focusCard = null;
-            foreach (string skin in skins)
+            foreach (string skinId in skins)
             {
-                string skinId = skin;
                 // userData carries the skin id, which RefreshCardStates, FocusedCardSkin and
                 // FocusLoadoutGrid read back.
                 Button card = new(() => EquipLoadoutItem(slot, skinId)) { userData = skinId };

@@ -305,21 +305,21 @@ namespace Elbevo.UI.Screens
                 // A hellmet sits on top of the platform. Parented under the
                 // platform so it frames as one object with it, resting on the
                 // platform's top edge.
-                var pad = Instantiate(hellmetPreviewPrefab, holder.transform, false);
+                var padHellmet = Instantiate(hellmetPreviewPrefab, holder.transform, false);
                 // An ornament, not the skin being edited: its own wearer outlines
                 // must not trace the platform behind it.
-                pad.OcclusionOutlineEnabled = false;
+                padHellmet.OcclusionOutlineEnabled = false;
                 // Instantiate does not inject, so the copy gets its dependencies from the
                 // container here.
-                GameObjectInjector.InjectRecursive(pad.gameObject, _container);
-                const string previewPad = "Hellmet";
-                pad.ApplySkin(previewPad, previewPad, previewPad, previewPad);
+                GameObjectInjector.InjectRecursive(padHellmet.gameObject, _container);
+                const string padSkin = HellmetController.DefaultSkin;
+                padHellmet.ApplySkin(padSkin, padSkin, padSkin, padSkin);
                 // Placed at the top of the platform's bounds as measured before the platform is
                 // rotated and fitted.
-                pad.transform.localPosition =
+                padHellmet.transform.localPosition =
                     new Vector3(0f, view.GetBounds().max.y, 0f);
                 // Faces the camera (which looks down -Z).
-                pad.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
+                padHellmet.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
             }
 
             instance.SetTarget(holder);
@@ -701,10 +701,10 @@ namespace Elbevo.UI.Screens
             // With f the fractional part of phase, exp(-4f) is 1 on each beat and decays to about
             // 0.018 just before the next.
             var envelope = Mathf.Exp(-(phase - Mathf.Floor(phase)) * 4f);
-            foreach (var (card, previewTrack) in _musicCardTracks)
+            foreach (var (card, cardTrack) in _musicCardTracks)
             {
                 // Only cards of the playing track that are still in a panel are animated.
-                if (previewTrack != track || card.panel == null) continue;
+                if (cardTrack != track || card.panel == null) continue;
                 var bars = card.Q(className: "music-card__bars");
                 if (bars == null) continue;
                 for (var i = 0; i < bars.childCount; i++)

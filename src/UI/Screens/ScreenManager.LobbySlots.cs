@@ -236,7 +236,7 @@ namespace Elbevo.UI.Screens
         // ---- Slot-Plan der Lobby ----
 
         // So viele Teams wie Plaetze, ohne Slot-Liste vier.
-        private int MaxTeam => _lobbySlots.Count > 0 ? _lobbySlots.Count : 4;
+        private int MaxTeam => _lobbySlots.Count > 0 ? _lobbySlots.Count : LobbySlots.MaxBases;
 
         // Offene Plaetze nur, wenn der Server sie unterstuetzt.
         private LobbySlotType[] SlotTypeOptions => _supportsOpenSlots
@@ -603,7 +603,7 @@ namespace Elbevo.UI.Screens
         {
             // Non-hosts always count as able to start, so they never see the warning. Only the
             // host's button is enabled or disabled.
-            var canStart = !_isHost || LobbySlots.OccupiedCount(_lobbySlots) >= 2;
+            var canStart = !_isHost || LobbySlots.OccupiedCount(_lobbySlots) >= LobbySlots.MinBasesToStart;
 
             if (_isHost)
             {

@@ -163,9 +163,8 @@ namespace Elbevo.UI.Screens
             }
 
             Button focusCard = null;
-            foreach (string musicId in entries)
+            foreach (string entryId in entries)
             {
-                string entryId = musicId;                                 // closures capture per-iteration
                 MusicTrack track = LobbyTrackFor(entryId);
                 string title = string.IsNullOrWhiteSpace(entryId)
                     ? Localization.Get("lobby.music.default")
@@ -359,7 +358,7 @@ namespace Elbevo.UI.Screens
                     // A host lands on the weapon-set arrow, or on the duration arrow when that one
                     // is disabled. A guest lands on the rules tab.
                     _currentLobby.schedule.Execute(() => FocusDeferred(_isHost
-                        ? (_weaponSetPrevButton.enabledSelf ? (VisualElement)_weaponSetPrevButton : _matchDurationPrevButton)
+                        ? (_weaponSetPrevButton.enabledSelf ? _weaponSetPrevButton : _matchDurationPrevButton)
                         : _lobbyTabRules));
                     break;
                 // The music grid focuses itself when it is rebuilt.

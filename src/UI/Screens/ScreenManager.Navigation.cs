@@ -196,10 +196,10 @@ namespace Elbevo.UI.Screens
 			{
 				// The first enabled button in the roster; UQuery's First gives null when there is
 				// none.
-				var modeButton = _currentLobbyScrollView.Query<Button>().Where(button => button.enabledInHierarchy).First();
-				if (modeButton != null)
+				var firstRosterButton = _currentLobbyScrollView.Query<Button>().Where(button => button.enabledInHierarchy).First();
+				if (firstRosterButton != null)
 				{
-					return modeButton;
+					return firstRosterButton;
 				}
 			}
 
@@ -481,9 +481,8 @@ namespace Elbevo.UI.Screens
 			_shopHintLabel.style.display = DisplayStyle.None;
 
 			Button firstForSale = null;
-			foreach (var item in _shopItems)
+			foreach (var entry in _shopItems)
 			{
-				var entry = item;
 				var card = new Button(() => onPurchaseClicked?.Invoke(entry));
 				card.AddToClassList("shop-card");
 
@@ -612,7 +611,7 @@ namespace Elbevo.UI.Screens
 			card.Add(badges);
 
 			// Without a known track the card is styled as Common.
-			var rarity = (SkinRarity)(track ? (int)track.Rarity : (int)SkinRarity.Common);
+			var rarity = track ? track.Rarity : SkinRarity.Common;
 			card.AddToClassList("rarity--" + rarity.ToString().ToLowerInvariant());
 
 			// Unknown tracks get no preview button and are not tracked in _musicCardTracks.
@@ -721,13 +720,13 @@ namespace Elbevo.UI.Screens
 
 			// Focus inside the list is lost by the rebuild, so it then moves to the first row;
 			// otherwise an element that still holds focus keeps it.
-			var keepFocus = FocusIsInside(_lobbiesScrollView);
+			var focusWasInList = FocusIsInside(_lobbiesScrollView);
 
 			RebuildLobbyRows();
 
 			// Focus outside the list that is still usable is left alone; only lost or empty focus
 			// moves.
-			if (!keepFocus && IsFocusable(_root?.panel?.focusController?.focusedElement as VisualElement))
+			if (!focusWasInList && IsFocusable(_root?.panel?.focusController?.focusedElement as VisualElement))
 			{
 				return;
 			}

@@ -39,8 +39,8 @@ namespace Elbevo.UI.Screens
 
                 // The quotient is shown as whole seconds, and integer division drops any
                 // remainder. A quotient of 125 shows "2:05".
-                var tick = replay.durationTicks / StillSlots;
-                var duration = new Label(string.Format("{0}:{1:00}", tick / 60, tick % 60));
+                var seconds = replay.durationTicks / StillSlots;
+                var duration = new Label(string.Format("{0}:{1:00}", seconds / 60, seconds % 60));
                 duration.AddToClassList("stats-match__duration");
 
                 var ago = new Label(FormatAgo(replay.RecordedUtc));
@@ -79,8 +79,8 @@ namespace Elbevo.UI.Screens
             // counts as a win even with no team data. Otherwise both indexes must fall inside
             // teams and share a team byte. A local id of 0 gives slot -1, which fails the bound
             // check, so it reads as a loss.
-            var winnerTeam = slot == winner || (slot >= 0 && slot < teams.Length && winner < teams.Length && teams[slot] == teams[winner]);
-            return winnerTeam ? "win" : "loss";
+            var localWon = slot == winner || (slot >= 0 && slot < teams.Length && winner < teams.Length && teams[slot] == teams[winner]);
+            return localWon ? "win" : "loss";
         }
 
         private static string ReplayFormatLabel(Elbevo.Replays.ReplaySummary replay)
@@ -482,7 +482,7 @@ namespace Elbevo.UI.Screens
         /// <summary>
         /// Previews render at three times their display size: 200x120 becomes a 600x360 texture.
         /// </summary>
-        private static UnityEngine.Vector2Int Supersampled(UnityEngine.Vector2Int size) => size * 3;
+        private static UnityEngine.Vector2Int Supersampled(UnityEngine.Vector2Int size) => size * PreviewSupersampling;
 
         private Elbevo.UI.Preview.SkinPreviewRig CreatePreviewRig(SkinDataDto skin, LoadoutSlot? focusSlot, UnityEngine.Vector2Int previewSize, UnityEngine.Vector3 localPosition)
         {
@@ -554,10 +554,10 @@ namespace Elbevo.UI.Screens
             }
         }
 
-        public void ShowUI(bool b)
+        public void ShowUI(bool visible)
         {
             // Initial resets display to its default value, Flex, instead of forcing a chosen mode.
-            _root.style.display = b ? new StyleEnum<DisplayStyle>(StyleKeyword.Initial) : DisplayStyle.None;
+            _root.style.display = visible ? new StyleEnum<DisplayStyle>(StyleKeyword.Initial) : DisplayStyle.None;
         }
 
         private void RequestStation(Elbevo.UI.MenuCamera.MenuStation station)

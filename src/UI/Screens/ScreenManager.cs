@@ -239,7 +239,7 @@ namespace Elbevo.UI.Screens
             // string.Format throws a FormatException and the rules view stops building there.
             AddHelpSection("help.rules.respawn.title",
                 string.Format(Localization.Get("help.rules.respawn.text"),
-                    Mathf.RoundToInt(5f), 5,
+                    Mathf.RoundToInt(5f), Elbevo.Core.ECS.Entities.World.Respawns,
                     Mathf.RoundToInt(3f)));
             // The grace text gets two values, {0} and {1}. The same FormatException rule applies.
             AddHelpSection("help.rules.grace.title", string.Format(Localization.Get("help.rules.grace.text"),

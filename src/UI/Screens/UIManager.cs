@@ -732,7 +732,7 @@ namespace Elbevo.UI.Screens
                 // the 20 most recent matches are requested.
                 var matches = profile.PlayerId == Guid.Empty
                     ? new List<MatchSummaryDto>()
-                    : await _statsApiClient.GetRecentMatches(profile.PlayerId, 20);
+                    : await _statsApiClient.GetRecentMatches(profile.PlayerId, ScreenManager.StatsMatchCount);
                 screenManager.SetStats(profile, matches);
             }
             catch (Exception ex)
