@@ -1080,11 +1080,12 @@ namespace Elbevo.Game
             var busy = _left.Routine != null || _right.Routine != null;
             // Calm rises at 1.6 per second and falls at 0.6. Clip motion fades out within about
             // 0.6 s of a punch starting and returns over about 1.7 s after both arms finish. The
-            // fade only happens with an idle controller assigned.
+            // fade only happens with an idle controller assigned. Without one, nothing rewrites
+            // these bones each frame, so they go fully back to rest and the gait does not add up.
             _calm = Mathf.MoveTowards(_calm, busy ? 1f : 0f, Time.deltaTime * (busy ? 1.6f : 0.6f));
-            if (_calm > 0f && idleController)
+            var weight = idleController ? Mathf.SmoothStep(0f, 1f, _calm) : 1f;
+            if (weight > 0f)
             {
-                var weight = Mathf.SmoothStep(0f, 1f, _calm);
                 for (var i = 0; i < _calmBones.Count; i++)
                 {
                     _calmBones[i].localRotation =
@@ -1095,19 +1096,6 @@ namespace Elbevo.Game
                 {
                     _hips.localPosition =
                         Vector3.Lerp(_hips.localPosition, _hipsRest, weight);
-                }
-            }
-
-            if (!idleController)
-            {
-                for (var i = 0; i < _calmBones.Count; i++)
-                {
-                    _calmBones[i].localRotation = _calmRest[i];
-                }
-
-                if (_hips)
-                {
-                    _hips.localPosition = _hipsRest;
                 }
             }
 
