@@ -634,16 +634,18 @@ namespace Elbevo.Game
             // IEnumerator would not be stopped this way.
             StopCoroutine("VolumeUp");
             
+            AudioClip clip = track.BaseClip;
+            // The music takes its clip before the preview is released, so a preview of this same
+            // track keeps its loaded data.
+            musicSource.clip = clip;
+
             // Ein laufendes Vorhoeren vor dem Spiel beenden.
             StopPreviewImmediately();
-
-            AudioClip clip = track.BaseClip;
 
             // The level restarts at 0 and VolumeUp raises it over about one second of scaled game
             // time.
             _musicLevel = 0;
             musicSource.volume = 0;
-            musicSource.clip = clip;
             musicSource.Play();
             StartLayers(track);
             // The previous track's peak must not set the scale for the new one.

@@ -10,6 +10,7 @@ using Elbevo.Core.Networking;
 using Elbevo.Core.Networking.Types.Game;
 using Elbevo.Core.Networking.Types.Lobby;
 using Elbevo.Core.Networking.Types.Types;
+using Elbevo.Game;
 using Elbevo.Server;
 using Elbevo.Services;
 using Elbevo.Services.Exceptions;
@@ -182,14 +183,21 @@ namespace Elbevo.Tests.Online
             Environment.SetEnvironmentVariable("ELBEVO_STEAM_DIR", _steamDir);
             Environment.SetEnvironmentVariable("ELBEVO_STEAM_USER", "Alice");
             HostRun.StartOnlineToMenu(Path.Combine(_steamDir, "data"), _server.Url);
+            HostRun.Click("navShopButton", 3f);
+            HostRun.Click("Nachtschicht");
+            HostRun.Click("Buy", 1f);
+            HostRun.Click("navPlayButton", 3f);
             HostRun.Click("hostButton", 1f);
             HostRun.Click("confirmCreateLobbyButton");
             RunUntil("START");
             var lobbyPresence = (SteamStandIn.RichPresence["gamestatus"], Discord.Sdk.Client.LastPresence.Details);
             HostRun.Click("slotTypeNext_1");   // a bot in the second slot
+            HostRun.Click("lobbyTabMusic");
+            HostRun.Click("Nachtschicht");     // picks the bought track and previews it
 
             HostRun.Click("startGameButton");
             RunUntil("Respawns", () => SteamStandIn.RichPresence["gamestatus"] == "InGame");
+            var music = UnityEngine.Object.FindFirstObjectByType<AudioPlayer>().transform.Cast<Transform>().First(t => t.name == "Music").GetComponent<AudioSource>().clip;
             var gamePresence = Discord.Sdk.Client.LastPresence.State;
             RunUntil("Zeit abgelaufen");
             HostRun.Shows("Spieler 1 (du)");
@@ -198,6 +206,7 @@ namespace Elbevo.Tests.Online
             HostRun.Click("navStatsButton", 3f);
             RunUntil("Games");
 
+            Assert.Equal(("Nachtschicht", AudioDataLoadState.Loaded), (music.name, music.loadState));
             Assert.Equal(("InLobby", "In Lobby"), lobbyPresence);
             Assert.Equal("Limbo • 1 Players", gamePresence);
             Assert.Equal("AtMainMenu", SteamStandIn.RichPresence["gamestatus"]);
