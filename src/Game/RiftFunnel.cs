@@ -97,13 +97,14 @@ namespace Elbevo.Game
                     int c = a + ringVertices;
                     int d = c + 1;
                     // The winding decides the normals from RecalculateNormals and which side gets
-                    // culled. Reversing it flips the visible side.
+                    // culled. This order faces the inside, up toward the axis, where the camera
+                    // looks in from above; reversing it flips the visible side.
                     triangles[cursor++] = a;
-                    triangles[cursor++] = b;
                     triangles[cursor++] = c;
                     triangles[cursor++] = b;
+                    triangles[cursor++] = b;
+                    triangles[cursor++] = c;
                     triangles[cursor++] = d;
-                    triangles[cursor++] = c;
                 }
             }
 

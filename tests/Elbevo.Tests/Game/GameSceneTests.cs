@@ -313,6 +313,12 @@ namespace Elbevo.Tests.Game
                 still.RemoveAll(b => Look(b) != before[behaviours.IndexOf(b)]);
             }
             Assert.True(still.Count == 0, string.Join(", ", still.Select(b => b.GetType().Name)) + " showed no change");
+            if (!dunes)
+            {
+                // The rift funnel's wall faces in and up, toward the camera that looks down into it.
+                Vector3 rimNormal = UnityEngine.Object.FindFirstObjectByType<RiftFunnel>().GetComponent<MeshFilter>().sharedMesh.normals[0];
+                Assert.True(rimNormal.x < 0f && rimNormal.y > 0f, $"rim normal {rimNormal}");
+            }
             AssertNoException();
         }
 
