@@ -781,9 +781,8 @@ namespace Elbevo.Services.Implementations
 
                     if (status.State == MatchState.Ready && !string.IsNullOrEmpty(status.Ip))
                     {
-                        // The flag is cleared before the event, so handlers that react to
-                        // allocation see polling as finished.
-                        _pollingStarted = false;
+                        // The flag stays set while "started" does, so a later lobby data change
+                        // neither polls nor allocates again; leaving the lobby clears it.
                         OnGameAllocated?.Invoke(new GameServerInfo
                         {
                             Ip = status.Ip,

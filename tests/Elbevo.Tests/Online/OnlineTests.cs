@@ -111,6 +111,26 @@ namespace Elbevo.Tests.Online
         }
 
         [Fact]
+        public void LobbyStartIsAllocatedOnce_ThoughLobbyDataChangesAfterwards()
+        {
+            var api = SignIn("Alice").Api;
+            var lobby = new SteamLobbyService();
+            var flow = new MatchFlowService(lobby, new MatchApiClient(api), new DiscordService(0));
+            int started = 0, allocated = 0;
+            flow.OnHostStarted += () => started++;
+            flow.OnGameAllocated += _ => allocated++;
+            Pump(flow.HostAsync("Limbo", 2));
+            Pump(flow.StartAsync());
+            PumpUntil(() => allocated > 0);
+
+            lobby.SetMemberData("team", "2");   // a member's data changes during the match
+            var until = Time.unscaledTime + 3f;
+            PumpUntil(() => Time.unscaledTime > until);
+
+            Assert.Equal((1, 1), (started, allocated));
+        }
+
+        [Fact]
         public void JoiningAnUnknownMatchIsRefused()
         {
             var matches = new MatchApiClient(SignIn("Alice").Api);
@@ -146,7 +166,7 @@ namespace Elbevo.Tests.Online
             return (platform, new ApiClient(_server.Url, platform));
         }
 
-        private static void PumpUntil(Func<bool> done) => HostRun.RunUntil(done, () => "timed out");
+        private static void PumpUntil(Func<bool> done) => HostRun.RunUntil(() => { SteamAPI.RunCallbacks(); return done(); }, () => "timed out");
 
         private static T Pump<T>(Task<T> task)
         {
