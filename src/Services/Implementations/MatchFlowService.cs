@@ -771,6 +771,8 @@ namespace Elbevo.Services.Implementations
                     }
 
                     MatchStatusDto status = await _matchApi.GetStatus(matchId);
+                    // A stop while the request was out ends the loop here, like one during the delay.
+                    cancellationToken.ThrowIfCancellationRequested();
                     // Exceptions from GetStatus, including a null status here, end up in the
                     // general catch and fail the start.
                     if (status.State == MatchState.Failed)

@@ -111,7 +111,7 @@ namespace Elbevo.Tests.Online
         }
 
         [Fact]
-        public void LobbyStartIsAllocatedOnce_ThoughLobbyDataChangesAfterwards()
+        public void LobbyStartIsAllocatedOnce_NotAfterLeavingNorAgainOnLaterLobbyData()
         {
             var api = SignIn("Alice").Api;
             var lobby = new SteamLobbyService();
@@ -121,13 +121,20 @@ namespace Elbevo.Tests.Online
             flow.OnGameAllocated += _ => allocated++;
             Pump(flow.HostAsync("Limbo", 2));
             Pump(flow.StartAsync());
+            Pump(flow.LeaveAsync());            // left while the first status request is still out
+            var left = Time.unscaledTime + 2f;
+            PumpUntil(() => Time.unscaledTime > left);
+            Assert.Equal(0, allocated);
+
+            Pump(flow.HostAsync("Limbo", 2));
+            Pump(flow.StartAsync());
             PumpUntil(() => allocated > 0);
 
             lobby.SetMemberData("team", "2");   // a member's data changes during the match
             var until = Time.unscaledTime + 3f;
             PumpUntil(() => Time.unscaledTime > until);
 
-            Assert.Equal((1, 1), (started, allocated));
+            Assert.Equal((2, 1), (started, allocated));
         }
 
         [Fact]
